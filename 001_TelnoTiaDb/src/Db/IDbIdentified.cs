@@ -1,0 +1,9 @@
+namespace TelnoTia.Db
+{
+	public interface IDbIdentified
+	{
+		object Id { get; }
+		bool IsNew { get; }
+	}
+
+}

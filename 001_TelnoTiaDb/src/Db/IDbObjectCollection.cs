@@ -1,0 +1,13 @@
+using System.ComponentModel;
+using TelnoTia.Db.Meta.Model;
+
+
+namespace TelnoTia.Db
+{
+	public interface IDbObjectCollection : IBindingList
+	{
+		void Refresh(DbSession session);
+		bool HasChanges { get; }
+		DbObject Parent { get; }
+	}
+}

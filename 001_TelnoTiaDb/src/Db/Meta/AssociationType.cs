@@ -1,0 +1,7 @@
+namespace TelnoTia.Db.Meta
+{
+	public enum AssociationType
+	{
+		Undefined = 0
+	}
+}

@@ -1,0 +1,9 @@
+namespace TelnoTia.Db.Processing
+{
+	public enum AggregateNullAction
+	{
+		Skip,
+		Calculate,
+		Substitute
+	}
+}

@@ -1,0 +1,8 @@
+using TelnoTia.Db.Meta;
+using TelnoTia.Db.Utility;
+namespace TelnoTia.Db.ETL
+{
+    public class BaseFileLoader : BaseLoader
+    {
+    }
+}

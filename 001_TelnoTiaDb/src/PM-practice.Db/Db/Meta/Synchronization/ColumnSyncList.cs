@@ -1,0 +1,13 @@
+using System.ComponentModel;
+namespace TelnoTia.Db.Meta.Synchronization
+{
+    public class ColumnSyncList : BindingList<ColumnSync>
+    {
+        public ColumnSyncList()
+        {
+            AllowNew = false;
+            AllowEdit = true;
+            AllowRemove = false;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace TelnoTia.Db
+{
+    class OwnedItemsAttribute : Attribute
+    {
+        public OwnedItemsAttribute()
+        {
+        }
+    }
+}

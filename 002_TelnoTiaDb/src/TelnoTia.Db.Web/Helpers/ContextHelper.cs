@@ -1,0 +1,36 @@
+namespace TelnoTia.Db.Web.Helpers
+{
+    using TelnoTia.Db.Data;
+
+    /// <summary>
+    /// Helper module for managing telsario user context
+    /// </summary>
+    public static class ContextHelper
+    {
+        /// <summary>
+        /// Gets the telsario user context with the special users pack
+        /// </summary>
+        /// <param name="session">DB session instance</param>
+        /// <returns>The telsario user context with the special users pack</returns>
+        public static TelsarioUserContext GetSystemTelsarioUserContext(DbSession session)
+        {
+            // 1. Retrieving the USER set
+            var result1 = session.DAO.GetUserById(100060);
+            User userset = null;
+            if (result1.Rows.Count == 1)
+            {
+                userset = AutoMapper.Mapper.Map<System.Data.DataRow, Data.User>(result1.Rows[0]);
+            }
+
+            // 2. Retrieving the Deputy USER set
+            var result2 = session.DAO.GetUserById(100060);
+            User deputyUserset = null;
+            if (result2.Rows.Count == 1)
+            {
+                deputyUserset = AutoMapper.Mapper.Map<System.Data.DataRow, Data.User>(result2.Rows[0]);
+            }
+
+            return new TelsarioUserContext("System User", "System Deputy User", userset, deputyUserset);
+        }
+    }
+}

@@ -1,0 +1,9 @@
+public static class RunnerZZZ
+{
+    public static void Work(object context)
+    {
+        if (((dynamic)context).BeforeEntity == null)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace TelnoTia.Db.Web
+{
+    public enum MailAction
+    {
+        Create,
+        Update,
+        Delete
+    }
+}
