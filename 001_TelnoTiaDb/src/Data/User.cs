@@ -1,10 +1,9 @@
 using System;
 using System.Collections.Generic;
 using TelnoTia.Db.Meta;
-using TelnoTia.Db.Meta.Model;
+using static TelnoTia.Db.Meta.Model;
 using TelnoTia.Db.Processing;
 using System.Collections;
-using TelnoTia.Utility;
 
 namespace TelnoTia.Db.Data
 {

@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using TelnoTia.Db.Meta.Model;
+using static TelnoTia.Db.Meta.Model;
 
 
 namespace TelnoTia.Db

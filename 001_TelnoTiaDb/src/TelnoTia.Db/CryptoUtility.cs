@@ -7,7 +7,7 @@ namespace TelnoTia.Db
     using System.Web;
     using System.Xml;
     using System.IO;
-    using TelnoTia.MultiLanguageUtils;
+    using static TelnoTia.Db.MultiLanguageUtils;
 
     public class CryptoUtility
     {

@@ -1,6 +1,6 @@
 namespace TelnoTia.Db
 {
-    using TelnoTia.MultiLanguageUtils;
+    using static TelnoTia.Db.MultiLanguageUtils;
     using System.ComponentModel;
     using System.Data;
 

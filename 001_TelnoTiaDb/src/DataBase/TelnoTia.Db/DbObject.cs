@@ -25,6 +25,11 @@ namespace TelnoTia.Db
             _isNew = true;
         }
 
+        protected DbObject(object context)
+            : this(context, null)
+        {
+        }
+
         #region Properties
 
         [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]

@@ -23,6 +23,11 @@ namespace TelnoTia.Db
             }
         }
 
+        public DbObjectCollection(DbObject parent)
+            : this(parent, true)
+        {
+        }
+
         public DbObject Parent { get; private set; }
 
         public virtual void Refresh(

@@ -23,7 +23,6 @@ using System.Security.Authentication;
 using TelnoTia.Db;
 using TelnoTia.Db.Meta;
 using TelnoTia.Db.Utility;
-using TelnoTia.Db.Providers;
 
 
 
@@ -543,7 +542,7 @@ namespace TelnoTia.Db.Meta
                                     viewc.Position = view.Columns.Count;
                                     viewc.DisplayWidth = column.GetDisplayWidth();
                                     viewc.IsVisible = false;
-                                    ViewColumnGroup grp = view.Groups.AddNew();
+                                    ViewGroup grp = view.Groups.AddNew();
                                     grp.Name = viewc.Name;
                                 }
                                 else if (column.PicklistSource == PicklistSource.Items)

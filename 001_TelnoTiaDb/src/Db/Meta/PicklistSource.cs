@@ -6,6 +6,10 @@ namespace TelnoTia.Db.Meta
 		None = 1,
 		Items = 2,
 		Query = 3,
-		View = 4
+		View = 4,
+		Entity = Auto,
+		DataRef = Auto,
+		AttributeOnly = None,
+		FromDatabase = Items
 	}
 }

@@ -4,6 +4,7 @@ namespace TelnoTia.Db.Processing
 	{
 		Skip,
 		Calculate,
-		Substitute
+		Substitute,
+		Revoke = Skip
 	}
 }

@@ -3,7 +3,7 @@ namespace TelnoTia.Db.Scripting
 	using System.ComponentModel;
 	using System.Xml.Serialization;
 	using System.IO;
-	using TelnoTia.Db.Meta.Model;
+	using static TelnoTia.Db.Meta.Model;
 
 	/// <summary>
 	/// Condition

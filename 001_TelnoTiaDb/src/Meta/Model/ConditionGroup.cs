@@ -1,6 +1,6 @@
 namespace TelnoTia.Db.Scripting
 {
-	using TelnoTia.Db.Meta.Model;
+	using static TelnoTia.Db.Meta.Model;
 	using System.Xml.Serialization;
 
 	public class ConditionGroup : ConditionNode

@@ -278,6 +278,29 @@ namespace TelnoTia.Db.Meta
             #endregion
         }
 
+        public class FormCollection : MetaItemCollection<Form>
+        {
+            public FormCollection(Model model)
+                : base(null, true)
+            {
+                Model = model;
+                AddingNew += (sender, e) => e.NewObject = new Form(Model);
+            }
+
+            public Model Model { get; private set; }
+
+            public override void Refresh(DbSession session)
+            {
+                using (DataTable table = session.ExecuteDataTable("SELECT * FROM MetaForm (nolock) ORDER BY Name"))
+                    DoRefresh(session, table, "FormId");
+            }
+
+            protected override Form CreateItem(DbSession session, DataRow row)
+            {
+                return new Form(Model, row);
+            }
+        }
+
         public class Association : MetaItem
         {
             public Association(Entity entity)

@@ -9,7 +9,7 @@ namespace TelnoTia.Db
   using System.Reflection;
   using System.Text;
   using System.Web.Security;
-  using TelnoTia.Db.Meta.Model;
+  using static TelnoTia.Db.Meta.Model;
   using TelnoTia.Db.Properties;
   using TelnoTia.Db.Utility;
 

@@ -7,23 +7,12 @@ namespace TelnoTia.Db.Meta
 {
   public partial class Model
   {
-    public class MailSetting : MetaItem
+    public partial class MailSetting : MetaItem
     {
       private List<Role> _rolesFrom;
       private List<Role> _rolesTo;
       private List<Rule> _rules;
 
-      public System.Guid EntityId { get; set; }
-      public System.Guid FieldId { get; set; }
-      public string Value { get; set; }
-      public string Emails { get; set; }
-      public MailType Type { get; set; }
-      public string Subject { get; set; }
-      public string Body { get; set; }
-      public string Place { get; set; }
-      public string Begin { get; set; }
-      public string End { get; set; }
-      public bool Aggregate { get; set; }
 
       public MailSetting(Model model) : base(model) { }
       public MailSetting(Model model, System.Guid id) : base(model, null, id) { }

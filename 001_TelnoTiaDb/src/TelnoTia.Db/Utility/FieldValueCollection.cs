@@ -33,6 +33,11 @@ namespace TelnoTia.Db.Utility
             return Add(name, dataType, 0, null, isReadOnly, version);
         }
 
+        public FieldValue Add(string name, SqlDbType dataType)
+        {
+            return Add(name, dataType, false);
+        }
+
         protected override string GetKeyForItem(FieldValue item)
         {
             return item.Name;

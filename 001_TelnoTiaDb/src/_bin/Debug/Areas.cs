@@ -1,5 +1,5 @@
 namespace TelnoTia.Db {
-    using TelnoTia.MultiLanguageUtils;
+    using static TelnoTia.Db.MultiLanguageUtils;
     using System;
     using System.Data;
     

@@ -8,7 +8,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using TelnoTia.Db.Meta.Model;
+using static TelnoTia.Db.Meta.Model;
 using TelnoTia.Db.Utility;
 
 namespace TelnoTia.Db
@@ -570,7 +570,7 @@ namespace TelnoTia.Db
         /// <summary>
         /// Приводит значение в допустимое для БД представление.
         /// </summary>
-        public static object ToDb(object value)
+        public static object ToDb(this object value)
         {
             if (value == null) return DBNull.Value;
             if (value is bool) return BoolToDb((bool) value);
@@ -701,7 +701,7 @@ namespace TelnoTia.Db
         // converts object value from DataBase to string
         // null, DBNULL -> string.Empty
         // any other value -> as is
-        public static string DbToString(object value)
+        public static string DbToString(this object value)
         {
 
             if (value == null || value is DBNull)
@@ -769,7 +769,7 @@ namespace TelnoTia.Db
 
         // converts object value from DataBase to long
         // null, DBNULL, empty string -> zero
-        public static long DbToLong(object value)
+        public static long DbToLong(this object value)
         {
             return (value == null || value is DBNull || string.IsNullOrEmpty(value.ToString()) ? 0 : Convert.ToInt64(value));
         }
@@ -792,7 +792,7 @@ namespace TelnoTia.Db
         // null, DBNULL -> false
         // zero (0) -> false
         // any other value -> true
-        public static bool DbToBoolean(object value)
+        public static bool DbToBoolean(this object value)
         {
             if (value == null || value is DBNull)
             {
@@ -862,7 +862,7 @@ namespace TelnoTia.Db
 
         // converts object value from DataBase to Guid
         //null,DBNULL, empty string -> Guid.Empty
-        public static Guid DbToGuid(object value)
+        public static Guid DbToGuid(this object value)
         {
             return value == null || value is DBNull || string.IsNullOrEmpty(value.ToString()) ? Guid.Empty : new Guid(value.ToString()); // присваивание остальные значения в новый гуид
         }

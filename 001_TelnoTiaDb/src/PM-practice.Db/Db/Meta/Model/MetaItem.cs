@@ -3,11 +3,9 @@ namespace TelnoTia.Db.Meta
     using System;
     using System.Data;
     using System.Data.SqlClient;
-    using MLString;
     using TelnoTia.Db.Utility;
 
     using TelnoTia.Db.Scripting;
-    using TelnoTia.Db.Security;
     using System.ComponentModel;
     using System.Collections.ObjectModel;
 
@@ -51,6 +49,16 @@ namespace TelnoTia.Db.Meta
         /// <param name="row">Строка таблицы, соответствующая полям таблицы для загрузки с сервера</param>
         protected MetaItem(object context, DbSession session, DataRow row)
             : base(context, session, row)
+        {
+        }
+
+        protected MetaItem(object context, Guid id)
+            : this(context, null, id)
+        {
+        }
+
+        protected MetaItem(object context, DataRow row)
+            : this(context, null, row)
         {
         }
         /// <summary>

@@ -4,11 +4,9 @@ namespace TelnoTia.Db.Meta
     using System.Data.SqlClient;
     using System.ComponentModel;
 
-    using MLString;
 
     using TelnoTia.Db.Utility;
     using TelnoTia.Db.Properties;
-    using TelnoTia.Db.Security;
     using TelnoTia.Db.Scripting;
 
     public partial class Model

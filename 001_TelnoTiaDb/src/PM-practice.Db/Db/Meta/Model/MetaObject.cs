@@ -5,11 +5,9 @@ namespace TelnoTia.Db.Meta
     using System.Data;
     using System.Data.SqlClient;
 
-    using MLString;
 
     using TelnoTia.Db.Utility;
     using TelnoTia.Db.Scripting;
-    using TelnoTia.Db.Security;
     using System.ComponentModel;
 
     /// <summary>
@@ -58,6 +56,16 @@ namespace TelnoTia.Db.Meta
             : base(context, session, row)
         {
         }
+
+        protected MetaObject(object context, Guid id)
+            : this(context, null, id)
+        {
+        }
+
+        protected MetaObject(object context, DataRow row)
+            : this(context, null, row)
+        {
+        }
         private Model _model;
         /// <summary>
         /// Модель, к которой относится данный объект; определяется по 
@@ -95,7 +103,7 @@ namespace TelnoTia.Db.Meta
         /// <returns>true - объект есть, false - объекта нет</returns>
         protected override bool CheckVersion(FieldValue fieldValue)
         {
-            return Model.Version >= fieldValue.Version;
+            return Model.vVersion >= fieldValue.Version;
         }
         /// <summary>
         /// Осущесвляет проверяет версии объекта в соответстви с именем его свойства
@@ -131,6 +139,11 @@ namespace TelnoTia.Db.Meta
         /// <param name="ownItems">Определяет возможность добавления объекта только в одну коллекцию - признак объекта</param>
         protected MetaObjectCollection(DbObject parent, bool ownItems)
             : base(parent, ownItems)
+        {
+        }
+
+        protected MetaObjectCollection(DbObject parent)
+            : this(parent, true)
         {
         }
     }

@@ -3,11 +3,9 @@ namespace TelnoTia.Db.Meta
     using System;
     using System.ComponentModel;
 
-    using MLString;
 
     using TelnoTia.Db.Utility;
     using TelnoTia.Db.Properties;
-    using TelnoTia.Db.Security;
 
     /// <summary>
     /// Вспомогательный класс для создания базы данных

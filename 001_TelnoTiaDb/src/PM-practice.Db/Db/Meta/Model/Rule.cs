@@ -7,11 +7,9 @@ namespace TelnoTia.Db.Meta
     using System.Data;
     using System.Data.SqlClient;
 
-    using MLString;
 
     using TelnoTia.Db.Utility;
     using TelnoTia.Db.Scripting;
-    using TelnoTia.Db.Security;
 
     public partial class Model
     {

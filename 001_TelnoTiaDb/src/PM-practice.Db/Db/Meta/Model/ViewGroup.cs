@@ -4,10 +4,8 @@ namespace TelnoTia.Db.Meta
     using System.Data;
     using System.Data.SqlClient;
 
-    using MLString;
 
     using TelnoTia.Db.Utility;
-    using TelnoTia.Db.Security;
 
     public partial class Model
     {
