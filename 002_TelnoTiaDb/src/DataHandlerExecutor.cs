@@ -6,7 +6,7 @@ using System.Diagnostics;
 using System.Reflection;
 using System.CodeDom.Compiler;
 using TelnoTia.Db.Meta;
-using TelnoTia.Db.Meta.Model;
+using static TelnoTia.Db.Meta.Model;
 using System.Linq;
 
 namespace TelnoTia.Db.Web

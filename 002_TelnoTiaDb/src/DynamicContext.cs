@@ -5,7 +5,7 @@ using System.Dynamic;
 using System.Linq.Expressions;
 using TelnoTia.Db;
 using TelnoTia.Db.Meta;
-using TelnoTia.Db.Meta.Model;
+using static TelnoTia.Db.Meta.Model;
 
 namespace TelnoTia.Db.Web
 {

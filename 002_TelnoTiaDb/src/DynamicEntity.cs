@@ -8,7 +8,7 @@ using System.Linq.Expressions;
 using System.Linq;
 using TelnoTia.Db;
 using TelnoTia.Db.Meta;
-using TelnoTia.Db.Meta.Model;
+using static TelnoTia.Db.Meta.Model;
 
 namespace TelnoTia.Db.Web
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using TelnoTia.Db.Meta.Model;
+using static TelnoTia.Db.Meta.Model;
 using System.Data;
 using TelnoTia.Db.Meta;
 using TelnoTia.Db.Data;
@@ -666,7 +666,7 @@ namespace TelnoTia.Db.Web
 			Entity cur_entity = entity;
 			while (cur_entity != null)
 			{
-				Rule delete_rule = cur_entity.DeletionRule;
+				Meta.Model.Rule delete_rule = cur_entity.DeletionRule;
 				if (delete_rule != null)
 				{
 					if (delete_rule.Check(session, data) == false)

@@ -14,6 +14,8 @@ namespace TelnoTia.Db.Web.Helpers
         /// <returns>The telsario user context with the special users pack</returns>
         public static TelsarioUserContext GetSystemTelsarioUserContext(DbSession session)
         {
+            Mapping.MsExchangeProfile.Register();
+
             // 1. Retrieving the USER set
             var result1 = session.DAO.GetUserById(100060);
             User userset = null;

@@ -12,6 +12,20 @@ namespace TelnoTia.Db.Web.Mapping
     /// </summary>
     public class MsExchangeProfile : Profile
     {
+        private static readonly Lazy<bool> registered = new Lazy<bool>(() =>
+        {
+            Mapper.Initialize(cfg => cfg.AddProfile<MsExchangeProfile>());
+            return true;
+        });
+
+        /// <summary>
+        /// Registers the profile with the static Mapper once, before the first mapping
+        /// </summary>
+        public static void Register()
+        {
+            _ = registered.Value;
+        }
+
         /// <summary>
         /// Initializes a new instance of the <see cref="MsExchangeProfile"/> class
         /// </summary>
@@ -58,6 +72,22 @@ namespace TelnoTia.Db.Web.Mapping
                 .ForMember(t => t.Organizer, opt => opt.ResolveUsing(d => new MailAddress(d.From)))
                 .ForMember(t => t.StartDate, opt => opt.MapFrom(d => d.BeginDate))
                 .ForMember(t => t.DueDate, opt => opt.MapFrom(d => d.EndDate));
+        }
+    }
+
+    /// <summary>
+    /// ResolveUsing / UseValue of older AutoMapper versions, forwarded to MapFrom
+    /// </summary>
+    public static class MemberConfigurationExpressionExtensions
+    {
+        public static void ResolveUsing<TSource, TDestination, TMember, TResult>(this IMemberConfigurationExpression<TSource, TDestination, TMember> opt, Func<TSource, TResult> resolver)
+        {
+            opt.MapFrom((source, destination) => resolver(source));
+        }
+
+        public static void UseValue<TSource, TDestination, TMember, TValue>(this IMemberConfigurationExpression<TSource, TDestination, TMember> opt, TValue value)
+        {
+            opt.MapFrom((source, destination) => value);
         }
     }
 }

@@ -6,7 +6,7 @@ using System.Web;
 
 using Newtonsoft.Json.Linq;
 using System.Data.Common;
-using TelnoTia.Db.Meta.Model;
+using static TelnoTia.Db.Meta.Model;
 
 namespace TelnoTia.Db.Web
 {

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Mail;
 using System.Text;
-using TelnoTia.Db.Meta.Model;
+using static TelnoTia.Db.Meta.Model;
 using TelnoTia.Db.Web.MsExchange;
 using System.Configuration;
 using TelnoTia.Db.Web.Helpers;
@@ -84,7 +84,7 @@ namespace TelnoTia.Db.Web
             client.Send(message);
         }
 
-        public void ProcessMeeting(TelnoTia.Db.Meta.Model.Model model)
+        public void ProcessMeeting(TelnoTia.Db.Meta.Model model)
         {
                 MsExchangeManager manager = new MsExchangeManager();
 
@@ -134,7 +134,7 @@ namespace TelnoTia.Db.Web
 
         }
 
-        public void ProcessTask(TelnoTia.Db.Meta.Model.Model model)
+        public void ProcessTask(TelnoTia.Db.Meta.Model model)
         {
             MsExchangeManager manager = new MsExchangeManager();
             manager.CreateTask(this);

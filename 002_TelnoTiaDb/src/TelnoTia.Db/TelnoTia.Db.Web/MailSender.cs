@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net.Mail;
 using TelnoTia.Db.Data;
-using TelnoTia.Db.Meta.Model;
+using static TelnoTia.Db.Meta.Model;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
 
@@ -24,7 +24,7 @@ namespace TelnoTia.Db.Web
             return result;
         }
 
-        public static void ProcessMail(TelnoTia.Db.Meta.Model.Model model, string smtp, int smtpPort, string email, string password, int mailRetryLimit = 0)
+        public static void ProcessMail(TelnoTia.Db.Meta.Model model, string smtp, int smtpPort, string email, string password, int mailRetryLimit = 0)
         {
             var mails = new List<MailQueue>();
 
@@ -91,7 +91,7 @@ namespace TelnoTia.Db.Web
             } // using                              
         }// send method
 
-        public static void SendDigest(TelnoTia.Db.Meta.Model.Model model, string smtp, int smtpPort, string email, string password)
+        public static void SendDigest(TelnoTia.Db.Meta.Model model, string smtp, int smtpPort, string email, string password)
         {
             var mails = new List<MailQueue>();
 

@@ -7,7 +7,7 @@ using System.Web;
 using TelnoTia.Db.Data;
 using System.Text.RegularExpressions;
 using System.Web.UI.HtmlControls;
-using TelnoTia.Db.Meta.Model;
+using static TelnoTia.Db.Meta.Model;
 
 namespace TelnoTia.Db.Web
 {

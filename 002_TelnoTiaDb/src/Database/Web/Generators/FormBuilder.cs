@@ -8,7 +8,7 @@ using System.IO;
 using System.Reflection;
 
 using TelnoTia.Db.Meta;
-using TelnoTia.Db.Meta.Model;
+using static TelnoTia.Db.Meta.Model;
 using TelnoTia.Db.Data;
 using TelnoTia.Db.Web.Properties;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
-using TelnoTia.Db.Meta.Model;
+using TelnoTia.Db.Meta;
+using static TelnoTia.Db.Meta.Model;
 
 namespace TelnoTia.Db.Data
 {

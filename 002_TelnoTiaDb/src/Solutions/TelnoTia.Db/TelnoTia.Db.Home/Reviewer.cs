@@ -1,6 +1,6 @@
 using System;
 using System.Data;
-using TelnoTia.Db.Meta.Model;
+using static TelnoTia.Db.Meta.Model;
 
 namespace TelnoTia.Db.Data
 {

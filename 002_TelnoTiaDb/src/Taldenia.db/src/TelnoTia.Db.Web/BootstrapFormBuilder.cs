@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using MultiLanguageUtils;
+using static TelnoTia.Db.MultiLanguageUtils;
 using TelnoTia.Db.Data;
 using TelnoTia.Db.Meta;
-using TelnoTia.Db.Meta.Model;
-using TelnoTia.Db.Meta.Query;
+using static TelnoTia.Db.Meta.Model;
 using System.Web;
 
 namespace TelnoTia.Db.Web
@@ -263,7 +262,7 @@ namespace TelnoTia.Db.Web
             string style = "";
             if (setSize)
             {
-                MetaProperty fd = element.Field ?? element;
+                MetaProperty fd = (MetaProperty)element.Field ?? element;
                 if (fd.DataRef != null && !String.IsNullOrEmpty(fd.DataRef.EntityDisplayFieldName)) fd = fd.DataRef.FindField(fd.DataRef.EntityDisplayFieldName, true);
 
                 if (element.DisplayWidth > 0)

@@ -20,6 +20,8 @@ namespace TelnoTia.Db.Web.MsExchange
 
         public MsExchangeManager()
         {
+            Mapping.MsExchangeProfile.Register();
+
             //настраиваем глобальный колбэк на проверку валидности серт, т.к. наш не валиден
             ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, errors) => true;
 

@@ -4,6 +4,8 @@ namespace TelnoTia.Db.Web
     {
         Create,
         Update,
-        Delete
+        Delete,
+        Insert = Create,
+        Edit = Update
     }
 }

@@ -27,7 +27,8 @@ namespace TelnoTia.Db.Meta
             /// <summary>
             /// Информация представляется в виде раскрывающихся панелей.
             /// </summary>
-            Accordion
+            Accordion,
+            Default = Section
         }
         /// <summary>
         /// Вид данных
@@ -73,7 +74,8 @@ namespace TelnoTia.Db.Meta
             /// <summary>
             /// Идентификатор
             /// </summary>
-            Guid = 9
+            Guid = 9,
+            Number = Decimal
         }
         /// <summary>
         /// Вид атрибута элемента представления
@@ -99,7 +101,8 @@ namespace TelnoTia.Db.Meta
             /// </summary>
             Email = 1,
             Meeting = 2,
-            Task = 3
+            Task = 3,
+            Reminder = Email
         }
         /// <summary>
         /// Определяет тип элемента представления
@@ -153,7 +156,10 @@ namespace TelnoTia.Db.Meta
             /// <summary>
             /// Свойство представления
             /// </summary>
-            Binding = 11
+            Binding = 11,
+            ServerSide = ServerSideText,
+            TypicalTag = TypicalElement,
+            Editor = Input
         }
 
         /// <summary>
@@ -212,7 +218,15 @@ namespace TelnoTia.Db.Meta
             /// <summary>
             /// Секретная парольная строка
             /// </summary>
-            Password
+            Password,
+            NumberBox = Number,
+            Combo = ComboBox,
+            InputPicker = Account,
+            LabelBox = Label,
+            HiddenBox = Hidden,
+            MultilineBox = Multiline,
+            PasswordBox = Password,
+            LabelCombo = Select
         }
     }
 }

@@ -178,7 +178,8 @@ namespace TelnoTia.Db.Meta
             /// <summary>
             /// Спецвыражения TelnoTia.Db.Scripting.Expression
             /// </summary>
-            Expression = 0x0008
+            Expression = 0x0008,
+            Service = Server
         }
     }
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using TelnoTia.Db.Data;
-using TelnoTia.Db.Meta.Model;
+using static TelnoTia.Db.Meta.Model;
 
 namespace TelnoTia.Db.Web.Access
 {

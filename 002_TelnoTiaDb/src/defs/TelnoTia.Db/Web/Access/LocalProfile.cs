@@ -1,8 +1,7 @@
 using System.Collections.Generic;
 using TelnoTia.Db.Meta;
-using TelnoTia.Db.Meta.Model;
+using static TelnoTia.Db.Meta.Model;
 using System.Data;
-using TelnoTia.Db.UI.Model;
 
 namespace TelnoTia.Db.Web.Access
 {

@@ -1,0 +1,12 @@
+namespace TelnoTia.Db.Web.Properties
+{
+    using System.Globalization;
+
+    /// <summary>
+    /// Ресурсы сборки: культура, в которой строятся формы
+    /// </summary>
+    internal class Resources
+    {
+        internal static CultureInfo Culture { get; set; }
+    }
+}
