@@ -74,31 +74,31 @@ namespace TelnoTia.Db.Web
         {
             var route = new Route(routeUrl, null, null, new ClassRoute(type));
 
-            RouteTable.Routes.Add("", route);
+            routes.Add("", route);
         }
 
         public static void MapHttpHandlerRoute(this RouteCollection routes, string routeName, string routeUrl, string physicalFile, RouteValueDictionary defaults = null, RouteValueDictionary constraints = null)
         {
             var route = new Route(routeUrl, defaults, constraints, new HttpHandlerRoute(physicalFile));
-            RouteTable.Routes.Add(routeName, route);
+            routes.Add(routeName, route);
         }
 
         public static void MapHttpHandlerRoute(this RouteCollection routes, string routeName, string routeUrl, IHttpHandler handler, RouteValueDictionary defaults = null, RouteValueDictionary constraints = null)
         {
             var route = new Route(routeUrl, defaults, constraints, new HttpHandlerRoute(handler));
-            RouteTable.Routes.Add(routeName, route);
+            routes.Add(routeName, route);
         }
 
         public static void MapPageRoute(this RouteCollection routes, string routeName, string routeUrl, string physicalFile, RouteValueDictionary defaults = null, RouteValueDictionary constraints = null)
         {
             var route = new Route(routeUrl, defaults, constraints, new HttpHandlerRoute(physicalFile));
-            RouteTable.Routes.Add(routeName, route);
+            routes.Add(routeName, route);
         }
 
         public static void MapPageRoute(this RouteCollection routes, string routeName, string routeUrl, IHttpHandler handler, RouteValueDictionary defaults = null, RouteValueDictionary constraints = null)
         {
             var route = new Route(routeUrl, defaults, constraints, new HttpHandlerRoute(handler));
-            RouteTable.Routes.Add(routeName, route);
+            routes.Add(routeName, route);
         }
     }
 }
