@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Data.SqlClient;
+using System.IO;
+using SqlServerStandIn;
+
+namespace TelnoTia.Db.Tests
+{
+    /// <summary>
+    /// One SQL Server stand-in for the whole test run, on the port that App.config's PRIZConnectionString names;
+    /// each test class gets a database of its own through <see cref="DatabaseFixture"/>.
+    /// </summary>
+    public static class SqlServer
+    {
+        private static readonly Lazy<TdsServer> server = new Lazy<TdsServer>(() =>
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "telnotia-sql-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var result = new TdsServer(new SqlConnectionStringBuilder(ConnectionString("master")).DataSource.Split(',')[1].ToInt(), folder);
+            result.Start();
+            AppDomain.CurrentDomain.DomainUnload += (s, e) => result.Dispose();
+            return result;
+        });
+
+        public static string ConnectionString(string database)
+        {
+            return new SqlConnectionStringBuilder(ConfigurationManager.ConnectionStrings["PRIZConnectionString"].ConnectionString) { InitialCatalog = database }.ConnectionString;
+        }
+
+        public static void Start()
+        {
+            _ = server.Value;
+        }
+
+        private static int ToInt(this string value)
+        {
+            return int.Parse(value);
+        }
+    }
+
+    /// <summary>
+    /// A new database made by DbSession.CreateDatabase, and an open session on it
+    /// </summary>
+    public class DatabaseFixture : IDisposable
+    {
+        public DatabaseFixture() : this(DbSession.DbFeatures.All)
+        {
+        }
+
+        protected DatabaseFixture(IEnumerable<DbSession.DbFeature> features)
+        {
+            SqlServer.Start();
+            Name = "T" + Guid.NewGuid().ToString("N");
+            ConnectionString = SqlServer.ConnectionString(Name);
+            new DbSession(ConnectionString).CreateDatabase(features);
+            Session = new DbSession(ConnectionString);
+            Session.Open();
+        }
+
+        public string Name { get; private set; }
+
+        public string ConnectionString { get; private set; }
+
+        public DbSession Session { get; private set; }
+
+        public void Dispose()
+        {
+            if (Session.Active)
+                Session.Close();
+        }
+    }
+}
