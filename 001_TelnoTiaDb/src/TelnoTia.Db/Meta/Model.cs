@@ -166,7 +166,7 @@ namespace TelnoTia.Db.Meta
 
         public int StorageRevision { get; private set; }
 
-        public static string LibraryStorageVersion = "2.10";
+        public static string LibraryStorageVersion = "3.19";
 
 		public string Title
 		{
