@@ -406,15 +406,61 @@ namespace SqlServerStandIn
                 if (t[i].IsOp("(")) depth++; else if (t[i].IsOp(")")) depth--;
                 else if (depth == 0 && (t[i].Is("FROM") || t[i].Is("WHERE") || t[i].Is("OUTPUT"))) break;
                 bool start = i == s + 1 || (depth == 0 && t[i - 1].IsOp(","));
-                if (start && t[i].IsName && t[i + 1].IsOp(".") && t[i + 2].IsName) t.RemoveRange(i, 2);
+                if (start && t[i].IsName && t[i + 1].IsOp(".") && t[i + 2].IsName) { t.RemoveRange(i, 2); t[i].Space = true; }
             }
         }
 
         /// <summary>Hook: INSERT INTO t EXEC proc ... (later work).</summary>
         void InsertExec(List<Token> t, Translator tr) => throw new TsqlException(50000, "INSERT ... EXEC is not supported by the SQL Server stand-in yet.");
 
-        /// <summary>Hook: MERGE (later work: rewrite into UPDATE + INSERT ... WHERE NOT EXISTS).</summary>
-        void Merge(List<Token> t, Translator tr) => throw new TsqlException(50000, "MERGE is not supported by the SQL Server stand-in yet.");
+        /// <summary>MERGE [INTO] target [AS] t USING (query) | table [AS] s [(cols)] ON cond
+        /// WHEN MATCHED [AND c] THEN UPDATE SET ... / WHEN NOT MATCHED [BY TARGET] [AND c] THEN INSERT (cols) VALUES (...):
+        /// the source rows go to a temp table once (with a flag for the rows that match), then UPDATE ... FROM and INSERT ... SELECT.</summary>
+        void Merge(List<Token> t, Translator tr)
+        {
+            int k = t[1].Is("INTO") ? 2 : 1;
+            string table = ObjectName(t, ref k);
+            if (t[k].Is("AS")) k++;
+            string alias = t[k].Is("USING") ? table : t[k++].Text;
+            int src = ++k;
+            if (t[k].IsOp("(")) k = Translator.Close(t, k) + 1; else ObjectName(t, ref k);
+            int srcEnd = k;
+            if (t[k].Is("AS")) k++;
+            string srcAlias = t[k++].Text, cols = "";
+            if (t[k].IsOp("(")) { int c = Translator.Close(t, k); cols = "(" + ColumnList(t, k + 1, c) + ")"; k = c + 1; }
+            var whens = Enumerable.Range(k, t.Count - k).Where(i => t[i].Is("WHEN") && (t[i + 1].Is("MATCHED") || t[i + 1].Is("NOT"))).ToList();
+            var ct = new Translator(this);
+            string on = ct.Translate(t, k + 1, whens[0]);
+            string tmp = "temp." + Token.Quote("__merge" + (++tvCounter)), tgt = Token.Quote(table) + " AS " + Token.Quote(alias), s = tmp + " AS " + Token.Quote(srcAlias);
+            ExecVars("CREATE TEMP TABLE " + tmp.Substring(5) + " AS WITH __s" + cols + " AS (SELECT * FROM " + ct.Translate(t, src, srcEnd) + ") SELECT *, 0 AS __m FROM __s", ct);
+            try
+            {
+                ExecVars("UPDATE " + s + " SET __m = 1 WHERE EXISTS (SELECT 1 FROM " + tgt + " WHERE " + on + ")", ct);
+                long n = 0;
+                for (int w = 0; w < whens.Count; w++)
+                {
+                    int a = whens[w], e = w + 1 < whens.Count ? whens[w + 1] : t.Count, then = Translator.Find(t, a, e, "THEN");
+                    bool matched = t[a + 1].Is("MATCHED");
+                    int and = Translator.Find(t, a, then, "AND");
+                    string cond = and > 0 ? " AND (" + ct.Translate(t, and + 1, then) + ")" : "";
+                    if (matched && t[then + 1].Is("UPDATE"))
+                    {
+                        var set = t.GetRange(then + 2, e - then - 2);
+                        StripSetQualifiers(set);
+                        n += ExecVars("UPDATE " + tgt + " " + ct.Translate(set) + " FROM " + s + " WHERE " + on + cond, ct);
+                    }
+                    else if (!matched && t[then + 1].Is("INSERT"))
+                    {
+                        int v = Translator.Find(t, then, e, "VALUES"), vc = Translator.Close(t, v + 1);
+                        n += ExecVars("INSERT INTO " + Token.Quote(table) + " " + ct.Translate(t, then + 2, v) + " SELECT " + ct.Translate(t, v + 2, vc) + " FROM " + s + " WHERE __m = 0" + cond, ct);
+                    }
+                    else throw new TsqlException(50000, "This MERGE clause is not supported by the SQL Server stand-in: " + Lexer.Join(t, a, e));
+                }
+                rowCount = n;
+                Sink?.Count(n);
+            }
+            finally { Exec("DROP TABLE IF EXISTS " + tmp); }
+        }
 
         void Declare(List<Token> t, Translator tr)
         {
@@ -885,10 +931,36 @@ namespace SqlServerStandIn
             }
         }
 
-        /// <summary>Hook for user-defined functions (dbo.F(...)): later work can compile CREATE FUNCTION bodies here.</summary>
-        public string UserFunction(string name, List<string> args) => null;
+        /// <summary>User-defined functions (dbo.F(...)) are inlined: a scalar function's RETURN (expr) and an inline
+        /// table-valued function's RETURN query become a parenthesised subquery, the parameters replaced by the
+        /// (parenthesised) arguments. Null: no such function.</summary>
+        public string UserFunction(string name, List<string> args)
+        {
+            var text = Scalar("SELECT text FROM __proc WHERE name = @p0 AND type = 'FN'", name) as string;
+            if (text == null) return null;
+            var t = Lexer.Lex(text);
+            int k = 0;
+            while (!t[k].Is("FUNCTION")) k++;
+            k++;
+            ObjectName(t, ref k);
+            int rs = Translator.Find(t, k, t.Count, "RETURNS");
+            var ps = t[k].IsOp("(") ? Translator.Split(t, k + 1, Translator.Close(t, k)) : new List<int[]>();
+            var tr = new Translator(this) { Subst = new Dictionary<string, string>() };
+            for (int i = 0; i < ps.Count; i++) tr.Subst[t[ps[i][0]].Sql] = i < args.Count && !args[i].Equals("DEFAULT", StringComparison.OrdinalIgnoreCase) ? args[i] : "NULL";
+            int ret = rs + 1; while (!t[ret].Is("RETURN")) ret++;
+            int end = t[t.Count - 1].Is("END") && Translator.Find(t, rs, ret, "BEGIN") > 0 ? t.Count - 1 : t.Count;
+            return "(" + tr.Translate(t, ret + 1, end) + ")";
+        }
 
-        /// <summary>Hook for CLR type methods (x.Method(...), MLString): later work.</summary>
-        public string MethodCall(string target, string method, List<string> args) => null;
+        /// <summary>Methods of the CLR type MLString: x.GetLangOrDefault('xx'), MLString::SetNewValue(x, 'xx', text)
+        /// (SQLite functions mls_get / mls_set over the stored XML form). Null: unknown method.</summary>
+        public string MethodCall(string target, string method, List<string> args)
+        {
+            if (method.Equals("GetLangOrDefault", StringComparison.OrdinalIgnoreCase) && args.Count == 1)
+                return "mls_get(" + target + ", " + args[0] + ", " + (RealTableName("MetaModel") != null ? "(SELECT Value FROM MetaModel WHERE Name = 'DefaultLanguage')" : "NULL") + ")";
+            if (target.Equals("MLString::", StringComparison.OrdinalIgnoreCase) && method.Equals("SetNewValue", StringComparison.OrdinalIgnoreCase) && args.Count == 3)
+                return "mls_set(" + string.Join(", ", args) + ")";
+            return null;
+        }
     }
 }

@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Xml.Linq;
 using Mono.Data.Sqlite;
 
 namespace SqlServerStandIn
@@ -15,6 +16,43 @@ namespace SqlServerStandIn
     public sealed class NewIdFunction : SqliteFunction
     {
         public override object Invoke(object[] args) => Guid.NewGuid().ToString("D").ToUpperInvariant();
+    }
+
+    /// <summary>MLString (a CLR type on SQL Server) kept as its stored XML form &lt;MLString&gt;&lt;v l="ru"&gt;text&lt;/v&gt;...&lt;/MLString&gt;:
+    /// mls_get(value, lang, defaultLang) = the language's text, else the default language's, else the first.</summary>
+    [SqliteFunction(Name = "mls_get", Arguments = 3, FuncType = FunctionType.Scalar)]
+    public sealed class MLStringGet : SqliteFunction
+    {
+        internal static XElement Parse(object v)
+        {
+            if (v == null || v is DBNull) return new XElement("MLString");
+            try { return XElement.Parse(SqlType.ToText(v)); } catch (System.Xml.XmlException) { return new XElement("MLString", new XElement("v", new XAttribute("l", ""), SqlType.ToText(v))); }
+        }
+
+        public override object Invoke(object[] args)
+        {
+            if (args[0] == null || args[0] is DBNull) return DBNull.Value;
+            var vs = Parse(args[0]).Elements("v").ToList();
+            Func<object, XElement> lang = l => vs.FirstOrDefault(v => string.Equals((string)v.Attribute("l"), l as string, StringComparison.OrdinalIgnoreCase));
+            var e = lang(args[1]) ?? lang(args[2]) ?? vs.FirstOrDefault();
+            return e == null ? (object)DBNull.Value : e.Value;
+        }
+    }
+
+    /// <summary>mls_set(value, lang, text) = MLString::SetNewValue: the stored form with that language's text set (null value: a new one).</summary>
+    [SqliteFunction(Name = "mls_set", Arguments = 3, FuncType = FunctionType.Scalar)]
+    public sealed class MLStringSet : SqliteFunction
+    {
+        public override object Invoke(object[] args)
+        {
+            var x = MLStringGet.Parse(args[0]);
+            string lang = SqlType.ToText(args[1]);
+            var e = x.Elements("v").FirstOrDefault(v => string.Equals((string)v.Attribute("l"), lang, StringComparison.OrdinalIgnoreCase));
+            if (args[2] == null || args[2] is DBNull) e?.Remove();
+            else if (e == null) x.Add(new XElement("v", new XAttribute("l", lang), SqlType.ToText(args[2])));
+            else e.Value = SqlType.ToText(args[2]);
+            return x.ToString(SaveOptions.DisableFormatting);
+        }
     }
 
     /// <summary>Listens on 127.0.0.1 and serves TDS 7.4 (as Mono's System.Data.SqlClient speaks it); one thread per
@@ -36,7 +74,7 @@ namespace SqlServerStandIn
         public bool Verbose { get; set; } = Environment.GetEnvironmentVariable("SQLSTANDIN_TRACE") == "1";
         public string DataFolder => dataFolder;
 
-        static TdsServer() { SqliteFunction.RegisterFunction(typeof(NewIdFunction)); }
+        static TdsServer() { foreach (var f in new[] { typeof(NewIdFunction), typeof(MLStringGet), typeof(MLStringSet) }) SqliteFunction.RegisterFunction(f); }
 
         public TdsServer(int port, string dataFolder)
         {

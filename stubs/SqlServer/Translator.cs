@@ -26,6 +26,7 @@ namespace SqlServerStandIn
     {
         readonly ITranslateContext ctx;
         public readonly HashSet<string> Vars = new HashSet<string>();   // variables referenced (lower case, with @)
+        public Dictionary<string, string> Subst;                        // variables replaced by SQL (inlined function parameters)
 
         public const string NowLocal = "strftime('%Y-%m-%d %H:%M:%f','now','localtime')";
         public const string NowUtc = "strftime('%Y-%m-%d %H:%M:%f','now')";
@@ -136,6 +137,13 @@ namespace SqlServerStandIn
                     if (x.Is("COLLATE") && i + 1 < b) { add("COLLATE NOCASE", PK.Other, sp); i++; continue; }
                     if (x.Kind == TK.Word && SepWords.Contains(x.Text)) { add(x.Upper, PK.Sep, sp); continue; }
 
+                    if (i + 3 < b && t[i + 1].IsOp("::") && t[i + 3].IsOp("("))
+                    {   // Type::StaticMethod(...) (CLR types)
+                        int c = Close(t, i + 3);
+                        add(ctx.MethodCall(x.Text + "::", t[i + 2].Text, Split(t, i + 4, c).Select(r => Translate(t, r[0], r[1])).ToList()) ?? throw NoMethod(x.Text, t[i + 2].Text), PK.Other, sp);
+                        i = c;
+                        continue;
+                    }
                     int start = i;
                     var parts = NameParts(t, ref i, b);
                     var names = parts.Select(p => p.Text.ToLowerInvariant()).ToList();
@@ -165,6 +173,8 @@ namespace SqlServerStandIn
                         if (x.Text.StartsWith("@@")) { add(ctx.Special(x.Text.Substring(2).ToUpperInvariant()), PK.Other, sp); continue; }
                         string tv = ctx.TableVarName(x.Sql);
                         if (tv != null) { add(Token.Quote(tv), PK.Other, sp); continue; }
+                        string sub = null;
+                        if (Subst != null && Subst.TryGetValue(x.Sql, out sub)) { add("(" + sub + ")", PK.Other, sp); continue; }
                         Vars.Add(x.Sql);
                         var vtype = ctx.VarType(x.Sql);
                         add(x.Sql, vtype != null && vtype.IsString ? PK.Str : PK.Other, sp);
@@ -181,6 +191,14 @@ namespace SqlServerStandIn
                             continue;
                         }
                         if (x.Text == "+") { add("+", PK.Plus, sp); continue; }
+                        if (x.Text == "." && ps.Count > 0 && i + 2 < b && t[i + 1].IsName && t[i + 2].IsOp("("))
+                        {   // (expr).Method(...) (CLR types)
+                            int c = Close(t, i + 2);
+                            var target = ps[ps.Count - 1];
+                            target.Sql = ctx.MethodCall(target.Sql, t[i + 1].Text, Split(t, i + 3, c).Select(r => Translate(t, r[0], r[1])).ToList()) ?? throw NoMethod(target.Sql, t[i + 1].Text);
+                            i = c;
+                            continue;
+                        }
                         if (x.Text == ".") { add(".", PK.Other, false); continue; }
                         if (x.Text == "!<") { add(">=", PK.Sep, sp); continue; }
                         if (x.Text == "!>") { add("<=", PK.Sep, sp); continue; }
@@ -222,15 +240,18 @@ namespace SqlServerStandIn
             return any;
         }
 
+        static TsqlException NoMethod(string target, string method) =>
+            new TsqlException(4121, "Cannot find either column \"" + target + "\" or the user-defined function or aggregate \"" + target + "." + method + "\", or the name is ambiguous.");
+
         string Call(List<Token> t, List<Token> parts, int a, int b, out bool stringy)
         {
             stringy = false;
             string name = parts[parts.Count - 1].Text.ToLowerInvariant();
             var ranges = Split(t, a, b);
-            if (parts.Count == 2)
-            {
-                var margs = ranges.Select(r => Translate(t, r[0], r[1])).ToList();
-                return ctx.MethodCall(parts[0].Sql, parts[1].Text, margs) ?? throw new TsqlException(4121, "Cannot find either column \"" + parts[0].Text + "\" or the user-defined function or aggregate \"" + parts[0].Text + "." + parts[1].Text + "\", or the name is ambiguous.");
+            if (parts.Count >= 2)
+            {   // column.Method(...) (CLR types)
+                string target = string.Join(".", parts.Take(parts.Count - 1).Select(p => p.Sql));
+                return ctx.MethodCall(target, parts[parts.Count - 1].Text, ranges.Select(r => Translate(t, r[0], r[1])).ToList()) ?? throw NoMethod(target, parts[parts.Count - 1].Text);
             }
             if (name == "cast")
             {
@@ -275,6 +296,7 @@ namespace SqlServerStandIn
                 case "concat": res = "(" + string.Join(" || ", args.Select(s => "ifnull(" + s + ", '')")) + ")"; stringy = true; break;
                 case "str": res = "CAST(" + A(0) + " AS TEXT)"; stringy = true; break;
                 case "count_big": res = "count(" + string.Join(", ", args) + ")"; break;
+                case "concatenate": res = "group_concat(" + A(0) + ", " + (args.Count > 1 ? A(1) : "','") + ")"; stringy = true; break; // dbo.Concatenate: the CLR string aggregate
                 case "ceiling": res = "(CAST(" + A(0) + " AS INTEGER) + (" + A(0) + " > CAST(" + A(0) + " AS INTEGER)))"; break;
                 case "floor": res = "(CAST(" + A(0) + " AS INTEGER) - (" + A(0) + " < CAST(" + A(0) + " AS INTEGER)))"; break;
                 case "scope_identity": res = "last_insert_rowid()"; break;
