@@ -314,7 +314,8 @@ namespace SqlServerStandIn
                 var st = SqlType.Parse(typeName) ?? SqlType.NVarChar(-1);
                 var o = OdbcInfo(st);
                 bool nullable = Convert.ToInt64(r[3]) == 0 && !(st.Identity);
-                string baseName = (typeName.Contains("(") ? typeName.Substring(0, typeName.IndexOf('(')) : typeName).ToLowerInvariant();
+                string baseName = typeName.Contains("(") ? typeName.Substring(0, typeName.IndexOf('(')) : typeName;
+                if (SqlType.Parse(typeName) != null) baseName = baseName.ToLowerInvariant(); // a CLR type (MLString) keeps its name
                 rs.Rows.Add(new object[] { Database, "dbo", table, col, o[0], baseName, o[1], o[2], o[3], o[4], nullable ? 1 : 0, null,
                     r[4] == null || r[4] is DBNull ? null : "(" + r[4] + ")", o[0], null, st.IsString || st.IsBinary ? o[2] : null, Convert.ToInt32(r[0]) + 1, nullable ? "YES" : "NO", 0 });
             }

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Linq;
 using Mono.Data.Sqlite;
@@ -55,6 +56,40 @@ namespace SqlServerStandIn
         }
     }
 
+    /// <summary>Case-insensitive comparison of any letters, as SQL Server's CI collations do (SQLite's own NOCASE and LIKE
+    /// fold ASCII only): replaces the NOCASE collation (ASCII order kept) and like(pattern, text[, escape]) (% and _).</summary>
+    [SqliteFunction(Name = "NOCASE", FuncType = FunctionType.Collation)]
+    public sealed class NoCaseCollation : SqliteFunction
+    {
+        public override int Compare(string a, string b)
+        {
+            for (int i = 0; i < a.Length && i < b.Length; i++)
+            {
+                int d = char.ToLowerInvariant(a[i]).CompareTo(char.ToLowerInvariant(b[i]));
+                if (d != 0) return d;
+            }
+            return a.Length.CompareTo(b.Length);
+        }
+    }
+
+    [SqliteFunction(Name = "like", Arguments = -1, FuncType = FunctionType.Scalar)]
+    public sealed class LikeFunction : SqliteFunction
+    {
+        public override object Invoke(object[] args)
+        {
+            if (args.Any(a => a == null || a is DBNull)) return DBNull.Value;
+            string p = SqlType.ToText(args[0]), esc = args.Length > 2 ? SqlType.ToText(args[2]) : "";
+            var rx = new StringBuilder("^");
+            for (int i = 0; i < p.Length; i++)
+            {
+                if (esc.Length == 1 && p[i] == esc[0] && i + 1 < p.Length) rx.Append(Regex.Escape(p[++i].ToString()));
+                else rx.Append(p[i] == '%' ? ".*" : p[i] == '_' ? "." : Regex.Escape(p[i].ToString()));
+            }
+            return Regex.IsMatch(SqlType.ToText(args[1]), rx.Append('$').ToString(),
+                RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant) ? 1L : 0L;
+        }
+    }
+
     /// <summary>Listens on 127.0.0.1 and serves TDS 7.4 (as Mono's System.Data.SqlClient speaks it); one thread per
     /// connection; each database is the SQLite file &lt;dataFolder&gt;/&lt;name&gt;.sqlite.</summary>
     public class TdsServer : IDisposable
@@ -74,7 +109,7 @@ namespace SqlServerStandIn
         public bool Verbose { get; set; } = Environment.GetEnvironmentVariable("SQLSTANDIN_TRACE") == "1";
         public string DataFolder => dataFolder;
 
-        static TdsServer() { foreach (var f in new[] { typeof(NewIdFunction), typeof(MLStringGet), typeof(MLStringSet) }) SqliteFunction.RegisterFunction(f); }
+        static TdsServer() { foreach (var f in new[] { typeof(NewIdFunction), typeof(MLStringGet), typeof(MLStringSet), typeof(NoCaseCollation), typeof(LikeFunction) }) SqliteFunction.RegisterFunction(f); }
 
         public TdsServer(int port, string dataFolder)
         {
