@@ -931,9 +931,10 @@ namespace SqlServerStandIn
             }
         }
 
-        /// <summary>User-defined functions (dbo.F(...)) are inlined: a scalar function's RETURN (expr) and an inline
-        /// table-valued function's RETURN query become a parenthesised subquery, the parameters replaced by the
-        /// (parenthesised) arguments. Null: no such function.</summary>
+        /// <summary>User-defined functions (dbo.F(...)) are inlined: a scalar function's RETURN (expr) becomes
+        /// (SELECT expr FROM (SELECT args AS p0, ...) __fN), the parameters read as __fN.p0 ... (so that an argument
+        /// naming an outer column is not taken for a column of the body's tables); an inline table-valued function's
+        /// RETURN query becomes a subquery with the parameters replaced by the (parenthesised) arguments. Null: no such function.</summary>
         public string UserFunction(string name, List<string> args)
         {
             var text = Scalar("SELECT text FROM __proc WHERE name = @p0 AND type = 'FN'", name) as string;
@@ -945,11 +946,15 @@ namespace SqlServerStandIn
             ObjectName(t, ref k);
             int rs = Translator.Find(t, k, t.Count, "RETURNS");
             var ps = t[k].IsOp("(") ? Translator.Split(t, k + 1, Translator.Close(t, k)) : new List<int[]>();
+            bool table = t[rs + 1].Is("TABLE");
+            string f = "__f" + (++tvCounter);
             var tr = new Translator(this) { Subst = new Dictionary<string, string>() };
-            for (int i = 0; i < ps.Count; i++) tr.Subst[t[ps[i][0]].Sql] = i < args.Count && !args[i].Equals("DEFAULT", StringComparison.OrdinalIgnoreCase) ? args[i] : "NULL";
+            var vals = ps.Select((p, i) => i < args.Count && !args[i].Equals("DEFAULT", StringComparison.OrdinalIgnoreCase) ? args[i] : "NULL").ToList();
+            for (int i = 0; i < ps.Count; i++) tr.Subst[t[ps[i][0]].Sql] = table ? vals[i] : f + ".p" + i;
             int ret = rs + 1; while (!t[ret].Is("RETURN")) ret++;
             int end = t[t.Count - 1].Is("END") && Translator.Find(t, rs, ret, "BEGIN") > 0 ? t.Count - 1 : t.Count;
-            return "(" + tr.Translate(t, ret + 1, end) + ")";
+            string body = tr.Translate(t, ret + 1, end);
+            return table || ps.Count == 0 ? "(" + body + ")" : "(SELECT " + body + " FROM (SELECT " + string.Join(", ", vals.Select((v, i) => v + " AS p" + i)) + ") " + f + ")";
         }
 
         /// <summary>Methods of the CLR type MLString: x.GetLangOrDefault('xx'), MLString::SetNewValue(x, 'xx', text)
