@@ -361,7 +361,7 @@ namespace SqlServerStandIn
                 returning = new List<Token>();
                 for (int i = o + 1; i < e; i++)
                 {
-                    if ((nt[i].Is("inserted") || nt[i].Is("deleted")) && i + 1 < e && nt[i + 1].IsOp(".")) { i++; continue; }
+                    if ((nt[i].Is("inserted") || nt[i].Is("deleted")) && i + 1 < e && nt[i + 1].IsOp(".")) { i++; nt[i + 1].Space = true; continue; }
                     returning.Add(nt[i]);
                 }
                 int end = e;

@@ -44,7 +44,7 @@ namespace TelnoTia.Db.Web.Access
             base.InitializeFields(context);
             Values.Add("EntityId", SqlDbType.UniqueIdentifier, false);
             Values.Add("PhaseId", SqlDbType.BigInt, false);
-            Values.Add("RuleId", SqlDbType.BigInt, false);
+            Values.Add("RuleId", SqlDbType.UniqueIdentifier, false);
             Values.Add("Name", SqlDbType.NVarChar, false);
             Values.Add("Position", SqlDbType.BigInt, false);
             this["Position"] = 0;

@@ -322,6 +322,7 @@ namespace TelnoTia.Db.Web.Access
 
                     if (DbUtility.DbIsEmpty(curDataId))
                     {
+                        curDataId = dataId;
                         while (!DbUtility.DbIsEmpty(curDataId))
                         {
                             using (var t2 = session.DAO.GetParentActivityData(curDataId, curEntity.Id, null))
