@@ -24,6 +24,7 @@ namespace SqlServerStandIn
         public List<string> Names = new List<string>();
         public List<SqlType> Types = new List<SqlType>();
         public List<object[]> Rows = new List<object[]>();   // CLR values (or DBNull)
+        public List<bool> Aliased;                           // select items named by AS (their names are kept as they are)
         public void Add(string spec) { int k = spec.IndexOf(':'); Names.Add(spec.Substring(0, k)); Types.Add(SqlType.Parse(spec.Substring(k + 1))); }
         public void Convert() { foreach (var r in Rows) for (int i = 0; i < r.Length; i++) r[i] = Types[i].FromStorage(SqlType.ToStorage(r[i])); }
     }
@@ -286,7 +287,9 @@ namespace SqlServerStandIn
                 {
                     if (nt.Count > a) nt.Add(new Token(TK.Op, ","));
                     targets.Add(t[it[0]].Text);
+                    int from = nt.Count;
                     nt.AddRange(t.Skip(it[0] + 2).Take(it[1] - it[0] - 2));
+                    if (nt.Count > from) nt[from].Space = true; // SELECT @a=1.5: the value followed '=' with no space
                 }
                 nt.AddRange(t.Skip(end));
                 var rows = RawRows(tr.Translate(nt), tr);
@@ -307,7 +310,9 @@ namespace SqlServerStandIn
             }
             var hints = items.Select(it => Hint(t, it[0], it[1])).ToList();
             if (items.Any(it => t.Skip(it[0]).Take(it[1] - it[0]).Any(x => x.IsOp("*")) && it[1] - it[0] <= 3)) hints = null;
-            Send(Query(tr.Translate(t), tr, hints));
+            var rs = Query(tr.Translate(t), tr, hints);
+            if (hints != null) rs.Aliased = items.Select(it => it[1] - it[0] >= 3 && t[it[1] - 2].Is("AS") && t[it[1] - 1].IsName).ToList();
+            Send(rs);
         }
 
         /// <summary>Type of a select item that SQLite cannot tell: a variable, CAST/CONVERT, a few functions.</summary>

@@ -469,7 +469,7 @@ namespace SqlServerStandIn
 
         public void Result(ResultSet rs)
         {
-            for (int i = 0; i < rs.Names.Count; i++) if (NoName(rs.Names[i])) rs.Names[i] = "";
+            for (int i = 0; i < rs.Names.Count; i++) if (NoName(rs.Names[i]) && !(rs.Aliased != null && i < rs.Aliased.Count && rs.Aliased[i])) rs.Names[i] = "";
             w.ColMetadata(rs);
             foreach (var row in rs.Rows) w.Row(rs, row);
             w.Done(rpc ? (byte)0xFF : (byte)0xFD, 0x01 | 0x10, 0xC1, rs.Rows.Count);

@@ -84,6 +84,23 @@ namespace SqlServerStandIn
             return -1;
         }
 
+        /// <summary>With part = -1: the END of the CASE at i; else the next WHEN/THEN/ELSE/END of this CASE from i (or b).</summary>
+        static int CaseEnd(List<Token> t, int i, int b, int part)
+        {
+            int depth = 0, cases = 0;
+            for (int k = i; k < b; k++)
+            {
+                if (t[k].IsOp("(")) depth++;
+                else if (t[k].IsOp(")")) depth--;
+                else if (depth != 0) continue;
+                else if (t[k].Is("CASE")) cases++;
+                else if (t[k].Is("END") && cases > 0) { if (--cases == 0 && part < 0) return k; }
+                else if (part > 0 && cases == 0 && (t[k].Is("WHEN") || t[k].Is("THEN") || t[k].Is("ELSE") || t[k].Is("END"))) return k;
+            }
+            if (part > 0) return b;
+            throw new TsqlException(102, "Incorrect syntax near 'CASE'.", 15);
+        }
+
         /// <summary>Multi-part name starting at i (a.b.c, a..c); returns the parts and moves i past it.</summary>
         static List<Token> NameParts(List<Token> t, ref int i, int b)
         {
@@ -135,6 +152,15 @@ namespace SqlServerStandIn
                     if (x.Is("WITH") && i + 1 < b && t[i + 1].IsOp("(") && i + 2 < b && Hints.Contains(t[i + 2].Text)) { i = Close(t, i + 1); continue; }
                     if (x.Is("CURRENT_TIMESTAMP")) { add(NowLocal, PK.Other, sp); continue; }
                     if (x.Is("COLLATE") && i + 1 < b) { add("COLLATE NOCASE", PK.Other, sp); i++; continue; }
+                    if (x.Is("CASE"))
+                    {   // CASE ... END is one operand, a string when one of its results is ('+' around it concatenates)
+                        int e = CaseEnd(t, i, b, -1);
+                        bool str = false, s0;
+                        for (int k = i + 1; k < e; k = CaseEnd(t, k + 1, e, 1)) if (t[k].Is("THEN") || t[k].Is("ELSE")) { Unit(t, k + 1, CaseEnd(t, k + 1, e, 1), out s0); str |= s0; }
+                        add("CASE " + Unit(t, i + 1, e, out s0) + " END", str ? PK.Str : PK.Other, sp);
+                        i = e;
+                        continue;
+                    }
                     if (x.Kind == TK.Word && SepWords.Contains(x.Text)) { add(x.Upper, PK.Sep, sp); continue; }
 
                     if (i + 3 < b && t[i + 1].IsOp("::") && t[i + 3].IsOp("("))
