@@ -54,7 +54,6 @@ namespace TelnoTia.Db.ETL
                 {
                     session.Commit();
                     info.Success = true;
-                    return info;
                 }
                 else
                 {

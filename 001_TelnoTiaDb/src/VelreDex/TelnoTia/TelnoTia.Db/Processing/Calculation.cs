@@ -2,6 +2,7 @@ namespace TelnoTia.Db.Processing {
     using System;
     using System.Collections.Generic;
     using System.Data;
+    using System.Linq;
     using System.ComponentModel;
     using TelnoTia.Db.Meta;
 
@@ -106,7 +107,7 @@ namespace TelnoTia.Db.Processing {
                 }
                 // Затем добавляем новые параметры
                 foreach (AlgorithmParameter parameter in this.Algorithm.Parameters) {
-                    if (_parameterValues.ContainsKey(parameter.Id) == false) {
+                    if (_parameterValues.Any(v => parameter.Id.Equals(v.ParameterId)) == false) {
                         CalculationParameterValue parameterValue = new CalculationParameterValue(this);
                         parameterValue.Parameter = parameter;
                         _parameterValues.Add(parameterValue);
