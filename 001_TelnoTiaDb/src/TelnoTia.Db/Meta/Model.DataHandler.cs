@@ -17,7 +17,7 @@ namespace TelnoTia.Db.Meta {
 				Values.Add("IsImmediate", SqlDbType.Bit, false, null);
 
 				this["IsEnabled"] = true;
-				this["IsEnabled"] = false;
+				this["IsImmediate"] = false;
 			}
 
 			protected override void OnSaving() {

@@ -739,8 +739,8 @@ namespace TelnoTia.Db.Web
 				while (deletionEntity != null)
 				{
 					// выполнение обработчиков сохранения записи
-					var oldData = GetEntityData(session, entity, id, false);
-					DataHandlerExecutor.ExecuteHandlers(session, entity, oldData, null);
+					var oldData = GetEntityData(session, deletionEntity, id, false);
+					DataHandlerExecutor.ExecuteHandlers(session, deletionEntity, oldData, null);
 
 					// Если входит в удаление - строковое поле непустое, DeletionQuery
 					if (!String.IsNullOrEmpty(deletionEntity.DeletionQuery))
