@@ -19,24 +19,21 @@ namespace TelnoTia.Db.Tests
     /// </summary>
     public class EntityDataFixture : DatabaseFixture
     {
-        public const string TitleType = "MLString";
-
         public EntityDataFixture()
         {
-            Thread.CurrentThread.CurrentCulture = new CultureInfo("ru-RU");
             MultiLanguageUtils.Init(null, Session);
             Session.CreateWebUser("jdoe", "jdoe@example.test", "John", "Doe");
             Session.CreateWebUser("asmith", "asmith@example.test", "Anna", "Smith");
             var editor = new DbSession(ConnectionString);
             editor.Open();
             Model = new Model(editor);
-            Account = NewEntity("Account", null, e => Add(e, "Name", "nvarchar"), false);
+            NewEntity("Account", null, e => Add(e, "Name", "nvarchar"), false);
             Category = NewEntity("Category", null, e => Add(e, "Name", "nvarchar").Entity.EntityDisplayFieldName = "Name");
             Doc = NewEntity("Doc", null, e =>
             {
                 var kind = Add(e, "EntityId", "uniqueidentifier");
                 kind.IsEntityId = kind.IsInheritanceLink = true;
-                Add(e, "Title", TitleType);
+                Add(e, "Title", "MLString");
                 var owner = e.Roles.AddNew();
                 owner.Name = owner.Identifier = "Owner";
                 owner.Default = "@AccountId";
@@ -61,7 +58,7 @@ context.Session.ExecuteNonQuery(""UPDATE Task SET Note = @Note WHERE TaskId = @I
                 deferred.Script = @"if ((string)context.AfterEntity.Title == ""сбой"") throw new InvalidOperationException(""сбой"");
 DbLog.WriteInformation(context.Session, ""handler"", ""LogTitle"", (string)context.AfterEntity.Title);";
             });
-            TaskCategory = NewEntity("TaskCategory", null, e =>
+            var taskCategory = NewEntity("TaskCategory", null, e =>
             {
                 e.Kind = EntityKind.ManyToMany;
                 Add(e, "TaskId", "bigint").DataRef = Task;
@@ -73,9 +70,9 @@ DbLog.WriteInformation(context.Session, ""handler"", ""LogTitle"", (string)conte
             tags.Type = FormElementType.Editor;
             tags.InputType = InputType.Text;
             tags.IsMultiple = true;
-            tags.MultiEntity = TaskCategory;
-            tags.MultiEntityKey = TaskCategory.Columns.Single(c => c.Name == "TaskId");
-            tags.MultiEntityValue = TaskCategory.Columns.Single(c => c.Name == "CategoryId");
+            tags.MultiEntity = taskCategory;
+            tags.MultiEntityKey = taskCategory.Columns.Single(c => c.Name == "TaskId");
+            tags.MultiEntityValue = taskCategory.Columns.Single(c => c.Name == "CategoryId");
             Form.Save();
             var rule = Model.RuleTypes[RuleType.DeletionRules].Rules.AddNew();
             rule.Name = "NotLocked";
@@ -86,18 +83,16 @@ DbLog.WriteInformation(context.Session, ""handler"", ""LogTitle"", (string)conte
             editor.Close();
             // the web application works on a model loaded from the database, in a session of its own
             Model = new Model(Session);
-            Account = Model.Entities.Find("Account");
             Category = Model.Entities.Find("Category");
             Doc = Model.Entities.Find("Doc");
             Task = Model.Entities.Find("Task");
-            TaskCategory = Model.Entities.Find("TaskCategory");
             Form = Model.Forms.Find("TaskForm");
             User = new TelsarioUserContext("jdoe", null, Data.User.Get(Session, "jdoe"), null);
         }
 
         public Model Model { get; private set; }
 
-        public Entity Account, Category, Doc, Task, TaskCategory;
+        public Entity Category, Doc, Task;
 
         public Form Form { get; private set; }
 
@@ -129,14 +124,20 @@ DbLog.WriteInformation(context.Session, ""handler"", ""LogTitle"", (string)conte
     /// <summary>
     /// W3..W6, C17: entity data read, saved with change log, deleted; data handlers; event log
     /// </summary>
-    public class EntityDataTests : IClassFixture<EntityDataFixture>
+    public class EntityDataTests : IClassFixture<EntityDataFixture>, IDisposable
     {
         private readonly EntityDataFixture db;
+        private readonly CultureInfo culture = Thread.CurrentThread.CurrentCulture;
 
         public EntityDataTests(EntityDataFixture db)
         {
             this.db = db;
             Thread.CurrentThread.CurrentCulture = new CultureInfo("ru-RU");
+        }
+
+        public void Dispose()
+        {
+            Thread.CurrentThread.CurrentCulture = culture;
         }
 
         private object NewTask(string title, long? category = null)
