@@ -212,6 +212,17 @@ DbLog.WriteInformation(context.Session, ""handler"", ""LogTitle"", (string)conte
         }
 
         [Fact]
+        public void W4_SaveEntityData_FailureRollsBackEveryLevel()
+        {
+            object id = null;
+            Assert.Throws<FormatException>(() => EntityHelper.SaveEntityData(db.Session, db.Task, ref id, new Dictionary<string, object> { { "Title", "Откат" }, { "OwnerId", "x" } }, true, db.User, null, false));
+            Assert.NotNull(id);
+            Assert.Empty(Rows("SELECT * FROM Doc WHERE DocId = @Id", id).Rows);
+            Assert.Empty(Rows("SELECT * FROM Task WHERE TaskId = @Id", id).Rows);
+            Assert.False(db.Session.IsInTransaction);
+        }
+
+        [Fact]
         public void W5_DeleteEntity_RuleChangeLogAllLevels()
         {
             var locked = NewTask("Закрыто");
