@@ -21,7 +21,9 @@ namespace TelnoTia.Db.Tests
     {
         public EntityDataFixture()
         {
-            MultiLanguageUtils.Init(null, Session);
+            var translations = MultiLanguageUtils.Translations;
+            MultiLanguageUtils.Init(null, Session); // the model's languages; the process-wide translations are left as they were
+            MultiLanguageUtils.Translations = translations;
             Session.CreateWebUser("jdoe", "jdoe@example.test", "John", "Doe");
             Session.CreateWebUser("asmith", "asmith@example.test", "Anna", "Smith");
             var editor = new DbSession(ConnectionString);
