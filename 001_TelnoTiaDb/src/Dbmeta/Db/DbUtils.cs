@@ -143,6 +143,8 @@ namespace TelnoTia.Db
         {
             if (!item.IsNew)
                 _dictionary.Add(item.Id, item);
+            else
+                item.Inserted += (sender, e) => _dictionary[item.Id] = item;
             base.InsertItem(index, item);
         }
 
