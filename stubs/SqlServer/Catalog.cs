@@ -187,7 +187,15 @@ namespace SqlServerStandIn
                         PatchColumn(table, col, old => { var d = old; int di = d.IndexOf(" DEFAULT ", StringComparison.Ordinal); if (di >= 0) d = d.Substring(0, di); return d + " DEFAULT (" + def + ")"; });
                         continue;
                     }
-                    if (x.Is("PRIMARY") || x.Is("UNIQUE") || x.Is("FOREIGN") || x.Is("CHECK")) continue; // constraints: not enforced here
+                    if (x.Is("FOREIGN") && Translator.Split(t, a + 3, Translator.Close(t, a + 2)).Count == 1)
+                    {   // ADD CONSTRAINT FK FOREIGN KEY (col) REFERENCES t (c): kept on the column, named as sys.foreign_keys names it
+                        int e = Translator.Close(t, a + 2) + 2;
+                        string refTable = ObjectName(t, ref e);
+                        string cols = e < r[1] && t[e].IsOp("(") ? "(" + ColumnList(t, e + 1, Translator.Close(t, e)) + ")" : "";
+                        PatchColumn(table, t[a + 3].Text, old => old + " REFERENCES " + Token.Quote(refTable) + cols);
+                        continue;
+                    }
+                    if (x.Is("PRIMARY") || x.Is("UNIQUE") || x.Is("FOREIGN") || x.Is("CHECK")) continue; // other constraints: not kept here
                     var c = ParseColumn(t, a, r[1], tr);
                     Exec("ALTER TABLE " + Token.Quote(table) + " ADD COLUMN " + c.Sql(true));
                     if (c.Default != null) Exec("UPDATE " + Token.Quote(table) + " SET " + Token.Quote(c.Name) + " = (" + c.Default + ")");
@@ -197,7 +205,23 @@ namespace SqlServerStandIn
             else if (op.Is("DROP"))
             {
                 int k = i + 1;
-                if (t[k].Is("CONSTRAINT") || !t[k].Is("COLUMN")) return; // constraints are not kept: nothing to drop
+                if (t[k].Is("CONSTRAINT"))
+                {   // the default and foreign key constraints that sys.default_constraints / sys.foreign_keys name DF_table_col / FK_table_col
+                    string name = t[k + 1].Text;
+                    foreach (var col in TableInfo(table).Select(r => (string)r[1]).ToList())
+                        foreach (var kind in new[] { "DEFAULT", "REFERENCES" })
+                            if (name.Equals((kind == "DEFAULT" ? "DF_" : "FK_") + table + "_" + col, StringComparison.OrdinalIgnoreCase))
+                                PatchColumn(table, col, old =>
+                                {
+                                    var ct = Lexer.Lex(old);
+                                    int s = ct.FindIndex(x => x.Is(kind));
+                                    if (s < 0) return old;
+                                    int e = kind == "DEFAULT" ? Translator.Close(ct, s + 1) + 1 : ct.FindIndex(s, x => x.Is("COLLATE"));
+                                    return Lexer.Join(ct, 0, s, false) + " " + Lexer.Join(ct, e < 0 ? ct.Count : e, ct.Count, false);
+                                });
+                    return;
+                }
+                if (!t[k].Is("COLUMN")) return;
                 foreach (var r in Translator.Split(t, k + 1, t.Count))
                 {
                     int a = r[0];
@@ -269,14 +293,20 @@ namespace SqlServerStandIn
                     return "SELECT name, rowid AS object_id, rowid AS id, 1 AS schema_id, CASE type WHEN 'table' THEN 'U' WHEN 'view' THEN 'V' ELSE 'K' END AS type, CASE type WHEN 'table' THEN 'U' WHEN 'view' THEN 'V' ELSE 'K' END AS xtype, 0 AS parent_object_id FROM sqlite_master WHERE type IN ('table','view') AND " + UserTables
                         + " UNION ALL SELECT name, 1000000 + rowid, 1000000 + rowid, 1, type, type, 0 FROM __proc";
                 case "sys.columns": case "syscolumns":
-                    return "SELECT p.name AS name, m.rowid AS object_id, m.rowid AS id, p.cid + 1 AS column_id, p.cid + 1 AS colid, CASE WHEN p.\"notnull\" THEN 0 ELSE 1 END AS is_nullable, CASE WHEN p.pk AND p.type = 'INTEGER' THEN 1 ELSE 0 END AS is_identity FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type = 'table' AND m." + UserTables;
+                    return "SELECT p.name AS name, m.rowid AS object_id, m.rowid AS id, p.cid + 1 AS column_id, p.cid + 1 AS colid, CASE WHEN p.\"notnull\" THEN 0 ELSE 1 END AS is_nullable, CASE WHEN p.pk AND p.type = 'INTEGER' THEN 1 ELSE 0 END AS is_identity FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type = 'table' AND " + UserTables.Replace("name", "m.name");
+                case "sys.default_constraints":
+                    return "SELECT 'DF_' || m.name || '_' || p.name AS name, m.rowid AS parent_object_id, p.cid + 1 AS parent_column_id, p.dflt_value AS definition FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE p.dflt_value IS NOT NULL AND m.type = 'table' AND " + UserTables.Replace("name", "m.name");
+                case "sys.foreign_keys": case "sys.foreign_key_columns":
+                    return "SELECT 'FK_' || m.name || '_' || f.\"from\" AS name, m.rowid * 1000 + f.id AS object_id, m.rowid * 1000 + f.id AS constraint_object_id, m.rowid AS parent_object_id, pc.cid + 1 AS parent_column_id, r.rowid AS referenced_object_id, rc.cid + 1 AS referenced_column_id "
+                        + "FROM sqlite_master m JOIN pragma_foreign_key_list(m.name) f JOIN pragma_table_info(m.name) pc ON pc.name = f.\"from\" JOIN sqlite_master r ON r.name = f.\"table\" COLLATE NOCASE JOIN pragma_table_info(r.name) rc ON rc.name = f.\"to\" COLLATE NOCASE OR (f.\"to\" IS NULL AND rc.pk = 1) "
+                        + "WHERE m.type = 'table' AND " + UserTables.Replace("name", "m.name");
                 case "sys.schemas": return "SELECT 'dbo' AS name, 1 AS schema_id";
                 case "information_schema.tables":
                     return "SELECT " + db + " AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME, CASE type WHEN 'table' THEN 'BASE TABLE' ELSE 'VIEW' END AS TABLE_TYPE FROM sqlite_master WHERE type IN ('table','view') AND " + UserTables;
                 case "information_schema.columns":
                     return "SELECT " + db + " AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, m.name AS TABLE_NAME, p.name AS COLUMN_NAME, p.cid + 1 AS ORDINAL_POSITION, p.dflt_value AS COLUMN_DEFAULT, CASE WHEN p.\"notnull\" OR p.pk THEN 'NO' ELSE 'YES' END AS IS_NULLABLE, "
                         + "lower(CASE WHEN p.type = 'INTEGER' THEN ifnull((SELECT type FROM __identity i WHERE i.tbl = m.name AND i.col = p.name), 'int') WHEN instr(p.type, '(') > 0 THEN substr(p.type, 1, instr(p.type, '(') - 1) ELSE p.type END) AS DATA_TYPE "
-                        + "FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type IN ('table','view') AND m." + UserTables;
+                        + "FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type IN ('table','view') AND " + UserTables.Replace("name", "m.name");
                 case "information_schema.routines":
                     return "SELECT " + db + " AS ROUTINE_CATALOG, 'dbo' AS ROUTINE_SCHEMA, name AS ROUTINE_NAME, name AS SPECIFIC_NAME, CASE type WHEN 'P' THEN 'PROCEDURE' ELSE 'FUNCTION' END AS ROUTINE_TYPE FROM __proc";
                 case "sys.databases": case "sysdatabases":

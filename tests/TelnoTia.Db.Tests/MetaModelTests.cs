@@ -146,6 +146,70 @@ namespace TelnoTia.Db.Tests
         }
 
         [Fact]
+        public void C5_EntityTablesFollowTheModel()
+        {
+            var model = new Model(db.Session);
+            var party = model.Entities.AddNew();
+            party.Name = party.EntityTableName = "Party";
+            party.EntityIdFieldName = "PartyId";
+            AddColumn(party, "PartyId", "bigint", true);
+            AddColumn(party, "Name", "nvarchar");
+            Assert.Equal(Entity.ChangeType.Add, party.Changes.Single().Type);
+            party.UpdateTable(party.Changes);
+            party.Save();
+
+            var person = model.Entities.AddNew();
+            person.Name = person.EntityTableName = "Person";
+            person.Base = party;
+            AddColumn(person, "PartyId", "bigint", true);
+            AddColumn(person, "Rank", "int").Default = "1";
+            AddColumn(person, "Company", "bigint").DataRef = party;
+            AddColumn(person, "Note", "nvarchar").Default = "''";
+            person.CreateTable();
+            person.Save();
+            db.Session.ExecuteNonQuery("INSERT INTO [Party] (Name) VALUES ('Acme'); INSERT INTO [Person] (PartyId, Company) VALUES (1, 1)");
+            Assert.Equal(1, (int)db.Session.ExecuteScalar("SELECT Rank FROM [Person]"));
+            Assert.Equal("Party", db.Session.GetColumnsInfo("Person")["PartyId"].ReferenceTableName);
+
+            person.EntityTableName = "Employee";
+            person.Columns.Find("Rank").Name = "Grade";
+            AddColumn(person, "Hired", "datetime");
+            person.Columns.Find("Company").MarkDeleted();
+            person.Columns.Find("Note").MarkDeleted();
+            var changes = person.Changes;
+            Assert.Equal(5, changes.Count);
+            person.UpdateTable(changes);
+            person.Save();
+            Assert.False(DbUtility.TableExists(db.Session, "dbo", "Person"));
+            var row = db.Session.ExecuteDataTable("SELECT * FROM [Employee]").Rows[0];
+            Assert.Equal(1, (int)row["Grade"]);
+            Assert.Equal(DBNull.Value, row["Hired"]);
+            Assert.False(row.Table.Columns.Contains("Company") || row.Table.Columns.Contains("Note"));
+
+            AddColumn(person, "Level", "int");
+            var sync = person.GetColumnSyncList();
+            Assert.Equal("Level", sync.Single(s => s.DbInfo == null).ColumnName);
+            person.Sync(sync);
+            person.Save();
+            Assert.True(db.Session.GetColumnsInfo("Employee").Contains("Level"));
+
+            db.Session.ExecuteNonQuery("CREATE TABLE [Legacy] ([LegacyId] bigint IDENTITY(1,1) NOT NULL PRIMARY KEY, [Title] nvarchar(100) NULL, [PartyId] bigint NULL REFERENCES [Party])");
+            var legacy = model.Entities.AddNew();
+            legacy.Name = legacy.EntityTableName = "Legacy";
+            legacy.Reverse(false, false);
+            legacy.Save();
+
+            var reloaded = FreshModel();
+            var legacy2 = reloaded.Entities.Find("Legacy");
+            Assert.Equal("LegacyId", legacy2.EntityIdFieldName);
+            Assert.Equal("Title", legacy2.EntityDisplayFieldName);
+            Assert.Same(reloaded.Entities.Find("Party"), legacy2.Columns.Find("PartyId").DataRef);
+            var person2 = reloaded.Entities.Find("Person");
+            Assert.Equal("Employee", person2.EntityTableName);
+            Assert.Equal(new[] { "PartyId", "Grade", "Hired", "Level" }, person2.Columns.Select(c => c.Name));
+        }
+
+        [Fact]
         public void C10_MetaItemLocks_SeenByAnotherModel()
         {
             var model = new Model(db.Session);

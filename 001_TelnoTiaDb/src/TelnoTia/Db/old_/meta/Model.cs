@@ -284,7 +284,7 @@ delete from MetaExpression where FieldId = @FieldId
                 {
                     propertyNameColumns.TryGetValue(name, out column);
                 }
-                return column;
+                return column ?? Find(name);
             }
 
             protected override Column CreateItem(DbSession session, DataRow row)
