@@ -78,6 +78,10 @@ namespace TelnoTia.Db.Tests
             association.ChildField = customerRef;
             customer.Save();
 
+            var checks = model.RuleTypes.AddNew();
+            checks.Name = "Checks";
+            checks.AllowedTiers = Tier.Server;
+            checks.Save();
             var rule = model.RuleTypes["MailRules"].Rules.AddNew();
             rule.Name = "BigOrder";
             rule.Title = "Крупный заказ";
@@ -125,6 +129,7 @@ namespace TelnoTia.Db.Tests
             Assert.True(handler2.IsEnabled);
             Assert.Equal("return;", handler2.Script);
             Assert.Equal(5, order2.CustomProperties["Color"].Value);
+            Assert.Equal(Tier.Server, reloaded.RuleTypes["Checks"].AllowedTiers);
             var rule2 = reloaded.RuleTypes["MailRules"].Rules.Find("BigOrder");
             Assert.Equal("1000", rule2.Expressions.Find("Amount").Value);
             var mail2 = reloaded.MailSettings.Find("OrderMail");
