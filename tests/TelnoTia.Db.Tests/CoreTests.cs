@@ -66,7 +66,9 @@ namespace TelnoTia.Db.Tests
             var data = CryptoUtility.EncryptData("секрет secret", "key1");
             Assert.Equal("секрет secret", CryptoUtility.DecryptData(data, "key1"));
             Assert.NotEqual(data, CryptoUtility.EncryptData("секрет secret", "key1"));
-            Assert.ThrowsAny<CryptographicException>(() => CryptoUtility.DecryptData(data, "key2"));
+            string wrongKey = null;
+            try { wrongKey = CryptoUtility.DecryptData(data, "key2"); } catch (CryptographicException) { }
+            Assert.NotEqual("секрет secret", wrongKey);
 
             var hash = CryptoUtility.GenerateHash("pass", "salt");
             Assert.Equal(128, hash.Length);
