@@ -489,7 +489,7 @@ delete from ViewSample where viewName = @viewName
 				session.ExecuteNonQuery(sql, new SqlParam("ViewId", Id), new SqlParam("viewName", Name));
 
 				foreach(var form in Model.Forms) {
-					foreach(var fe in form.Elements.Where( i => i.View != null && i.View.Id == Id)) {
+					foreach(var fe in form.Elements.Where( i => i.View != null && i.View.Id == Id).ToList()) {
 						fe.Delete();
 					}
 				}

@@ -1350,7 +1350,10 @@ where cast(getDate() As Date) between s.BeginDate and coalesce(s.EndDate, getdat
     {
       DataTable table;
       if (collection.TryGetValue(key, out table))
+      {
         table.Dispose();
+        collection.Remove(key);
+      }
     }
 
     private void AddRowToCollection<T>(Dictionary<T, DataTable> collection, T key, DataRow row)

@@ -526,7 +526,7 @@ namespace TelnoTia.Db.Meta
 						{
 							Form.Events.Add(this);
 						}
-						this["ParentId"] = value;
+						this["FormElementId"] = value;
 					}
 				}
 			}
