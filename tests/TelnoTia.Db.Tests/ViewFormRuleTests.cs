@@ -16,7 +16,7 @@ namespace TelnoTia.Db.Tests
     /// C6..C9 on a small model: Dept (a tree), Party (MLString title, entity element) and Person : Party
     /// with a picklist Status, a Dept reference, a Mentor reference to Person and a Manager role
     /// </summary>
-    public class ViewFormRuleTests : IClassFixture<ViewFormRuleTests.ModelFixture>
+    public class ViewFormRuleTests : IClassFixture<ViewFormRuleTests.ModelFixture>, IDisposable
     {
         public class ModelFixture : DatabaseFixture
         {
@@ -63,7 +63,9 @@ INSERT INTO Party (Title, EntityId) VALUES (MLString::SetNewValue(MLString::SetN
   (MLString::SetNewValue(MLString::SetNewValue(NULL, 'ru', N'Петров'), 'en', N'Petrov'), @EntityId);
 INSERT INTO Person (PartyId, Status, DeptId, MentorId) VALUES (1, 'A', 2, NULL), (2, 'B', 3, 1)", new SqlParam("EntityId", Model.Entities.Find("Person").Id));
                 Session.CreateWebUser("jdoe", "jdoe@example.test", "John", "Doe");
-                MultiLanguageUtils.Init(null, Session);
+                var translations = MultiLanguageUtils.Translations;
+                MultiLanguageUtils.Init(null, Session); // the model's languages; the process-wide translations are left as they were
+                MultiLanguageUtils.Translations = translations;
             }
 
             public Entity Dept { get { return Model.Entities.Find("Dept"); } }
@@ -104,11 +106,17 @@ INSERT INTO Person (PartyId, Status, DeptId, MentorId) VALUES (1, 'A', 2, NULL),
 
         private readonly ModelFixture db;
         private readonly Dictionary<string, object> context = new Dictionary<string, object>();
+        private readonly CultureInfo culture = Thread.CurrentThread.CurrentCulture;
 
         public ViewFormRuleTests(ModelFixture db)
         {
             this.db = db;
             Thread.CurrentThread.CurrentCulture = new CultureInfo("ru-RU");
+        }
+
+        public void Dispose()
+        {
+            Thread.CurrentThread.CurrentCulture = culture;
         }
 
         private Model Reload()
