@@ -278,7 +278,6 @@ namespace TelnoTia.Db.Tests
             site.Stop();
             Directory.Delete(folder, true);
 
-            db.Session.ExecuteNonQuery("INSERT INTO Account (AccountId, Account, Name, EMail, Enabled) VALUES (100060, 'system', 'System', 'system@example.test', 1); INSERT INTO [User] (UserId, FullName, IsBoss, IsFunctionalAdministrator, IsReceiveMail) VALUES (100060, 'System User', 0, 0, 1)");
             var context = ContextHelper.GetSystemTelsarioUserContext(db.Session);
             Assert.Equal(100060, context.User.Id);
             Assert.Equal("system", context.User.Account);

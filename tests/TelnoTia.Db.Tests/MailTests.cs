@@ -192,7 +192,15 @@ namespace TelnoTia.Db.Tests
         }
     }
 
+    /// <summary>User.GetAllUsers keeps one user list for the whole process: the mail tests run alone, not beside other
+    /// classes' databases</summary>
+    [CollectionDefinition("Mail", DisableParallelization = true)]
+    public class MailCollection
+    {
+    }
+
     /// <summary>W7, W8, W9: mail rules fill the MailQueue; MailSender sends it over SMTP and to the Exchange stand-in</summary>
+    [Collection("Mail")]
     public class MailTests : IClassFixture<MailFixture>
     {
         private readonly MailFixture db;

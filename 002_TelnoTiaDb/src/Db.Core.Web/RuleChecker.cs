@@ -135,7 +135,7 @@ namespace TelnoTia.Db.Web
         {
             using (var table = model.Session.DAO.GetTelsarioMails())
             {
-                var allUsers = User.GetAllUsers(model.Session, false);
+                var allUsers = User.GetAllUsers(model.Session, true);
 
                 foreach (DataRow row in table.Rows)
                 {
