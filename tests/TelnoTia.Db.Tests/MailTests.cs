@@ -81,6 +81,8 @@ namespace TelnoTia.Db.Tests
         {
             if (!process.HasExited) { process.Kill(); process.WaitForExit(5000); }
             File.Delete(PidFile);
+            if (Directory.Exists(Maildir))
+                Directory.Delete(Maildir, true);
         }
     }
 
