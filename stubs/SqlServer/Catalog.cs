@@ -301,6 +301,8 @@ namespace SqlServerStandIn
                         + "FROM sqlite_master m JOIN pragma_foreign_key_list(m.name) f JOIN pragma_table_info(m.name) pc ON pc.name = f.\"from\" JOIN sqlite_master r ON r.name = f.\"table\" COLLATE NOCASE JOIN pragma_table_info(r.name) rc ON rc.name = f.\"to\" COLLATE NOCASE OR (f.\"to\" IS NULL AND rc.pk = 1) "
                         + "WHERE m.type = 'table' AND " + UserTables.Replace("name", "m.name");
                 case "sys.schemas": return "SELECT 'dbo' AS name, 1 AS schema_id";
+                case "sys.database_files": return "SELECT 1 AS file_id, 'ROWS' AS type_desc, " + db + " AS name, file AS physical_name FROM pragma_database_list WHERE name = 'main'";
+                case "sys.configurations": return "SELECT 'clr enabled' AS name, 1 AS value, 1 AS value_in_use"; // CLR type methods (MLString) run here
                 case "information_schema.tables":
                     return "SELECT " + db + " AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME, CASE type WHEN 'table' THEN 'BASE TABLE' ELSE 'VIEW' END AS TABLE_TYPE FROM sqlite_master WHERE type IN ('table','view') AND " + UserTables;
                 case "information_schema.columns":

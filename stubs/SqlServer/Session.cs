@@ -198,7 +198,7 @@ namespace SqlServerStandIn
 
         void Simple(SimpleStmt s)
         {
-            var t = s.T;
+            var t = s.Head == "CREATE" || s.Head == "DROP" ? s.T : Synonyms(s.T);
             var tr = new Translator(this);
             switch (s.Head)
             {
@@ -251,6 +251,43 @@ namespace SqlServerStandIn
 
         void Send(ResultSet rs) { rowCount = rs.Rows.Count; Sink?.Result(rs); }
 
+        /// <summary>CREATE SYNONYM s FOR [db.][dbo.]t is kept in __proc (type SN, text t); a statement's names s become t.</summary>
+        Dictionary<string, string> synonyms;
+        List<Token> Synonyms(List<Token> t)
+        {
+            if (synonyms == null) synonyms = Rows("SELECT name, text FROM __proc WHERE type = 'SN'").ToDictionary(r => (string)r[0], r => (string)r[1], StringComparer.OrdinalIgnoreCase);
+            string target;
+            return synonyms.Count == 0 ? t : t.Select(x => x.IsName && synonyms.TryGetValue(x.Text, out target) ? new Token(TK.Quoted, target, x.Space) : x).ToList();
+        }
+
+        /// <summary>... CROSS APPLY (SELECT expr AS c, ... FROM ...) alias, where the subquery gives one row (an aggregate, as the
+        /// project's queries have it): each c named in the outer query becomes a scalar subquery.</summary>
+        static List<Token> CrossApply(List<Token> t)
+        {
+            int k = Translator.Find(t, 0, t.Count, "CROSS");
+            if (k < 0 || !t[k + 1].Is("APPLY") || !t[k + 2].IsOp("(")) return t;
+            int c = Translator.Close(t, k + 2), from = Math.Min(SelectListEnd(t, k + 4), c), next = c + (t[c + 1].Is("AS") ? 3 : 2);
+            var subs = new Dictionary<string, List<Token>>(StringComparer.OrdinalIgnoreCase);
+            foreach (var it in Translator.Split(t, k + 4, from))
+            {
+                var sub = new List<Token> { new Token(TK.Op, "("), t[k + 3] };
+                sub.AddRange(t.GetRange(it[0], it[1] - it[0] - (t[it[1] - 2].Is("AS") ? 2 : 1)));
+                sub.AddRange(t.GetRange(from, c - from + 1));
+                subs[t[it[1] - 1].Text] = sub;
+            }
+            var nt = new List<Token>();
+            for (int i = 0; i < t.Count; i = i == k ? next : i + 1)
+            {
+                if (i == k) continue;
+                List<Token> sub;
+                if (!(t[i].IsName && subs.TryGetValue(t[i].Text, out sub))) { nt.Add(t[i]); continue; }
+                if (nt.Count > 1 && nt[nt.Count - 1].IsOp(".")) nt.RemoveRange(nt.Count - 2, 2);
+                nt.AddRange(sub);
+                if (i + 1 < t.Count && (t[i + 1].IsOp(",") || t[i + 1].Is("FROM"))) { nt.Add(new Token(TK.Word, "AS")); nt.Add(new Token(TK.Quoted, t[i].Text)); }
+            }
+            return nt;
+        }
+
         bool Cond(List<Token> cond)
         {
             var tr = new Translator(this);
@@ -274,6 +311,7 @@ namespace SqlServerStandIn
 
         void Select(List<Token> t, Translator tr)
         {
+            t = CrossApply(t);
             int a = 1;
             if (t[a].Is("DISTINCT") || t[a].Is("ALL")) a++;
             if (t[a].Is("TOP")) { a++; a = t[a].IsOp("(") ? Translator.Close(t, a) + 1 : a + 1; if (t[a].Is("PERCENT")) a++; }
@@ -381,7 +419,7 @@ namespace SqlServerStandIn
                 }
                 nt.RemoveRange(o, end - o);
                 nt.Add(new Token(TK.Word, "RETURNING"));
-                nt.AddRange(returning);
+                nt.AddRange(returning.Select((x, i) => i == 0 ? new Token(x.Kind, x.Text) : x));
             }
             if (head == "INSERT" && Translator.Find(nt, 0, nt.Count, "EXEC") > 0 || Translator.Find(nt, 0, nt.Count, "EXECUTE") > 0)
             { InsertExec(nt, tr); return; }
@@ -638,6 +676,13 @@ namespace SqlServerStandIn
                 case "TABLE": CreateTable(t, tr); return;
                 case "INDEX": CreateIndex(t, tr); return;
                 case "DATABASE": server.CreateDatabase(t[k + 1].Text); return;
+                case "SYNONYM":
+                    {
+                        int i = k + 1; string name = ObjectName(t, ref i);
+                        i++; Exec("INSERT OR REPLACE INTO __proc (name, type, text) VALUES (@p0, 'SN', @p1)", name, ObjectName(t, ref i));
+                        synonyms = null;
+                        return;
+                    }
                 case "PROC": case "PROCEDURE": case "FUNCTION": case "TRIGGER": StoreRoutine(t, k, orAlter ? null : (bool?)false); return;
                 case "VIEW":
                     {
@@ -716,7 +761,8 @@ namespace SqlServerStandIn
                         if (string.Equals(n, Database, StringComparison.OrdinalIgnoreCase)) throw new TsqlException(3702, "Cannot drop database \"" + n + "\" because it is currently in use.");
                         if (!server.DropDatabase(n) && !ifExists) throw new TsqlException(3701, "Cannot drop the database '" + n + "', because it does not exist or you do not have permission.", 11);
                         break;
-                    default: break; // SYNONYM, USER, LOGIN, TYPE ...: not kept
+                    case "SYNONYM": Exec("DELETE FROM __proc WHERE name = @p0 AND type = 'SN'", n); synonyms = null; break;
+                    default: break; // USER, LOGIN, TYPE ...: not kept
                 }
         }
 
@@ -728,7 +774,7 @@ namespace SqlServerStandIn
             string name = ObjectName(t, ref k);
             int disk = Translator.Find(t, k, t.Count, "DISK");
             if (disk < 0) return;
-            string file = SqlType.ToText(Eval(t, disk + 2, disk + 3, tr));
+            string file = SqlType.ToText(Eval(t, disk + 2, disk + 3, tr)).Replace('\\', Path.DirectorySeparatorChar); // Windows paths of the code
             if (t[0].Is("BACKUP")) { Exec("PRAGMA wal_checkpoint(FULL)"); server.CopyDatabase(name, file, true); }
             else server.CopyDatabase(name, file, false);
         }
@@ -745,6 +791,7 @@ namespace SqlServerStandIn
             string old = Database;
             Database = Path.GetFileNameWithoutExtension(path);
             typeCache.Clear();
+            synonyms = null;
             if (notify) Sink?.EnvDatabase(old, Database);
         }
 

@@ -344,6 +344,8 @@ namespace SqlServerStandIn
                 case "error_state": res = "1"; break;
                 case "error_line": res = "1"; break;
                 case "error_procedure": res = "NULL"; break;
+                case "database_principal_id": res = "NULL"; break; // users are not kept
+                case "freetext": res = "((' ' || lower(CAST(" + A(0) + " AS TEXT)) || ' ') LIKE ('% ' || lower(" + A(1) + ") || ' %'))"; break; // a word match
                 default:
                     if (StringFuncs.Contains(name)) stringy = true;
                     if (parts.Count > 1 || !IsBuiltin(name)) res = ctx.UserFunction(name, args);

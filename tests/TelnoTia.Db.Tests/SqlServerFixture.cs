@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Data.SqlClient;
 using System.IO;
+using System.Reflection;
 using SqlServerStandIn;
 
 namespace TelnoTia.Db.Tests
@@ -15,6 +16,12 @@ namespace TelnoTia.Db.Tests
     {
         private static readonly Lazy<TdsServer> server = new Lazy<TdsServer>(() =>
         {
+            // Mono's System.Web, outside a hosted application, puts a config system under ConfigurationManager that does not
+            // read this test assembly's config (AreaManager reads it with an HttpContext current): start it, then put the
+            // application's config system back
+            _ = System.Web.HttpRuntime.AppDomainAppId;
+            typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null,
+                Activator.CreateInstance(typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true));
             var folder = Path.Combine(Path.GetTempPath(), "telnotia-sql-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             var result = new TdsServer(new SqlConnectionStringBuilder(ConnectionString("master")).DataSource.Split(',')[1].ToInt(), folder);
