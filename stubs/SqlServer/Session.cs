@@ -317,6 +317,14 @@ namespace SqlServerStandIn
             if (t[a].Is("TOP")) { a++; a = t[a].IsOp("(") ? Translator.Close(t, a) + 1 : a + 1; if (t[a].Is("PERCENT")) a++; }
             int end = SelectListEnd(t, a);
             var items = Translator.Split(t, a, end);
+            if (Translator.Find(t, end, t.Count, "ORDER") > 0 && items.Any(it => it[1] - it[0] == 3 && t[it[0] + 1].IsOp(".")))
+            {   // ORDER BY a name that a t.col item gives (SQLite looks at AS names only): name those items
+                t = new List<Token>(t);
+                foreach (var it in items.Where(it => it[1] - it[0] == 3 && t[it[0] + 1].IsOp(".") && t[it[0] + 2].IsName).Reverse())
+                    t.InsertRange(it[1], new[] { new Token(TK.Word, "AS"), new Token(TK.Quoted, t[it[0] + 2].Text) });
+                end = SelectListEnd(t, a);
+                items = Translator.Split(t, a, end);
+            }
             if (items.Count > 0 && t[items[0][0]].Kind == TK.Var && items[0][1] - items[0][0] > 1 && (t[items[0][0] + 1].IsOp("=") || t[items[0][0] + 1].Text.EndsWith("=")))
             {   // SELECT @a = expr, @b = expr [FROM ...]: assign from the last row
                 var nt = t.Take(a).ToList();
@@ -419,7 +427,7 @@ namespace SqlServerStandIn
                 }
                 nt.RemoveRange(o, end - o);
                 nt.Add(new Token(TK.Word, "RETURNING"));
-                nt.AddRange(returning.Select((x, i) => i == 0 ? new Token(x.Kind, x.Text) : x));
+                nt.AddRange(returning);
             }
             if (head == "INSERT" && Translator.Find(nt, 0, nt.Count, "EXEC") > 0 || Translator.Find(nt, 0, nt.Count, "EXECUTE") > 0)
             { InsertExec(nt, tr); return; }
@@ -1017,6 +1025,8 @@ namespace SqlServerStandIn
                 return "mls_get(" + target + ", " + args[0] + ", " + (RealTableName("MetaModel") != null ? "(SELECT Value FROM MetaModel WHERE Name = 'DefaultLanguage')" : "NULL") + ")";
             if (target.Equals("MLString::", StringComparison.OrdinalIgnoreCase) && method.Equals("SetNewValue", StringComparison.OrdinalIgnoreCase) && args.Count == 3)
                 return "mls_set(" + string.Join(", ", args) + ")";
+            if (method.Equals("PathName", StringComparison.OrdinalIgnoreCase) && args.Count == 0) // FILESTREAM BLOBs live in the database file here
+                return "(CASE WHEN " + target + " IS NULL THEN NULL ELSE (SELECT file FROM pragma_database_list WHERE name = 'main') END)";
             return null;
         }
     }

@@ -90,6 +90,13 @@ namespace SqlServerStandIn
         }
     }
 
+    /// <summary>reverse(s): T-SQL REVERSE.</summary>
+    [SqliteFunction(Name = "reverse", Arguments = 1, FuncType = FunctionType.Scalar)]
+    public sealed class ReverseFunction : SqliteFunction
+    {
+        public override object Invoke(object[] args) => args[0] is string s ? new string(s.Reverse().ToArray()) : args[0];
+    }
+
     /// <summary>Listens on 127.0.0.1 and serves TDS 7.4 (as Mono's System.Data.SqlClient speaks it); one thread per
     /// connection; each database is the SQLite file &lt;dataFolder&gt;/&lt;name&gt;.sqlite.</summary>
     public class TdsServer : IDisposable
@@ -109,7 +116,7 @@ namespace SqlServerStandIn
         public bool Verbose { get; set; } = Environment.GetEnvironmentVariable("SQLSTANDIN_TRACE") == "1";
         public string DataFolder => dataFolder;
 
-        static TdsServer() { foreach (var f in new[] { typeof(NewIdFunction), typeof(MLStringGet), typeof(MLStringSet), typeof(NoCaseCollation), typeof(LikeFunction) }) SqliteFunction.RegisterFunction(f); }
+        static TdsServer() { foreach (var f in new[] { typeof(NewIdFunction), typeof(MLStringGet), typeof(MLStringSet), typeof(NoCaseCollation), typeof(LikeFunction), typeof(ReverseFunction) }) SqliteFunction.RegisterFunction(f); }
 
         public TdsServer(int port, string dataFolder)
         {

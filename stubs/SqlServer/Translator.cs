@@ -345,6 +345,7 @@ namespace SqlServerStandIn
                 case "error_line": res = "1"; break;
                 case "error_procedure": res = "NULL"; break;
                 case "database_principal_id": res = "NULL"; break; // users are not kept
+                case "get_filestream_transaction_context": res = "(CASE WHEN " + ctx.Special("TRANCOUNT") + " > 0 THEN randomblob(16) END)"; break;
                 case "freetext": res = "((' ' || lower(CAST(" + A(0) + " AS TEXT)) || ' ') LIKE ('% ' || lower(" + A(1) + ") || ' %'))"; break; // a word match
                 default:
                     if (StringFuncs.Contains(name)) stringy = true;

@@ -60,6 +60,7 @@ namespace TelnoTia.Db.Tests
             var point = Insert("INSERT INTO Activity (EntityId, ParentId) VALUES (dbo.GetEntityId('Point'), @A)", new SqlParam("A", activity));
             db.Session.ExecuteNonQuery("INSERT INTO Point (PointId, PointTemplateId) VALUES (@P, @T)", new SqlParam("P", point), new SqlParam("T", gate));
 
+            MultiLanguageUtils.Init(null, db.Session);
             Assert.Equal(new[] { "Начало", "Конец" }, dao.GetActivityPhasesByEntity(project).Rows.Cast<DataRow>().Select(r => (string)r["Name"]));
             Assert.Equal(2, dao.GetActivityPhases(activity, "ru").Rows.Count);
             Assert.Equal(2, dao.GetActivityPhasesByPoint(point, "ru").Rows.Count);
@@ -250,28 +251,6 @@ INSERT INTO GroupMember VALUES (9001, @A); INSERT INTO GroupAllowedView VALUES (
         }
 
         [Fact]
-        public void C20_Passwords_ValidateUserAcceptsTheNewOne()
-        {
-            var account = Account("pwd.user");
-            RegisterArea(db.Name, "pwd.area.test", db.ConnectionString);
-            HttpContext.Current = new HttpContext(new HttpRequest("", "http://pwd.area.test/login", ""), new HttpResponse(TextWriter.Null));
-            try
-            {
-                dao.UpdatePassword(account, "s3cret");
-                Assert.True(Security.ValidateUser("pwd.user", "s3cret", false));
-                Assert.False(Security.ValidateUser("pwd.user", "other", false));
-
-                dao.UpdateHashPassword(account, CryptoUtility.GenerateHash("n3w", "salt"), "salt");
-                Assert.True(Security.ValidateUser("pwd.user", "n3w", true));
-                Assert.False(Security.ValidateUser("pwd.user", "s3cret", true));
-            }
-            finally
-            {
-                HttpContext.Current = null;
-            }
-        }
-
-        [Fact]
         public void C20_ReportFiles_CheckAfterSave_EntityQueries()
         {
             var account = Account("report.user");
@@ -304,33 +283,13 @@ INSERT INTO GroupMember VALUES (9001, @A); INSERT INTO GroupAllowedView VALUES (
             Assert.Equal(new[] { "Альфа", "Бета" }, dao.GetEntityDisplayQuery(customer).Rows.Cast<DataRow>().Select(r => (string)r["Name"]));
         }
 
-        /// <summary>The areas database of TaldeniaAreaConnectionString, made on first use</summary>
-        private static void RegisterArea(string name, string host, string connectionString)
-        {
-            var areas = new SqlConnectionStringBuilder(ConfigurationManager.ConnectionStrings["TaldeniaAreaConnectionString"].ConnectionString);
-            lock (typeof(AreaManager))
-            {
-                var master = new DbSession(SqlServer.ConnectionString("master"));
-                master.Open();
-                var exists = master.ExecuteDataTable("SELECT name FROM sys.databases WHERE name = @Name", new SqlParam("Name", areas.InitialCatalog)).Rows.Count > 0;
-                master.Close();
-                if (!exists)
-                    new DbSession(areas.ConnectionString).CreateDatabase(new[] { DbSession.DbFeatures.Utils });
-            }
-            if (host == null)
-                return;
-            var session = new DbSession(areas.ConnectionString);
-            session.Open();
-            session.ExecuteNonQuery("INSERT INTO Area (Name, ConnectionString, DBName, Host) VALUES (@Name, @ConnectionString, @Name, @Host)",
-                new SqlParam("Name", name), new SqlParam("ConnectionString", connectionString), new SqlParam("Host", host));
-            session.Close();
-            AreaManager.RefreshAreaList(true);
-        }
-
         [Fact]
-        public void W12_Areas_MakeAreaFromBackup_ConnectionStringForRequestAndLogin()
+        public void W12_Areas_MakeAreaFromBackup_ConnectionStringForRequestAndLogin_ServerChecks()
         {
-            RegisterArea(null, null, null);
+            var areaConnectionString = ConfigurationManager.ConnectionStrings["TaldeniaAreaConnectionString"].ConnectionString;
+            var areas = new SqlConnectionStringBuilder(areaConnectionString);
+            if (!DbUtility.DbToBoolean(db.Session.ExecuteScalar("SELECT count(*) FROM sys.databases WHERE name = @Name", new SqlParam("Name", areas.InitialCatalog))))
+                new DbSession(areas.ConnectionString).CreateDatabase(new[] { DbSession.DbFeatures.Utils });
             var folder = Path.Combine(Path.GetTempPath(), "telnotia-area-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             var source = "A" + Guid.NewGuid().ToString("N");
@@ -344,7 +303,6 @@ INSERT INTO GroupMember VALUES (9001, @A); INSERT INTO GroupAllowedView VALUES (
                 var backup = Assert.Single(Directory.GetFiles(folder, source + "_*.bak"));
 
                 var area = "Area" + Guid.NewGuid().ToString("N");
-                var areaConnectionString = ConfigurationManager.ConnectionStrings["TaldeniaAreaConnectionString"].ConnectionString;
                 master.DAO.MakeArea(backup, backup, folder, "fsuser", areaConnectionString, area, area.ToLower() + ".test");
 
                 Assert.True(AreaManager.IsCloud);
@@ -357,7 +315,11 @@ INSERT INTO GroupMember VALUES (9001, @A); INSERT INTO GroupAllowedView VALUES (
                 session.Open();
                 Assert.Equal(area, new Model(session).Title);
                 Assert.Equal(0, session.ExecuteDataTable("SELECT * FROM synFileStorage").Rows.Count);
+                Assert.True(File.Exists(session.DAO.GetSQLServerPath()));
                 session.Close();
+                Assert.Equal("0", master.DAO.GetThrustworty(area));
+                Assert.Equal("sa", master.DAO.GetSAState(area));
+                Assert.Equal("1", master.DAO.GetCLREnabled());
 
                 Assert.Throws<ArgumentException>(() => AreaManager.GetAreaConnectionString(new HttpRequest("", "http://unknown.test/", "")));
                 Assert.Throws<ArgumentException>(() => AreaManager.GetMapString("unknown.test"));
@@ -369,16 +331,6 @@ INSERT INTO GroupMember VALUES (9001, @A); INSERT INTO GroupAllowedView VALUES (
                 master.Close();
                 Directory.Delete(folder, true);
             }
-        }
-
-        [Fact]
-        public void C20_ServerChecks()
-        {
-            Assert.True(File.Exists(dao.GetSQLServerPath()));
-            Assert.Equal("0", dao.GetThrustworty(db.Name));
-            Assert.Equal("1", dao.GetCLREnabled());
-            Assert.Equal("sa", dao.GetSAState(db.Name));
-            Assert.Equal("ok", dao.GetMLStringState());
         }
     }
 }

@@ -607,7 +607,7 @@ where fsv.FileStorageId = @FileStorageId and Version = @Version";
       {
         string sql = version == FileVersionIsNotVersion ? @"select Ext, Name, LastModified, Body.PathName() as PathName, GET_FILESTREAM_TRANSACTION_CONTEXT() as cont from synFileStorage where FileStorageId = @FileStorageId" : @"select fs.Ext, fs.Name, fsv.CreationDate as LastModified, fsv.Body.PathName() as PathName, GET_FILESTREAM_TRANSACTION_CONTEXT() as cont 
 from synFileStorageVersion fsv inner join synFileStorage fs on fs.FileStorageId = fsv.FileStorageId
-where FileStorageId = @FileStorageId and Version = @Version";
+where fsv.FileStorageId = @FileStorageId and Version = @Version";
         return session.ExecuteDataTable(sql, new SqlParam("FileStorageId", fileStorageId), new SqlParam("Version", version));
       }
 
