@@ -17,11 +17,14 @@ namespace TelnoTia.Db.Tests
         private static readonly Lazy<TdsServer> server = new Lazy<TdsServer>(() =>
         {
             // Mono's System.Web, outside a hosted application, puts a config system under ConfigurationManager that does not
-            // read this test assembly's config (AreaManager reads it with an HttpContext current): start it, then put the
-            // application's config system back
-            _ = System.Web.HttpRuntime.AppDomainAppId;
-            typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null,
-                Activator.CreateInstance(typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true));
+            // read this test assembly's config (AreaManager reads it with an HttpContext current): mark that step done (or, if
+            // it ran already, put the application's config system back)
+            var web = typeof(System.Web.Configuration.WebConfigurationManager).GetField("config", BindingFlags.NonPublic | BindingFlags.Static);
+            if (web.GetValue(null) == null)
+                web.SetValue(null, Activator.CreateInstance(web.FieldType, true));
+            else
+                typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null,
+                    Activator.CreateInstance(typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true));
             var folder = Path.Combine(Path.GetTempPath(), "telnotia-sql-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             var result = new TdsServer(new SqlConnectionStringBuilder(ConnectionString("master")).DataSource.Split(',')[1].ToInt(), folder);
