@@ -60,11 +60,13 @@ namespace TelnoTia.Db.Tests
             var point = Insert("INSERT INTO Activity (EntityId, ParentId) VALUES (dbo.GetEntityId('Point'), @A)", new SqlParam("A", activity));
             db.Session.ExecuteNonQuery("INSERT INTO Point (PointId, PointTemplateId) VALUES (@P, @T)", new SqlParam("P", point), new SqlParam("T", gate));
 
-            MultiLanguageUtils.Init(null, db.Session);
+            var translations = MultiLanguageUtils.Translations;
+            MultiLanguageUtils.Init(null, db.Session); // as a caller does; the process-wide translations are left as they were
             Assert.Equal(new[] { "Начало", "Конец" }, dao.GetActivityPhasesByEntity(project).Rows.Cast<DataRow>().Select(r => (string)r["Name"]));
+            Assert.Equal("Начало", dao.GetPointTemplateData(project).Rows.Cast<DataRow>().Single(r => (long)r["PointTemplateId"] == gate)["PhaseName"]);
+            MultiLanguageUtils.Translations = translations;
             Assert.Equal(2, dao.GetActivityPhases(activity, "ru").Rows.Count);
             Assert.Equal(2, dao.GetActivityPhasesByPoint(point, "ru").Rows.Count);
-            Assert.Equal("Начало", dao.GetPointTemplateData(project).Rows.Cast<DataRow>().Single(r => (long)r["PointTemplateId"] == gate)["PhaseName"]);
             Assert.Equal(new[] { report }, dao.GetActivityPointTemplates(project, init, activity).Rows.Cast<DataRow>().Select(r => (long)r["PointTemplateId"]));
             Assert.Equal("Ворота", dao.GetPointTemplateName(gate));
 
