@@ -24,6 +24,8 @@ namespace TelnoTia.Db.Meta {
 			[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
 			public PageElement Parent {
 				get {
+					if (_parent == null && this["ParentId"] is Guid)
+						_parent = Page.GetElement((Guid)this["ParentId"]);
 					return _parent;
 				}
 				set {

@@ -84,7 +84,7 @@ namespace TelnoTia.Db.Web
                 {
                     using (this.Writer = new TaldeniaHtmlTextWriter(writer, "   "))
                     {
-                        foreach (var pageElement in page.Elements.OrderBy(i => !UserElementCouples.ContainsKey(i.Id) ? i.Position : UserElementCouples[i.Id].Sort))
+                        foreach (var pageElement in page.Elements.Where(i => i.Parent == null).OrderBy(i => !UserElementCouples.ContainsKey(i.Id) ? i.Position : UserElementCouples[i.Id].Sort))
                         {
                             RenderElement(pageElement);
                         }
