@@ -91,7 +91,7 @@ namespace TelnoTia.Db.Tests
                 AddColumn(project, "Title", "MLString", "Main");
                 var role = project.Roles.AddNew();
                 role.Identifier = "Manager";
-                role.Name = "##Manager##";
+                role.Name = "Manager";
                 role.AllowUsers = true;
                 project.Save();
                 client.CreateTable();
@@ -100,6 +100,7 @@ namespace TelnoTia.Db.Tests
 
                 var form = project.CreateAutoForm(false);
                 form.Elements.Find("Done", true).HideIsNew = true;
+                form.Elements.Find("Manager", true).Title = "##Manager##";
                 var tags = form.Elements.Find("tab1", true).Elements.AddNew();
                 tags.Type = FormElementType.Input;
                 tags.InputType = InputType.ComboBox;
@@ -259,7 +260,8 @@ namespace TelnoTia.Db.Tests
             Assert.Contains("<label class=\"control-label\" for=\"Budget\">Budget</label>\n<div class=\"controls\">\n<input type=\"text\" id=\"Budget\" name=\"Budget\"", created.Replace("\r", ""));
             Assert.Contains("<input type=\"text\" id=\"StartDate\" name=\"StartDate\" data-datepicker=\"datepicker\"", created);
             Assert.Contains("<select name=\"Status\" id=\"Status\"", created);
-            Assert.Contains("id=\"Tags\" data-placeholder=\"##SelectValue##\"multiple", created);
+            Assert.Matches("<select name=\"Tags\" id=\"Tags\"[^>]*multiple", created);
+            Assert.DoesNotMatch("<select name=\"Status\" id=\"Status\"[^>]*multiple", created);
             Assert.Contains("for=\"Manager\">Руководитель</label>", created);
             Assert.Contains("<input type=\"text\" id=\"Name\" name=\"Name\" class=\"span8\" /><span class=\"required-input\" rel=\"tooltip\" title=\"Обязательно\">", created);
             Assert.True(created.IndexOf("id=\"tab1\"") < created.IndexOf("id=\"tab2\""));
