@@ -15,8 +15,11 @@ namespace TelnoTia.Db.Tests
     /// <summary>
     /// W1, W2, C16 as the web application runs them: the model is built here through Model, and each request runs in a
     /// hosted ASP.NET AppDomain (System.Web.Hosting.ApplicationHost) on a real HttpContext, where
-    /// MultiLanguageUtils.Init picks the language and a fresh Model renders the form or page.
+    /// MultiLanguageUtils.Init picks the language and a fresh Model renders the form or page. Runs alone: creating the
+    /// hosted AppDomain while RouteTests unloads its own was seen to end the whole xunit run early.
     /// </summary>
+    [CollectionDefinition("RenderTests", DisableParallelization = true)]
+    [Collection("RenderTests")]
     public class RenderTests : IClassFixture<RenderTests.ModelFixture>
     {
         /// <summary>Lives in the hosted AppDomain: one request with the given headers, then the job.</summary>
@@ -58,7 +61,6 @@ namespace TelnoTia.Db.Tests
                 }
             }
 
-            public void Stop() { HttpRuntime.UnloadAppDomain(); }
             public override object InitializeLifetimeService() { return null; }
         }
 
@@ -212,7 +214,6 @@ namespace TelnoTia.Db.Tests
 
             public new void Dispose()
             {
-                try { Host.Stop(); } catch (Exception) { }
                 try { Directory.Delete(site, true); } catch (IOException) { }
                 base.Dispose();
             }
