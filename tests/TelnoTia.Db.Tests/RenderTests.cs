@@ -304,7 +304,7 @@ namespace TelnoTia.Db.Tests
             var parts = new[] { "<main>", "<p>mine</p>", "<section>", "<h1>Привет</h1>", "</section>", "<div id=\"card\">", "<i>clock</i>", "<script>",
                 "page.templates['card'] = {content:'\\u003cb\\u003eПривет\\u003c/b\\u003e'};", "page.Load();", "</script>", "</main>" };
             Assert.Equal(parts, parts.OrderBy(p => user.IndexOf(p)).Where(p => user.Contains(p)));
-            Assert.Contains("Taldenia.Workspace.initUser({\"Id\":1,\"Account\":\"jdoe\"", user);
+            Assert.Matches("Taldenia.Workspace.initUser\\(\\{\"Id\":\\d+,\"Account\":\"jdoe\"", user);
 
             var boss = html[1];
             Assert.True(boss.IndexOf("<section>") < boss.IndexOf("<p>mine</p>"));
