@@ -30,6 +30,7 @@ namespace TelnoTia.Db.Tests
     /// <summary>
     /// C19, W10, W11, W13: users and roles, access rights, change requests, passwords
     /// </summary>
+    [Collection("AspNetHost")]
     public class AccessTests : IClassFixture<DatabaseFixture>
     {
         private readonly DatabaseFixture db;

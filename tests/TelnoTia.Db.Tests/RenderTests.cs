@@ -15,11 +15,12 @@ namespace TelnoTia.Db.Tests
     /// <summary>
     /// W1, W2, C16 as the web application runs them: the model is built here through Model, and each request runs in a
     /// hosted ASP.NET AppDomain (System.Web.Hosting.ApplicationHost) on a real HttpContext, where
-    /// MultiLanguageUtils.Init picks the language and a fresh Model renders the form or page. Runs alone: creating the
-    /// hosted AppDomain while RouteTests unloads its own was seen to end the whole xunit run early.
+    /// MultiLanguageUtils.Init picks the language and a fresh Model renders the form or page. Runs alone, as every
+    /// class that hosts an ASP.NET AppDomain: creating one while another is unloaded was seen to end the whole xunit
+    /// run early.
     /// </summary>
-    [CollectionDefinition("RenderTests", DisableParallelization = true)]
-    [Collection("RenderTests")]
+    [CollectionDefinition("AspNetHost", DisableParallelization = true)]
+    [Collection("AspNetHost")]
     public class RenderTests : IClassFixture<RenderTests.ModelFixture>
     {
         /// <summary>Lives in the hosted AppDomain: one request with the given headers, then the job.</summary>

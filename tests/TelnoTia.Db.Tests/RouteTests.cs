@@ -13,6 +13,7 @@ namespace TelnoTia.Db.Tests
     /// RouteSite (Global.asax registers one route of each form) runs in Mono's ASP.NET runtime (System.Web.Hosting
     /// ApplicationHost, the runtime xsp4 hosts; Debian's xsp4 4.2 itself does not start on Mono 6.8), and each
     /// routed URL goes through the whole pipeline (Application_Start, UrlRoutingModule, BuildManager, handler).</summary>
+    [Collection("AspNetHost")]
     public class RouteTests
     {
         /// <summary>Lives in the site's AppDomain (loaded from its bin/); runs one request there.</summary>
