@@ -61,13 +61,6 @@ namespace TelnoTia.Db.Tests
             return User.Get(db.Session, account);
         }
 
-        private DbSession Open()
-        {
-            var session = new DbSession(db.ConnectionString);
-            session.Open();
-            return session;
-        }
-
         private long AddAccount(string table, string name)
         {
             var id = (long)db.Session.ExecuteScalar("INSERT INTO Account (Account, Name, Enabled) VALUES (@Name, @Name, 1); SELECT CAST(SCOPE_IDENTITY() AS bigint)", new SqlParam("Name", name));
@@ -97,7 +90,7 @@ namespace TelnoTia.Db.Tests
             db.Session.DAO.InsertRoleData(project.Id, 1L, unit, member.Id);
             db.Session.DAO.InsertRoleData(project.Id, 1L, group, member.Id);
 
-            var other = Open();
+            var other = db.OpenSession();
             var reloaded = new Model(other);
             Assert.Equal(2, reloaded.Entities.Find("Project19").Roles.Count);
             Assert.Equal("Manager", Model.Role.Get(reloaded, other, manager.Id).Name);
@@ -121,7 +114,7 @@ namespace TelnoTia.Db.Tests
             var setup = new Model(db.Session);
             AddEntity(setup, "Program10", "Director");
             AddEntity(setup, "Project10", "Manager", "Member");
-            var session = Open();
+            var session = db.OpenSession();
             var model = new Model(session);
             var program = model.Entities.Find("Program10");
             var project = model.Entities.Find("Project10");
@@ -183,7 +176,7 @@ namespace TelnoTia.Db.Tests
             closed.Script = "SELECT CASE WHEN @Status = N'closed' THEN 1 ELSE 0 END";
             closed.Save();
             var anna = AddUser("anna10r");
-            var session = Open();
+            var session = db.OpenSession();
             var model = new Model(session);
             var project = model.Entities.Find("Project10r");
             db.Session.DAO.InsertRoleData(project.Id, 1L, anna.Id, project.Roles[0].Id);
@@ -211,7 +204,7 @@ namespace TelnoTia.Db.Tests
             AddEntity(new Model(db.Session), "Project11", "Reviewer");
             var author = AddUser("author11");
             var reviewer = AddUser("reviewer11");
-            var session = Open();
+            var session = db.OpenSession();
             var model = new Model(session);
             var project = model.Entities.Find("Project11");
 

@@ -268,15 +268,8 @@ INSERT INTO GroupMember VALUES (9001, @A); INSERT INTO GroupAllowedView VALUES (
             customer.EntityTableName = "DaoCustomer";
             customer.EntityIdFieldName = "DaoCustomerId";
             customer.EntityDisplayFieldName = "Name";
-            var id = customer.Columns.AddNew();
-            id.Name = "DaoCustomerId";
-            id.DataTypeName = "bigint";
-            id.IsPrimaryKey = true;
-            var name = customer.Columns.AddNew();
-            name.Name = "Name";
-            name.Title = "Имя";
-            name.DataTypeName = "nvarchar";
-            name.IsVisible = true;
+            ModelBuilder.AddColumn(customer, "DaoCustomerId", "bigint").IsPrimaryKey = true; // not an identity: the rows below name their ids
+            ModelBuilder.AddColumn(customer, "Name", "nvarchar").Title = "Имя";
             customer.Save();
             customer.CreateTable();
             db.Session.ExecuteNonQuery("INSERT INTO DaoCustomer VALUES (1, N'Бета'); INSERT INTO DaoCustomer VALUES (2, N'Альфа')");

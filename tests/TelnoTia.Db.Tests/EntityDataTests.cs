@@ -1,14 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Globalization;
 using System.Linq;
-using System.Threading;
 using TelnoTia.Db.Data;
 using TelnoTia.Db.Meta;
 using TelnoTia.Db.Web;
 using Xunit;
 using static TelnoTia.Db.Meta.Model;
+using static TelnoTia.Db.Tests.ModelBuilder;
 
 namespace TelnoTia.Db.Tests
 {
@@ -26,25 +25,24 @@ namespace TelnoTia.Db.Tests
             MultiLanguageUtils.Translations = translations;
             Session.CreateWebUser("jdoe", "jdoe@example.test", "John", "Doe");
             Session.CreateWebUser("asmith", "asmith@example.test", "Anna", "Smith");
-            var editor = new DbSession(ConnectionString);
-            editor.Open();
+            var editor = OpenSession();
             Model = new Model(editor);
-            NewEntity("Account", null, e => Add(e, "Name", "nvarchar"), false);
-            Category = NewEntity("Category", null, e => Add(e, "Name", "nvarchar").Entity.EntityDisplayFieldName = "Name");
+            NewEntity("Account", null, e => AddColumn(e, "Name", "nvarchar"), false);
+            Category = NewEntity("Category", null, e => AddColumn(e, "Name", "nvarchar").Entity.EntityDisplayFieldName = "Name");
             Doc = NewEntity("Doc", null, e =>
             {
-                var kind = Add(e, "EntityId", "uniqueidentifier");
+                var kind = AddColumn(e, "EntityId", "uniqueidentifier");
                 kind.IsEntityId = kind.IsInheritanceLink = true;
-                Add(e, "Title", "MLString");
+                AddColumn(e, "Title", "MLString");
                 var owner = e.Roles.AddNew();
                 owner.Name = owner.Identifier = "Owner";
                 owner.Default = "@AccountId";
             });
             Task = NewEntity("Task", Doc, e =>
             {
-                Add(e, "Priority", "int").Default = "2";
-                Add(e, "CategoryId", "bigint").DataRef = Category;
-                Add(e, "Note", "nvarchar");
+                AddColumn(e, "Priority", "int").Default = "2";
+                AddColumn(e, "CategoryId", "bigint").DataRef = Category;
+                AddColumn(e, "Note", "nvarchar");
                 e.DeletionQuery = "DELETE FROM TaskCategory WHERE TaskId = @TaskId";
                 var immediate = e.DataHandlers.AddNew();
                 immediate.Name = "NotePriority";
@@ -63,8 +61,8 @@ DbLog.WriteInformation(context.Session, ""handler"", ""LogTitle"", (string)conte
             var taskCategory = NewEntity("TaskCategory", null, e =>
             {
                 e.Kind = EntityKind.ManyToMany;
-                Add(e, "TaskId", "bigint").DataRef = Task;
-                Add(e, "CategoryId", "bigint").DataRef = Category;
+                AddColumn(e, "TaskId", "bigint").DataRef = Task;
+                AddColumn(e, "CategoryId", "bigint").DataRef = Category;
             });
             Form = new Form(Model) { Name = "TaskForm", Entity = Task };
             var tags = Form.Elements.AddNew();
@@ -103,43 +101,25 @@ DbLog.WriteInformation(context.Session, ""handler"", ""LogTitle"", (string)conte
         private Entity NewEntity(string name, Entity baseEntity, Action<Entity> build, bool createTable = true)
         {
             var entity = new Entity(Model) { Name = name, Title = name, EntityTableName = name, EntityIdFieldName = name + "Id", Base = baseEntity };
-            var id = Add(entity, entity.EntityIdFieldName, "bigint");
-            id.Kind = FieldKind.EntityId;
-            id.IsPrimaryKey = true;
-            id.IsNullable = false;
+            Key(AddColumn(entity, entity.EntityIdFieldName, "bigint"));
             build(entity);
             entity.Save();
             if (createTable)
                 entity.CreateTable();
             return entity;
         }
-
-        private static Column Add(Entity entity, string name, string type)
-        {
-            var column = entity.Columns.AddNew();
-            column.Name = name;
-            column.DataTypeName = type;
-            return column;
-        }
     }
 
     /// <summary>
     /// W3..W6, C17: entity data read, saved with change log, deleted; data handlers; event log
     /// </summary>
-    public class EntityDataTests : IClassFixture<EntityDataFixture>, IDisposable
+    public class EntityDataTests : InRussianCulture, IClassFixture<EntityDataFixture>
     {
         private readonly EntityDataFixture db;
-        private readonly CultureInfo culture = Thread.CurrentThread.CurrentCulture;
 
         public EntityDataTests(EntityDataFixture db)
         {
             this.db = db;
-            Thread.CurrentThread.CurrentCulture = new CultureInfo("ru-RU");
-        }
-
-        public void Dispose()
-        {
-            Thread.CurrentThread.CurrentCulture = culture;
         }
 
         private object NewTask(string title, long? category = null)

@@ -14,6 +14,7 @@ using TelnoTia.Db.Meta;
 using TelnoTia.Db.Web;
 using Xunit;
 using static TelnoTia.Db.Meta.Model;
+using static TelnoTia.Db.Tests.ModelBuilder;
 using Rule = TelnoTia.Db.Meta.Model.Rule;
 
 namespace TelnoTia.Db.Tests
@@ -100,8 +101,7 @@ namespace TelnoTia.Db.Tests
             Session.ExecuteNonQuery("update [User] set IsReceiveMail = 0 where UserId = @Id", new SqlParam("Id", User("carl").Id));
 
             // the model is made as a designer would, in a session of its own; the mail jobs run on a fresh Model
-            var designer = new DbSession(ConnectionString);
-            designer.Open();
+            var designer = OpenSession();
             var model = new Model(designer);
             var meeting = AddEntity(model, "Meeting", "Name:nvarchar", "DateAndTime:datetime", "Duration:bigint", "MeetingGUID:uniqueidentifier");
             var participant = meeting.Roles.AddNew(); participant.Name = "Participant"; participant.Identifier = "Participant";
@@ -178,11 +178,9 @@ namespace TelnoTia.Db.Tests
             var entity = model.Entities.AddNew();
             entity.Name = name; entity.Title = name; entity.EntityTableName = name; entity.EntityIdFieldName = name + "Id";
             entity.EntityDisplayFieldName = columns[0].Split(':')[0];
-            var id = entity.Columns.AddNew(); id.Name = name + "Id"; id.Title = "Id"; id.DataTypeName = "bigint"; id.IsPrimaryKey = true; id.Kind = FieldKind.EntityId; id.IsNullable = false;
+            Key(AddColumn(entity, name + "Id", "bigint")).Title = "Id";
             foreach (var column in columns)
-            {
-                var c = entity.Columns.AddNew(); c.Name = c.Title = column.Split(':')[0]; c.DataTypeName = column.Split(':')[1]; c.IsNullable = true;
-            }
+                AddColumn(entity, column.Split(':')[0], column.Split(':')[1]).Title = column.Split(':')[0];
             entity.Save();
             return entity;
         }

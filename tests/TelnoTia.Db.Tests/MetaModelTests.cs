@@ -4,6 +4,7 @@ using TelnoTia.Db;
 using TelnoTia.Db.Meta;
 using Xunit;
 using static TelnoTia.Db.Meta.Model;
+using static TelnoTia.Db.Tests.ModelBuilder;
 
 namespace TelnoTia.Db.Tests
 {
@@ -17,25 +18,6 @@ namespace TelnoTia.Db.Tests
         public MetaModelTests(DatabaseFixture db)
         {
             this.db = db;
-        }
-
-        private Model FreshModel()
-        {
-            var session = new DbSession(db.ConnectionString);
-            session.Open();
-            return new Model(session);
-        }
-
-        private static Column AddColumn(Entity entity, string name, string type, bool primaryKey = false)
-        {
-            var column = entity.Columns.AddNew();
-            column.Name = name;
-            column.DataTypeName = type;
-            column.IsPrimaryKey = primaryKey;
-            column.IsNullable = !primaryKey;
-            if (primaryKey)
-                column.Kind = FieldKind.EntityId;
-            return column;
         }
 
         [Fact]
@@ -56,7 +38,7 @@ namespace TelnoTia.Db.Tests
             order.EntityTableName = "Order";
             order.EntityIdFieldName = "OrderId";
             order.EntityDisplayFieldName = "Number";
-            AddColumn(order, "OrderId", "bigint", true);
+            Key(AddColumn(order, "OrderId", "bigint"));
             AddColumn(order, "Amount", "decimal").Default = "0";
             var customerRef = AddColumn(order, "CustomerId", "uniqueidentifier");
             customerRef.DataRef = customer;
@@ -111,7 +93,7 @@ namespace TelnoTia.Db.Tests
             library.Script = "var x = 1;";
             library.Save();
 
-            var reloaded = FreshModel();
+            var reloaded = db.LoadModel();
             var order2 = reloaded.Entities.Find("Order");
             Assert.Equal(new[] { "OrderId", "Amount", "CustomerId" }, order2.Columns.Select(c => c.Name));
             Assert.Equal("decimal", order2.Columns.Find("Amount").DataTypeName);
@@ -140,7 +122,7 @@ namespace TelnoTia.Db.Tests
             Assert.Equal("var x = 1;", reloaded.JSLibraries.Find("lib").Script);
 
             order.Delete();
-            var after = FreshModel();
+            var after = db.LoadModel();
             Assert.Null(after.Entities.Find("Order"));
             Assert.Equal(0, (int)after.Session.ExecuteScalar("SELECT COUNT(*) FROM MetaField WHERE EntityId = @Id", new SqlParam("Id", order.Id)));
             Assert.Equal(0, (int)after.Session.ExecuteScalar("SELECT COUNT(*) FROM [Role]"));
@@ -157,7 +139,7 @@ namespace TelnoTia.Db.Tests
             var party = model.Entities.AddNew();
             party.Name = party.EntityTableName = "Party";
             party.EntityIdFieldName = "PartyId";
-            AddColumn(party, "PartyId", "bigint", true);
+            Key(AddColumn(party, "PartyId", "bigint"));
             AddColumn(party, "Name", "nvarchar");
             Assert.Equal(Entity.ChangeType.Add, party.Changes.Single().Type);
             party.UpdateTable(party.Changes);
@@ -166,7 +148,7 @@ namespace TelnoTia.Db.Tests
             var person = model.Entities.AddNew();
             person.Name = person.EntityTableName = "Person";
             person.Base = party;
-            AddColumn(person, "PartyId", "bigint", true);
+            Key(AddColumn(person, "PartyId", "bigint"));
             AddColumn(person, "Rank", "int").Default = "1";
             AddColumn(person, "Company", "bigint").DataRef = party;
             AddColumn(person, "Note", "nvarchar").Default = "''";
@@ -204,7 +186,7 @@ namespace TelnoTia.Db.Tests
             legacy.Reverse(false, false);
             legacy.Save();
 
-            var reloaded = FreshModel();
+            var reloaded = db.LoadModel();
             var legacy2 = reloaded.Entities.Find("Legacy");
             Assert.Equal("LegacyId", legacy2.EntityIdFieldName);
             Assert.Equal("Title", legacy2.EntityDisplayFieldName);
@@ -221,7 +203,7 @@ namespace TelnoTia.Db.Tests
             var item = model.JSLibraries.AddNew();
             item.Name = "locked";
             item.Save();
-            var other = FreshModel();
+            var other = db.LoadModel();
 
             model.LockMetaItem(item);
             Assert.Empty(model.GetMetaItemLock(item));

@@ -25,13 +25,9 @@ namespace TelnoTia.Db.Tests
 
         private static Model.Column AddColumn(Model.Entity entity, string name, string type, FieldKind kind, Model.Entity dataRef = null)
         {
-            var column = entity.Columns.AddNew();
-            column.Name = name;
+            var column = ModelBuilder.AddColumn(entity, name, type);
             column.Title = name;
-            column.DataTypeName = type;
             column.Kind = kind;
-            column.IsPrimaryKey = kind == FieldKind.EntityId;
-            column.IsNullable = kind != FieldKind.EntityId;
             column.DataRef = dataRef;
             return column;
         }
@@ -45,7 +41,7 @@ namespace TelnoTia.Db.Tests
             entity.EntityTableName = name;
             entity.EntityIdFieldName = name + "Id";
             entity.EntityDisplayFieldName = "Name";
-            AddColumn(entity, name + "Id", "bigint", FieldKind.EntityId);
+            ModelBuilder.Key(AddColumn(entity, name + "Id", "bigint", FieldKind.EntityId));
             AddColumn(entity, "Name", "nvarchar", FieldKind.Attribute);
             foreach (var add in columns)
                 add(entity);

@@ -9,6 +9,7 @@ using TelnoTia.Db.Meta;
 using TelnoTia.Db.Web;
 using Xunit;
 using static TelnoTia.Db.Meta.Model;
+using static TelnoTia.Db.Tests.ModelBuilder;
 
 namespace TelnoTia.Db.Tests
 {
@@ -73,13 +74,15 @@ namespace TelnoTia.Db.Tests
             public ModelFixture()
             {
                 var model = new Model(Session);
-                var client = AddEntity(model, "Client", "Name");
+                var client = AddDesignerEntity(model, "Client");
+                AddDisplayColumn(client, "Name", "nvarchar").IsNullable = false;
                 client.Save();
-                var project = AddEntity(model, "Project", "Name");
-                AddColumn(project, "Budget", "decimal", "Main");
-                AddColumn(project, "StartDate", "datetime", "Main");
-                AddColumn(project, "Done", "bit", "Main");
-                var status = AddColumn(project, "Status", "nvarchar", "Main");
+                var project = AddDesignerEntity(model, "Project");
+                AddDisplayColumn(project, "Name", "nvarchar").IsNullable = false;
+                AddDesignerColumn(project, "Budget", "decimal", "Main");
+                AddDesignerColumn(project, "StartDate", "datetime", "Main");
+                AddDesignerColumn(project, "Done", "bit", "Main");
+                var status = AddDesignerColumn(project, "Status", "nvarchar", "Main");
                 status.PicklistSource = PicklistSource.Items;
                 foreach (var v in new[] { "N:New", "A:Active" })
                 {
@@ -87,11 +90,11 @@ namespace TelnoTia.Db.Tests
                     item.Value = v.Split(':')[0];
                     item.Name = v.Split(':')[1];
                 }
-                var clientId = AddColumn(project, "ClientId", "bigint", "Main");
+                var clientId = AddDesignerColumn(project, "ClientId", "bigint", "Main");
                 clientId.DataRef = client;
                 clientId.PicklistSource = PicklistSource.Query;
                 clientId.PicklistQuery = "SELECT ClientId, Name FROM Client";
-                AddColumn(project, "Title", "MLString", "Main");
+                AddDesignerColumn(project, "Title", "MLString", "Main");
                 var role = project.Roles.AddNew();
                 role.Identifier = "Manager";
                 role.Name = "Manager";
@@ -173,31 +176,6 @@ namespace TelnoTia.Db.Tests
                 element.Type = type;
                 element.Content = content;
                 return element;
-            }
-
-            private static Entity AddEntity(Model model, string name, string displayField)
-            {
-                var entity = model.Entities.AddNew();
-                entity.Name = entity.Title = entity.EntityTableName = name;
-                var id = AddColumn(entity, name + "Id", "bigint", null);
-                id.IsPrimaryKey = true;
-                id.IsNullable = false;
-                id.IsVisible = false;
-                id.Kind = FieldKind.EntityId;
-                entity.EntityIdFieldName = id.Name;
-                AddColumn(entity, displayField, "nvarchar", null).IsNullable = false;
-                entity.EntityDisplayFieldName = displayField;
-                return entity;
-            }
-
-            private static Column AddColumn(Entity entity, string name, string type, string group)
-            {
-                var column = entity.Columns.AddNew();
-                column.Name = column.Title = name;
-                column.DataTypeName = type;
-                column.DisplayGroup = group;
-                column.Position = entity.Columns.Count;
-                return column;
             }
 
             private WebHost StartHost()

@@ -4,6 +4,7 @@ using System.Configuration;
 using System.Data.SqlClient;
 using System.IO;
 using System.Reflection;
+using TelnoTia.Db.Meta;
 using SqlServerStandIn;
 
 namespace TelnoTia.Db.Tests
@@ -64,8 +65,7 @@ namespace TelnoTia.Db.Tests
             Name = "T" + Guid.NewGuid().ToString("N");
             ConnectionString = SqlServer.ConnectionString(Name);
             new DbSession(ConnectionString).CreateDatabase(features);
-            Session = new DbSession(ConnectionString);
-            Session.Open();
+            Session = OpenSession();
         }
 
         public string Name { get; private set; }
@@ -73,6 +73,20 @@ namespace TelnoTia.Db.Tests
         public string ConnectionString { get; private set; }
 
         public DbSession Session { get; private set; }
+
+        /// <summary>A new session on the database, open</summary>
+        public DbSession OpenSession()
+        {
+            var session = new DbSession(ConnectionString);
+            session.Open();
+            return session;
+        }
+
+        /// <summary>The model as stored now, loaded on a new session</summary>
+        public Model LoadModel()
+        {
+            return new Model(OpenSession());
+        }
 
         public void Dispose()
         {

@@ -1,14 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Globalization;
 using System.Linq;
-using System.Threading;
 using TelnoTia.Db;
 using TelnoTia.Db.Meta;
 using TelnoTia.Db.Scripting;
 using Xunit;
 using static TelnoTia.Db.Meta.Model;
+using static TelnoTia.Db.Tests.ModelBuilder;
 
 namespace TelnoTia.Db.Tests
 {
@@ -16,7 +15,7 @@ namespace TelnoTia.Db.Tests
     /// C6..C9 on a small model: Dept (a tree), Party (MLString title, entity element) and Person : Party
     /// with a picklist Status, a Dept reference, a Mentor reference to Person and a Manager role
     /// </summary>
-    public class ViewFormRuleTests : IClassFixture<ViewFormRuleTests.ModelFixture>, IDisposable
+    public class ViewFormRuleTests : InRussianCulture, IClassFixture<ViewFormRuleTests.ModelFixture>
     {
         public class ModelFixture : DatabaseFixture
         {
@@ -25,15 +24,17 @@ namespace TelnoTia.Db.Tests
             public ModelFixture()
             {
                 var model = new Model(Session);
-                var dept = AddEntity(model, "Dept", null, "Name", "nvarchar");
-                AddColumn(dept, "ParentId", "bigint", null).PicklistSource = PicklistSource.View;
+                var dept = AddDesignerEntity(model, "Dept");
+                AddDisplayColumn(dept, "Name", "nvarchar");
+                AddDesignerColumn(dept, "ParentId", "bigint").PicklistSource = PicklistSource.View;
                 dept.Save();
-                var party = AddEntity(model, "Party", null, "Title", "MLString");
+                var party = AddDesignerEntity(model, "Party");
+                AddDisplayColumn(party, "Title", "MLString");
                 party.IsEntityElement = true;
-                AddColumn(party, "EntityId", "uniqueidentifier", null);
+                AddDesignerColumn(party, "EntityId", "uniqueidentifier");
                 party.Save();
-                var person = AddEntity(model, "Person", party, null, null);
-                var status = AddColumn(person, "Status", "nvarchar", "Основное");
+                var person = AddDesignerEntity(model, "Person", party);
+                var status = AddDesignerColumn(person, "Status", "nvarchar", "Основное");
                 status.PicklistSource = PicklistSource.Items;
                 foreach (var v in new[] { "B:Заблокирован", "A:Активен", "X:Удалить" })
                 {
@@ -42,11 +43,11 @@ namespace TelnoTia.Db.Tests
                     item.Name = v.Split(':')[1];
                     item.Position = status.Picklist.Count;
                 }
-                var deptId = AddColumn(person, "DeptId", "bigint", "Основное");
+                var deptId = AddDesignerColumn(person, "DeptId", "bigint", "Основное");
                 deptId.DataRef = dept;
                 deptId.PicklistSource = PicklistSource.Query;
                 deptId.PicklistQuery = "SELECT DeptId, Name, ParentId AS ParentKey FROM Dept ORDER BY DeptId";
-                AddColumn(person, "MentorId", "bigint", null).DataRef = person;
+                AddDesignerColumn(person, "MentorId", "bigint").DataRef = person;
                 var role = person.Roles.AddNew();
                 role.Identifier = "Manager";
                 role.Name = "Менеджер";
@@ -70,60 +71,14 @@ INSERT INTO Person (PartyId, Status, DeptId, MentorId) VALUES (1, 'A', 2, NULL),
 
             public Entity Dept { get { return Model.Entities.Find("Dept"); } }
             public Entity Person { get { return Model.Entities.Find("Person"); } }
-
-            private static Entity AddEntity(Model model, string name, Entity baseEntity, string displayField, string displayType)
-            {
-                var entity = model.Entities.AddNew();
-                entity.Name = name;
-                entity.Title = name;
-                entity.EntityTableName = name;
-                entity.Base = baseEntity;
-                var id = AddColumn(entity, (baseEntity ?? entity).Name + "Id", "bigint", null);
-                id.IsPrimaryKey = true;
-                id.IsNullable = false;
-                id.IsVisible = false;
-                id.Kind = FieldKind.EntityId;
-                entity.EntityIdFieldName = id.Name;
-                if (displayField != null)
-                {
-                    AddColumn(entity, displayField, displayType, null);
-                    entity.EntityDisplayFieldName = displayField;
-                }
-                return entity;
-            }
-
-            private static Column AddColumn(Entity entity, string name, string type, string group)
-            {
-                var column = entity.Columns.AddNew();
-                column.Name = name;
-                column.Title = name;
-                column.DataTypeName = type;
-                column.DisplayGroup = group;
-                column.Position = entity.Columns.Count;
-                return column;
-            }
         }
 
         private readonly ModelFixture db;
         private readonly Dictionary<string, object> context = new Dictionary<string, object>();
-        private readonly CultureInfo culture = Thread.CurrentThread.CurrentCulture;
 
         public ViewFormRuleTests(ModelFixture db)
         {
             this.db = db;
-            Thread.CurrentThread.CurrentCulture = new CultureInfo("ru-RU");
-        }
-
-        public void Dispose()
-        {
-            Thread.CurrentThread.CurrentCulture = culture;
-        }
-
-        private Model Reload()
-        {
-            var session = new DbSession(db.ConnectionString);
-            session.Open();
-            return new Model(session);
         }
 
         [Fact]
@@ -142,7 +97,7 @@ INSERT INTO Person (PartyId, Status, DeptId, MentorId) VALUES (1, 'A', 2, NULL),
             added.Position = 9;
             db.Person.Save();
 
-            var reloaded = Reload().Entities.Find("Person").Columns.Find("Status").Picklist;
+            var reloaded = db.LoadModel().Entities.Find("Person").Columns.Find("Status").Picklist;
             Assert.Equal(new[] { "A", "B", "N" }, reloaded.Select(v => v.Value));
         }
 
@@ -162,7 +117,7 @@ INSERT INTO Person (PartyId, Status, DeptId, MentorId) VALUES (1, 'A', 2, NULL),
             var parent = db.Dept.Columns.Find("ParentId");
             parent.PicklistViewId = deptView.Id;
             parent.Save();
-            var parents = Reload().Entities.Find("Dept").Columns.Find("ParentId").GetDataSource(db.Session, context);
+            var parents = db.LoadModel().Entities.Find("Dept").Columns.Find("ParentId").GetDataSource(db.Session, context);
             Assert.Equal(new[] { "Компания", "Продажи", "Склад", "Розница" }, parents.Rows.Cast<DataRow>().Select(r => (string)r["Name"]));
 
             var manager = db.Person.CreateAutoForm(false).Elements.Find("Manager", true);
@@ -181,7 +136,7 @@ INSERT INTO Person (PartyId, Status, DeptId, MentorId) VALUES (1, 'A', 2, NULL),
             filter.Name = "Active";
             view.Save();
 
-            var reloaded = Reload().Views.Find(view.Name);
+            var reloaded = db.LoadModel().Views.Find(view.Name);
             Assert.Equal(new[] { "PartyId", "Status", "StatusName", "DeptName", "MentorTitle", "Title", "Entity" }, reloaded.Columns.Select(c => c.Name));
             Assert.Equal(new[] { "Entity" }, reloaded.Groups.Select(g => g.Name));
             Assert.Equal(new[] { "Active" }, reloaded.Filters.Select(f => f.Name));
@@ -209,8 +164,8 @@ INSERT INTO Person (PartyId, Status, DeptId, MentorId) VALUES (1, 'A', 2, NULL),
 
             view.Delete();
 
-            Assert.Null(Reload().Views.Find(view.Name));
-            Assert.Equal(new[] { "Footer" }, Reload().Forms.Find("DeptList").Elements.Select(e => e.Name));
+            Assert.Null(db.LoadModel().Views.Find(view.Name));
+            Assert.Equal(new[] { "Footer" }, db.LoadModel().Forms.Find("DeptList").Elements.Select(e => e.Name));
         }
 
         [Fact]
@@ -234,7 +189,7 @@ INSERT INTO Person (PartyId, Status, DeptId, MentorId) VALUES (1, 'A', 2, NULL),
             handler.Bind("save").Parent = form.Elements.Find("MentorId", true);
             form.Save();
 
-            var loaded = Reload().Forms.Find(form.Name);
+            var loaded = db.LoadModel().Forms.Find(form.Name);
             Assert.Equal(new[] { "tabs" }, loaded.Elements.Select(e => e.Name));
             var tabs = loaded.Elements[0];
             Assert.Equal(new[] { "EntityId", "MentorId", "PartyId", "PartyId", "tab1", "tab2", "Title" }, tabs.Elements.Select(e => e.Name).OrderBy(n => n));
@@ -292,7 +247,7 @@ INSERT INTO Person (PartyId, Status, DeptId, MentorId) VALUES (1, 'A', 2, NULL),
             rule.ConditionXml = condition.Serialized;
             rule.Save();
 
-            var model = Reload();
+            var model = db.LoadModel();
             var person = model.Entities.Find("Person");
             var loaded = model.RuleTypes.Find("ViewsRules").Rules.Find("HasStatus").CreateCondition(person);
             Assert.Equal(ConditionGroup.LogicalOperator.Or, loaded.Root.Operator);
