@@ -288,12 +288,8 @@ namespace SqlServerStandIn
             }
             if (name == "convert" && ranges.Count >= 2)
                 return CastTo(Translate(t, ranges[1][0], ranges[1][1]), SqlType.Parse(Lexer.Join(t, ranges[0][0], ranges[0][1])), out stringy);
-            if (name == "datediff" || name == "dateadd" || name == "datepart" || name == "datename")
-            {
-                string unit = t[ranges[0][0]].Text.ToLowerInvariant();
-                var rest = ranges.Skip(1).Select(r => Translate(t, r[0], r[1])).ToList();
-                return DateFunc(name, unit, rest);
-            }
+            if (name == "dateadd")
+                return DateAdd(t[ranges[0][0]].Text.ToLowerInvariant(), ranges.Skip(1).Select(r => Translate(t, r[0], r[1])).ToList());
             var args = new List<string>();
             var strs = new List<bool>();
             foreach (var r in ranges) { bool s; args.Add(Unit(t, r[0], r[1], out s)); strs.Add(s); }
@@ -385,70 +381,12 @@ namespace SqlServerStandIn
             }
         }
 
-        static string DateFunc(string fn, string unit, List<string> a)
+        // DATEADD(day, n, d): the only date function the project's SQL sends
+        static string DateAdd(string unit, List<string> a)
         {
-            string u;
-            switch (unit)
-            {
-                case "year": case "yy": case "yyyy": u = "year"; break;
-                case "quarter": case "qq": case "q": u = "quarter"; break;
-                case "month": case "mm": case "m": u = "month"; break;
-                case "dayofyear": case "dy": case "y": u = "dayofyear"; break;
-                case "day": case "dd": case "d": u = "day"; break;
-                case "week": case "wk": case "ww": u = "week"; break;
-                case "weekday": case "dw": u = "weekday"; break;
-                case "hour": case "hh": u = "hour"; break;
-                case "minute": case "mi": case "n": u = "minute"; break;
-                case "second": case "ss": case "s": u = "second"; break;
-                case "millisecond": case "ms": u = "millisecond"; break;
-                default: throw new TsqlException(155, "'" + unit + "' is not a recognized " + fn + " option.", 15);
-            }
-            if (fn == "dateadd")
-            {
-                string n = a[0], d = a[1];
-                switch (u)
-                {
-                    case "year": return "strftime('%Y-%m-%d %H:%M:%f', " + d + ", (" + n + ") || ' years')";
-                    case "quarter": return "strftime('%Y-%m-%d %H:%M:%f', " + d + ", ((" + n + ") * 3) || ' months')";
-                    case "month": return "strftime('%Y-%m-%d %H:%M:%f', " + d + ", (" + n + ") || ' months')";
-                    case "week": return "strftime('%Y-%m-%d %H:%M:%f', " + d + ", ((" + n + ") * 7) || ' days')";
-                    case "hour": return "strftime('%Y-%m-%d %H:%M:%f', " + d + ", (" + n + ") || ' hours')";
-                    case "minute": return "strftime('%Y-%m-%d %H:%M:%f', " + d + ", (" + n + ") || ' minutes')";
-                    case "second": return "strftime('%Y-%m-%d %H:%M:%f', " + d + ", (" + n + ") || ' seconds')";
-                    case "millisecond": return "strftime('%Y-%m-%d %H:%M:%f', " + d + ", ((" + n + ") / 1000.0) || ' seconds')";
-                    default: return "strftime('%Y-%m-%d %H:%M:%f', " + d + ", (" + n + ") || ' days')";
-                }
-            }
-            if (fn == "datediff")
-            {
-                string x = a[0], y = a[1];
-                switch (u)
-                {
-                    case "year": return "(CAST(strftime('%Y', " + y + ") AS INTEGER) - CAST(strftime('%Y', " + x + ") AS INTEGER))";
-                    case "month": return "((CAST(strftime('%Y', " + y + ") AS INTEGER) - CAST(strftime('%Y', " + x + ") AS INTEGER)) * 12 + CAST(strftime('%m', " + y + ") AS INTEGER) - CAST(strftime('%m', " + x + ") AS INTEGER))";
-                    case "week": return "CAST((julianday(date(" + y + ")) - julianday(date(" + x + "))) / 7 AS INTEGER)";
-                    case "hour": return "CAST(round((julianday(strftime('%Y-%m-%d %H:00', " + y + ")) - julianday(strftime('%Y-%m-%d %H:00', " + x + "))) * 24) AS INTEGER)";
-                    case "minute": return "CAST(round((julianday(strftime('%Y-%m-%d %H:%M', " + y + ")) - julianday(strftime('%Y-%m-%d %H:%M', " + x + "))) * 1440) AS INTEGER)";
-                    case "second": return "CAST(round((julianday(strftime('%Y-%m-%d %H:%M:%S', " + y + ")) - julianday(strftime('%Y-%m-%d %H:%M:%S', " + x + "))) * 86400) AS INTEGER)";
-                    case "millisecond": return "CAST(round((julianday(" + y + ") - julianday(" + x + ")) * 86400000) AS INTEGER)";
-                    default: return "CAST(julianday(date(" + y + ")) - julianday(date(" + x + ")) AS INTEGER)";
-                }
-            }
-            string dt = a[0];
-            switch (u)
-            {
-                case "year": return "CAST(strftime('%Y', " + dt + ") AS INTEGER)";
-                case "quarter": return "((CAST(strftime('%m', " + dt + ") AS INTEGER) + 2) / 3)";
-                case "month": return fn == "datename" ? "strftime('%m', " + dt + ")" : "CAST(strftime('%m', " + dt + ") AS INTEGER)";
-                case "dayofyear": return "CAST(strftime('%j', " + dt + ") AS INTEGER)";
-                case "week": return "(CAST(strftime('%W', " + dt + ") AS INTEGER) + 1)";
-                case "weekday": return "(CAST(strftime('%w', " + dt + ") AS INTEGER) + 1)";
-                case "hour": return "CAST(strftime('%H', " + dt + ") AS INTEGER)";
-                case "minute": return "CAST(strftime('%M', " + dt + ") AS INTEGER)";
-                case "second": return "CAST(strftime('%S', " + dt + ") AS INTEGER)";
-                case "millisecond": return "(CAST(strftime('%f', " + dt + ") * 1000 AS INTEGER) % 1000)";
-                default: return "CAST(strftime('%d', " + dt + ") AS INTEGER)";
-            }
+            if (unit != "day" && unit != "dd" && unit != "d")
+                throw new TsqlException(155, "'" + unit + "' is not a recognized dateadd option.", 15);
+            return "strftime('%Y-%m-%d %H:%M:%f', " + a[1] + ", (" + a[0] + ") || ' days')";
         }
     }
 }
