@@ -494,7 +494,7 @@ delete from ViewSample where viewName = @viewName
 					}
 				}
 				foreach(var page in Model.Pages) {
-					foreach(var pe in page.Elements.Where( i => i.View != null && i.View.Id == Id)) {
+					foreach(var pe in page.Elements.Where( i => i.View != null && i.View.Id == Id).ToList()) {
 						pe.Delete();
 					}
 				}

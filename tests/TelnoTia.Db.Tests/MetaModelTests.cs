@@ -121,6 +121,18 @@ namespace TelnoTia.Db.Tests
             Assert.Equal("SELECT * FROM [Order]", reloaded.DataSets["Orders"].Query);
             Assert.Equal("var x = 1;", reloaded.JSLibraries.Find("lib").Script);
 
+            // a view that a page element shows is deleted with that element
+            var view = model.Views.AddNew();
+            view.Name = "OrderList";
+            view.Save();
+            var start = model.Pages.AddNew();
+            start.Name = "Start";
+            start.Elements.AddNew().View = view;
+            start.Elements.AddNew().Name = "Footer";
+            start.Save();
+            view.Delete();
+            Assert.Equal(new[] { "Footer" }, db.LoadModel().Pages.Find("Start").Elements.Select(e => e.Name));
+
             order.Delete();
             var after = db.LoadModel();
             Assert.Null(after.Entities.Find("Order"));
@@ -174,11 +186,13 @@ namespace TelnoTia.Db.Tests
             Assert.False(row.Table.Columns.Contains("Company") || row.Table.Columns.Contains("Note"));
 
             AddColumn(person, "Level", "int");
+            AddColumn(person, "Code", "nvarchar").Length = 20;
             var sync = person.GetColumnSyncList();
-            Assert.Equal("Level", sync.Single(s => s.DbInfo == null).ColumnName);
+            Assert.Equal(new[] { "Level", "Code" }, sync.Where(s => s.DbInfo == null).Select(s => s.ColumnName));
             person.Sync(sync);
             person.Save();
             Assert.True(db.Session.GetColumnsInfo("Employee").Contains("Level"));
+            Assert.True(person.GetColumnSyncList().Single(s => s.ColumnName == "Code").AreEquals);
 
             db.Session.ExecuteNonQuery("CREATE TABLE [Legacy] ([LegacyId] bigint IDENTITY(1,1) NOT NULL PRIMARY KEY, [Title] nvarchar(100) NULL, [PartyId] bigint NULL REFERENCES [Party])");
             var legacy = model.Entities.AddNew();
@@ -191,9 +205,10 @@ namespace TelnoTia.Db.Tests
             Assert.Equal("LegacyId", legacy2.EntityIdFieldName);
             Assert.Equal("Title", legacy2.EntityDisplayFieldName);
             Assert.Same(reloaded.Entities.Find("Party"), legacy2.Columns.Find("PartyId").DataRef);
+            Assert.Equal(100, legacy2.Columns.Find("Title").Length);
             var person2 = reloaded.Entities.Find("Person");
             Assert.Equal("Employee", person2.EntityTableName);
-            Assert.Equal(new[] { "PartyId", "Grade", "Hired", "Level" }, person2.Columns.Select(c => c.Name));
+            Assert.Equal(new[] { "PartyId", "Grade", "Hired", "Level", "Code" }, person2.Columns.Select(c => c.Name));
         }
 
         [Fact]

@@ -58,6 +58,24 @@ namespace TelnoTia.Db.Tests
             Assert.Empty(reloaded.Pages);
             foreach (var name in new[] { "FormsRules", "ViewsRules", "DeletionRules", "MailRules", "PhaseRules" })
                 Assert.NotNull(reloaded.RuleTypes.Find(name));
+
+            // a page and a mail setting saved by another session are seen after Reset
+            Assert.Empty(reloaded.MailSettings);
+            var other = db.LoadModel();
+            other.Pages.AddNew().Name = "Start";
+            other.Pages.Find("Start").Save();
+            other.MailSettings.AddNew().Name = "Notice";
+            other.MailSettings.Find("Notice").Save();
+            reloaded.Reset();
+            Assert.NotNull(reloaded.Pages.Find("Start"));
+            Assert.NotNull(reloaded.MailSettings.Find("Notice"));
+
+            // an older storage is upgraded, and the model that upgraded it reports the new version
+            db.Session.ExecuteNonQuery("UPDATE MetaModel SET Value = '3.10' WHERE Name = 'Version'");
+            var upgraded = new Model(db.Session);
+            Assert.Equal(new Version(Model.LibraryStorageVersion), upgraded.vVersion);
+            Assert.NotNull(upgraded.License);
+            Assert.Equal(Model.LibraryStorageVersion, db.LoadModel().Version);
         }
     }
 }

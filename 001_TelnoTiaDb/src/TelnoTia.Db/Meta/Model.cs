@@ -109,7 +109,7 @@ namespace TelnoTia.Db.Meta
 						if (libraryVersion > StorageVersion || libraryVersion == StorageVersion && libraryRevision > StorageRevision)
 						{
 							UpgradeModelStorage();
-							SetParameter("Version", LibraryStorageVersion);
+							Version = LibraryStorageVersion;
 							StorageRevision = libraryRevision;
 							StorageVersion = libraryVersion;
 						}
@@ -151,6 +151,8 @@ namespace TelnoTia.Db.Meta
                 if (_entities != null) _entities.Refresh(Session);
                 if (_views != null) _views.Refresh(Session);
                 if (_forms != null) _forms.Refresh(Session);
+                if (_pages != null) _pages.Refresh(Session);
+                if (_mailSettings != null) _mailSettings.Refresh(Session);
                 if (_dataHandlers != null) _dataHandlers.RefreshAll(Session);
                 if (SupportsCalculations)
                 {

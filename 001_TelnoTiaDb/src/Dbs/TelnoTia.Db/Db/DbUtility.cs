@@ -140,6 +140,10 @@ namespace TelnoTia.Db
                             column.Length = 0;
                             column.Precision = 0;
                         }
+                        else if (column.DataType == SqlDbType.NVarChar || column.DataType == SqlDbType.NChar)
+                        {
+                            column.Length /= 2;
+                        }
                         Result.Add(column);
                     }
                 }
