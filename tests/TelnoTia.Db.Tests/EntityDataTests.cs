@@ -37,6 +37,11 @@ namespace TelnoTia.Db.Tests
                 var owner = e.Roles.AddNew();
                 owner.Name = owner.Identifier = "Owner";
                 owner.Default = "@AccountId";
+                var deleted = e.DataHandlers.AddNew();
+                deleted.Name = "LogDeletion";
+                deleted.Entity = e;
+                deleted.IsEnabled = deleted.IsImmediate = true;
+                deleted.Script = @"if (context.AfterEntity.IsNull) DbLog.WriteInformation(context.Session, ""handler"", ""LogDeletion"", (string)context.BeforeEntity.Title);";
             });
             Task = NewEntity("Task", Doc, e =>
             {
@@ -216,6 +221,7 @@ DbLog.WriteInformation(context.Session, ""handler"", ""LogTitle"", (string)conte
             Assert.True(EntityHelper.DeleteEntity(db.Session, db.Task, id, db.User));
             foreach (var table in new[] { "Task", "Doc" })
                 Assert.Empty(Rows("SELECT * FROM " + table + " WHERE " + table + "Id = @Id", id).Rows);
+            Assert.NotEmpty(Rows("SELECT * FROM EventLog WHERE Source = 'LogDeletion' AND Description = N'Черновик'", null).Rows);
             Assert.Empty(Rows("SELECT * FROM TaskCategory WHERE TaskId = @Id", id).Rows);
             Assert.Empty(Rows("SELECT * FROM RoleAssignment WHERE DataId = @Id", id).Rows);
             var log = Rows("SELECT ElementIdentifier, OldValue FROM ChangeLog WHERE DataId = @Id AND IsDeleted = 1", id).Select();
@@ -254,6 +260,8 @@ DbLog.WriteInformation(context.Session, ""handler"", ""LogTitle"", (string)conte
             var events = Rows("SELECT Type, Description FROM EventLog WHERE Source = 'C17' AND UserName = 'jdoe'", null).Select();
             Assert.Equal(new[] { "Error:error", "Warning:warning", "Debug:debug", "Information:information", "Error:by connection string" },
                 events.Select(r => r[0] + ":" + r[1]));
+            DbLog.WriteError(db.ConnectionString, new InvalidOperationException("failure") { Source = "C17" });
+            Assert.Equal("failure", Rows("SELECT Description FROM EventLog WHERE Source = 'C17' AND UserName IS NULL", null).Rows[0][0]);
 
             DbLog.WriteStats(db.Session, "jdoe", "/task", "Задача", "127.0.0.1", "page", "open", db.Task.Id, 5);
             var stats = Rows("SELECT Account, PageTitle, EntityId, DataId, Date FROM UserStats", null).Rows[0];

@@ -78,7 +78,7 @@ namespace TelnoTia.Db
 
         public static void WriteError(string connectionString, Exception error)
         {
-            WriteError(connectionString, error.Message, error.Source, error.StackTrace);
+            WriteError(connectionString, string.Empty, error.Source ?? string.Empty, (error.Message ?? string.Empty) + (error.StackTrace ?? string.Empty));
         }
 
         public static void WriteError(DbSession session, Exception error)

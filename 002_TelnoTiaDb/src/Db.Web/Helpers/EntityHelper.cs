@@ -739,8 +739,7 @@ namespace TelnoTia.Db.Web
 				while (deletionEntity != null)
 				{
 					// выполнение обработчиков сохранения записи
-					var oldData = GetEntityData(session, deletionEntity, id, false);
-					DataHandlerExecutor.ExecuteHandlers(session, deletionEntity, oldData, null);
+					DataHandlerExecutor.ExecuteHandlers(session, deletionEntity, data, null);
 
 					// Если входит в удаление - строковое поле непустое, DeletionQuery
 					if (!String.IsNullOrEmpty(deletionEntity.DeletionQuery))
