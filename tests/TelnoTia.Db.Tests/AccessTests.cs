@@ -155,6 +155,7 @@ namespace TelnoTia.Db.Tests
             Assert.True(byDora["field" + budget].IsVisible);
             Assert.True(byDora["field" + budget].IsReadonly);
 
+            db.Session.DAO.InsertRoleData(program.Id, 5L, anna.Id, program.Roles[0].Id); // anna comes through two roles, once in the list
             var users = access.GetAccessItemUsers(db.Session, 1L, AccessItemType.Field, budget);
             Assert.Equal(new[] { "anna10", "dora10" }, users["read"].Select(u => u.Account).OrderBy(a => a));
             Assert.Equal(new[] { "anna10" }, users["write"].Select(u => u.Account));

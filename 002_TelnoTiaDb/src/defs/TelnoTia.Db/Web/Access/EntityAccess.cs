@@ -363,8 +363,8 @@ namespace TelnoTia.Db.Web.Access
                 writeUsers.Add(disposer);
             }
 
-            result["read"] = readUsers.Distinct().ToList();
-            result["write"] = writeUsers.Distinct().ToList();
+            result["read"] = readUsers.Distinct(new UserComparer()).ToList();
+            result["write"] = writeUsers.Distinct(new UserComparer()).ToList();
 
             return result;
         }
