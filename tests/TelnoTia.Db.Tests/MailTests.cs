@@ -303,6 +303,11 @@ namespace TelnoTia.Db.Tests
             MailSender.ProcessMail(db.Model, "127.0.0.1", 25, "robot@example.test", "secret");
             Assert.Equal(start.AddDays(1), mailbox.FetchAppointment(guid).StartDate);
 
+            // a meeting queued with no dates is dated now
+            new MailQueue { Type = 2, Action = MailAction.Update, EntityId = db.Model.Entities.Find("Meeting").Id, DataId = id.ToString(), Subject = "Review", From = "exchange.robot@mail.example", Status = MailQueueStatus.Pending, To = "ann@example.test", Note = "" }.InsertToDB(db.Session);
+            MailSender.ProcessMail(db.Model, "127.0.0.1", 25, "robot@example.test", "secret");
+            Assert.InRange(mailbox.FetchAppointment(guid).StartDate, DateTime.Now.AddMinutes(-5), DateTime.Now);
+
             new MailQueue { Type = 2, Action = MailAction.Delete, ExternalId = guid, Status = MailQueueStatus.Pending, To = "ann@example.test", DataId = id.ToString(), Note = "" }.InsertToDB(db.Session);
             MailSender.ProcessMail(db.Model, "127.0.0.1", 25, "robot@example.test", "secret");
             Assert.True(mailbox.FetchAppointment(guid).IsCancelled);

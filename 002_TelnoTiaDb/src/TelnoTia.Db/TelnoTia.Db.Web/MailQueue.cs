@@ -55,8 +55,8 @@ namespace TelnoTia.Db.Web
             From = DbUtility.DbToString(row["From"]);
             Type = DbUtility.DbToInt(row["Type"]);
             Place = DbUtility.DbToString(row["Place"]);
-            BeginDate = DbUtility.DbToDateTime(row["Begin"]);
-            EndDate = DbUtility.DbToDateTime(row["End"]);
+            BeginDate = DbUtility.DbToDateTimeNull(row["Begin"]);
+            EndDate = DbUtility.DbToDateTimeNull(row["End"]);
             Aggregate = DbUtility.DbToBoolean(row["Aggregate"]);
             EntityId = DbUtility.DbToGuid(row["EntityId"]);
             DataId = DbUtility.DbToString(row["DataId"]);
