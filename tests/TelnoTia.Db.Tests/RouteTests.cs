@@ -22,14 +22,24 @@ namespace TelnoTia.Db.Tests
             sealed class Request : SimpleWorkerRequest
             {
                 public int Status = 200;
-                public Request(string page, TextWriter output) : base(page, "", output) { }
+                readonly byte[] body;
+                public Request(string page, TextWriter output, byte[] body) : base(page, "", output) { this.body = body; }
                 public override void SendStatus(int statusCode, string statusDescription) { Status = statusCode; }
+                public override string GetHttpVerbName() { return body == null ? "GET" : "POST"; }
+                public override byte[] GetPreloadedEntityBody() { return body; }
+                public override bool IsEntireEntityBodyIsPreloaded() { return true; }
+                public override string GetKnownRequestHeader(int index)
+                {
+                    if (body != null && index == HeaderContentType) return "application/x-www-form-urlencoded; charset=UTF-8";
+                    if (body != null && index == HeaderContentLength) return body.Length.ToString();
+                    return base.GetKnownRequestHeader(index);
+                }
             }
 
-            public string Get(string page)
+            public string Get(string page, string postBody = null)
             {
                 var output = new StringWriter();
-                var request = new Request(page, output);
+                var request = new Request(page, output, postBody == null ? null : System.Text.Encoding.UTF8.GetBytes(postBody));
                 HttpRuntime.ProcessRequest(request);
                 return request.Status + " " + output.ToString().Trim();
             }
@@ -38,18 +48,18 @@ namespace TelnoTia.Db.Tests
             public override object InitializeLifetimeService() { return null; }
         }
 
-        static T Within<T>(Func<T> call)
+        internal static T Within<T>(Func<T> call)
         {
             var task = Task.Run(call);
             Assert.True(task.Wait(TimeSpan.FromSeconds(60)), "the hosted site did not answer in time");
             return task.Result;
         }
 
-        [Fact]
-        public void W14_Routes_EachFormReachesItsHandlerWithRouteData()
+        /// <summary>The site copied to a new folder, with the project's assemblies in its bin/, and hosted there</summary>
+        internal static SiteHost StartSite(out string site)
         {
             var bin = AppDomain.CurrentDomain.BaseDirectory;
-            var site = Path.Combine(Path.GetTempPath(), "routesite-" + Guid.NewGuid().ToString("N"));
+            site = Path.Combine(Path.GetTempPath(), "routesite-" + Guid.NewGuid().ToString("N"));
             foreach (var file in Directory.GetFiles(Path.Combine(bin, "RouteSite"), "*", SearchOption.AllDirectories))
             {
                 var target = Path.Combine(site, file.Substring(Path.Combine(bin, "RouteSite").Length + 1));
@@ -57,9 +67,22 @@ namespace TelnoTia.Db.Tests
                 File.Copy(file, target);
             }
             Directory.CreateDirectory(Path.Combine(site, "bin"));
-            foreach (var dll in new[] { "TelnoTia.Db.dll", "TelnoTia.Db.Web.dll", "TelnoTia.Db.Tests.dll" })
+            foreach (var dll in new[] { "TelnoTia.Db.dll", "TelnoTia.Db.Web.dll", "TelnoTia.Db.Tests.dll", "Newtonsoft.Json.dll" })
                 File.Copy(Path.Combine(bin, dll), Path.Combine(site, "bin", dll));
-            var host = Within(() => (SiteHost)ApplicationHost.CreateApplicationHost(typeof(SiteHost), "/", site));
+            var path = site;
+            return Within(() => (SiteHost)ApplicationHost.CreateApplicationHost(typeof(SiteHost), "/", path));
+        }
+
+        internal static void StopSite(SiteHost host, string site)
+        {
+            try { host.Stop(); } catch (Exception) { }
+            try { Directory.Delete(site, true); } catch (IOException) { }
+        }
+
+        [Fact]
+        public void W14_Routes_EachFormReachesItsHandlerWithRouteData()
+        {
+            var host = StartSite(out var site);
             try
             {
                 Assert.Equal("200 type:t-1", Within(() => host.Get("type/t-1")));          // by type: ClassRoute
@@ -72,8 +95,7 @@ namespace TelnoTia.Db.Tests
             }
             finally
             {
-                try { host.Stop(); } catch (Exception) { }
-                try { Directory.Delete(site, true); } catch (IOException) { }
+                StopSite(host, site);
             }
         }
 

@@ -6,6 +6,7 @@ using Xunit;
 
 namespace TelnoTia.Db.Tests
 {
+    [Collection("AspNetHost")]
     public class WebTests
     {
         [Fact]
@@ -33,6 +34,17 @@ namespace TelnoTia.Db.Tests
             Assert.Null(any[0]);
             Assert.Equal(new List<object> { 2L }, ((Dictionary<string, object>)any[1])["a"]);
             Assert.Null(JsonHelper.Deserialize(""));
+
+            // a raw JSON body with no '=', as $.post(url, JSON.stringify(data)) sends it, read on the hosted ASP.NET runtime
+            var host = RouteTests.StartSite(out var site);
+            try
+            {
+                Assert.Equal("200 Name=Plan,Count=5", RouteTests.Within(() => host.Get("Json.ashx", "{\"Name\":\"Plan\",\"Count\":5}")));
+            }
+            finally
+            {
+                RouteTests.StopSite(host, site);
+            }
         }
 
         [Fact]

@@ -49,6 +49,11 @@ namespace TelnoTia.Db.Web
                 else
                 {
                     jsonText = context.Request.Form[0];
+                    // Mono files a body with no '=' as a key with an empty value (.NET: the value of a null key)
+                    if (string.IsNullOrEmpty(jsonText) && Type.GetType("Mono.Runtime") != null)
+                    {
+                        jsonText = context.Request.Form.GetKey(0);
+                    }
                 }
                 try
                 {
