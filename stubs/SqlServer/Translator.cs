@@ -161,6 +161,8 @@ namespace SqlServerStandIn
                         i = e;
                         continue;
                     }
+                    if (x.Is("EXCEPT") && i + 1 < b && t[i + 1].IsOp("("))
+                    { int c = Close(t, i + 1); add("EXCEPT SELECT * FROM (" + Translate(t, i + 2, c) + ")", PK.Sep, sp); i = c; continue; } // SQLite takes no (query) as a compound member
                     if (x.Kind == TK.Word && SepWords.Contains(x.Text)) { add(x.Upper, PK.Sep, sp); continue; }
 
                     if (i + 3 < b && t[i + 1].IsOp("::") && t[i + 3].IsOp("("))

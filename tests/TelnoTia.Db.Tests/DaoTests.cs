@@ -128,6 +128,13 @@ namespace TelnoTia.Db.Tests
 
             dao.DeleteDocumentFile(link);
             Assert.Equal(new[] { file }, dao.GetFilesInfo(42, document, false).Rows.Cast<DataRow>().Select(r => (long)r["FileId"]));
+
+            dao.CopyFileStorageToVersion(account, storage);
+            dao.DeleteFileInStorageMode(file);
+            Assert.Empty(dao.GetFileStorageContentClassicMode(storage, 1).Rows);
+            Assert.Equal(1, dao.GetFileStorageContentClassicMode(storage, 2).Rows.Count);
+            Assert.Equal(true, db.Session.ExecuteScalar("SELECT IsDeleted FROM synFileStorage WHERE FileStorageId = @S", new SqlParam("S", storage)));
+            Assert.Empty(dao.GetFilesInfo(42, document, false).Rows);
         }
 
         [Fact]
