@@ -358,6 +358,7 @@ namespace SqlServerStandIn
             if (items.Any(it => t.Skip(it[0]).Take(it[1] - it[0]).Any(x => x.IsOp("*")) && it[1] - it[0] <= 3)) hints = null;
             var rs = Query(tr.Translate(t), tr, hints);
             if (hints != null) rs.Aliased = items.Select(it => it[1] - it[0] >= 3 && t[it[1] - 2].Is("AS") && t[it[1] - 1].IsName).ToList();
+            else if (items.Count == 1) rs.Aliased = rs.Names.Select(n => true).ToList(); // SELECT * / t.*: the source's column names, as they are
             Send(rs);
         }
 

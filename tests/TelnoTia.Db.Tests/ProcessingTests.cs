@@ -223,18 +223,21 @@ namespace TelnoTia.Db.Tests
         public void C13_GlobalSearch_RanksEntries()
         {
             var model = new Model(db.Session);
-            var project = AddEntity(model, "Project", e =>
-            {
-                AddColumn(e, "Code", "nvarchar", FieldKind.Attribute).SearchWeight = 2;
-                AddColumn(e, "ChangeDate", "datetime", FieldKind.Attribute);
-            });
-            project.Columns.Find("Name").SearchWeight = 1;
-            project.SearchWeight = 1;
-            project.Save();
             var other = AddEntity(model, "Other");
             other.Columns.Find("Name").SearchWeight = 1;
             other.SearchWeight = 5;
             other.Save();
+            var project = AddEntity(model, "Project", e =>
+            {
+                AddColumn(e, "Code", "nvarchar", FieldKind.Attribute).SearchWeight = 2;
+                AddColumn(e, "ChangeDate", "datetime", FieldKind.Attribute);
+                var client = AddColumn(e, "Client", "bigint", FieldKind.Attribute, other);
+                client.Title = "Регион клиента";
+                client.SearchWeight = 1;
+            });
+            project.Columns.Find("Name").SearchWeight = 1;
+            project.SearchWeight = 1;
+            project.Save();
             db.Session.ExecuteNonQuery("INSERT INTO Project (Name, Code, ChangeDate) VALUES (N'Bridge repair', N'BR-1', '2024-01-01');" +
                 "INSERT INTO Project (Name, Code, ChangeDate) VALUES (N'Bridge paint', N'P-2', '2024-02-01');" +
                 "INSERT INTO Project (Name, Code, ChangeDate) VALUES (N'Road', N'BRIDGE-3', '2024-03-01');" +
@@ -247,6 +250,10 @@ namespace TelnoTia.Db.Tests
                 search.Result.Select(r => r.Name + "|" + r.Code + "|" + r.Rank));
             Assert.Equal("Project title", search.Result[0].EntityTitle);
             Assert.Equal("BRIDGE-3", search.Result[0].Matches["Code"]);
+
+            db.Session.ExecuteNonQuery("INSERT INTO Other (Name) VALUES (N'Harbour'); UPDATE Project SET Client = @@identity WHERE Name = N'Tunnel'");
+            search.Search(new Model(db.Session), db.Session, "harbour");
+            Assert.Equal("Harbour", search.Result.Single(r => r.Name == "Tunnel").Matches["Регион клиента"]);
         }
 
         // ---------------- C18 ----------------
