@@ -226,6 +226,8 @@ namespace SqlServerStandIn
                 {
                     int a = r[0];
                     if (t[a].Is("IF")) a += 2;
+                    if (Scalar("SELECT 1 FROM pragma_foreign_key_list(@p0) WHERE \"from\" = @p1 COLLATE NOCASE", table, t[a].Text) != null) // as SQL Server: its constraint goes first
+                        throw new TsqlException(5074, "The object 'FK_" + table + "_" + t[a].Text + "' is dependent on column '" + t[a].Text + "'. ALTER TABLE DROP COLUMN " + t[a].Text + " failed because one or more objects access this column.");
                     Exec("ALTER TABLE " + Token.Quote(table) + " DROP COLUMN " + Token.Quote(t[a].Text));
                     Exec("DELETE FROM __identity WHERE tbl = @p0 AND col = @p1", table, t[a].Text);
                 }
@@ -293,12 +295,12 @@ namespace SqlServerStandIn
                     return "SELECT name, rowid AS object_id, rowid AS id, 1 AS schema_id, CASE type WHEN 'table' THEN 'U' WHEN 'view' THEN 'V' ELSE 'K' END AS type, CASE type WHEN 'table' THEN 'U' WHEN 'view' THEN 'V' ELSE 'K' END AS xtype, 0 AS parent_object_id FROM sqlite_master WHERE type IN ('table','view') AND " + UserTables
                         + " UNION ALL SELECT name, 1000000 + rowid, 1000000 + rowid, 1, type, type, 0 FROM __proc";
                 case "sys.columns": case "syscolumns":
-                    return "SELECT p.name AS name, m.rowid AS object_id, m.rowid AS id, p.cid + 1 AS column_id, p.cid + 1 AS colid, CASE WHEN p.\"notnull\" THEN 0 ELSE 1 END AS is_nullable, CASE WHEN p.pk AND p.type = 'INTEGER' THEN 1 ELSE 0 END AS is_identity FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type = 'table' AND " + UserTables.Replace("name", "m.name");
+                    return "SELECT p.name AS name, m.rowid AS object_id, m.rowid AS id, p.cid + 1 AS column_id, p.cid + 1 AS colid, CASE WHEN p.\"notnull\" THEN 0 ELSE 1 END AS is_nullable, CASE WHEN p.pk AND p.type = 'INTEGER' THEN 1 ELSE 0 END AS is_identity FROM sqlite_master m CROSS JOIN pragma_table_info(m.name) p WHERE m.type = 'table' AND " + UserTables.Replace("name", "m.name");
                 case "sys.default_constraints":
                     return "SELECT 'DF_' || m.name || '_' || p.name AS name, m.rowid AS parent_object_id, p.cid + 1 AS parent_column_id, p.dflt_value AS definition FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE p.dflt_value IS NOT NULL AND m.type = 'table' AND " + UserTables.Replace("name", "m.name");
                 case "sys.foreign_keys": case "sys.foreign_key_columns":
                     return "SELECT 'FK_' || m.name || '_' || f.\"from\" AS name, m.rowid * 1000 + f.id AS object_id, m.rowid * 1000 + f.id AS constraint_object_id, m.rowid AS parent_object_id, pc.cid + 1 AS parent_column_id, r.rowid AS referenced_object_id, rc.cid + 1 AS referenced_column_id "
-                        + "FROM sqlite_master m JOIN pragma_foreign_key_list(m.name) f JOIN pragma_table_info(m.name) pc ON pc.name = f.\"from\" JOIN sqlite_master r ON r.name = f.\"table\" COLLATE NOCASE JOIN pragma_table_info(r.name) rc ON rc.name = f.\"to\" COLLATE NOCASE OR (f.\"to\" IS NULL AND rc.pk = 1) "
+                        + "FROM sqlite_master m CROSS JOIN pragma_foreign_key_list(m.name) f CROSS JOIN pragma_table_info(m.name) pc ON pc.name = f.\"from\" CROSS JOIN sqlite_master r ON r.name = f.\"table\" COLLATE NOCASE CROSS JOIN pragma_table_info(r.name) rc ON rc.name = f.\"to\" COLLATE NOCASE OR (f.\"to\" IS NULL AND rc.pk = 1) "
                         + "WHERE m.type = 'table' AND " + UserTables.Replace("name", "m.name");
                 case "sys.schemas": return "SELECT 'dbo' AS name, 1 AS schema_id";
                 case "sys.database_files": return "SELECT 1 AS file_id, 'ROWS' AS type_desc, " + db + " AS name, file AS physical_name FROM pragma_database_list WHERE name = 'main'";

@@ -161,7 +161,8 @@ namespace TelnoTia.Db.Tests
             person.EntityTableName = "Employee";
             person.Columns.Find("Rank").Name = "Grade";
             AddColumn(person, "Hired", "datetime");
-            person.Columns.Find("Company").MarkDeleted();
+            Assert.Equal("Party", db.Session.GetColumnsInfo("Person")["Company"].ReferenceTableName);
+            person.Columns.Find("Company").MarkDeleted(); // its foreign key is dropped first (SQL Server refuses to drop a column a constraint uses)
             person.Columns.Find("Note").MarkDeleted();
             var changes = person.Changes;
             Assert.Equal(5, changes.Count);
