@@ -315,7 +315,8 @@ namespace SqlServerStandIn
                     return "SELECT " + db + " AS ROUTINE_CATALOG, 'dbo' AS ROUTINE_SCHEMA, name AS ROUTINE_NAME, name AS SPECIFIC_NAME, CASE type WHEN 'P' THEN 'PROCEDURE' ELSE 'FUNCTION' END AS ROUTINE_TYPE FROM __proc";
                 case "sys.databases": case "sysdatabases":
                     var names = server.DatabaseNames();
-                    return string.Join(" UNION ALL ", names.Select((d, k) => "SELECT '" + d.Replace("'", "''") + "' AS name, " + (k + 1) + " AS database_id, " + (k + 1) + " AS dbid, 0 AS is_trustworthy_on, x'01' AS sid, 0 AS state"));
+                    return string.Join(" UNION ALL ", names.Select((d, k) => new { d, k, info = server.DatabaseInfo(d) }).Select(x => "SELECT '" + x.d.Replace("'", "''") + "' AS name, " + (x.k + 1) + " AS database_id, "
+                        + (x.k + 1) + " AS dbid, " + x.info[1] + " AS is_trustworthy_on, '" + x.info[0].Replace("'", "''") + "' AS sid, 0 AS state")); // sid: the owner's login name (suser_sname(sid) gives it back)
                 default: return null;
             }
         }

@@ -53,7 +53,7 @@ namespace SqlServerStandIn
         readonly Dictionary<string, Dictionary<string, SqlType>> typeCache = new Dictionary<string, Dictionary<string, SqlType>>(StringComparer.OrdinalIgnoreCase);
 
         public string Database { get; private set; }
-        public string LoginDatabase;
+        public string LoginDatabase, Login = "sa";
         public ISink Sink;
         public int TranCount;
         public long TranId;
@@ -684,7 +684,7 @@ namespace SqlServerStandIn
             {
                 case "TABLE": CreateTable(t, tr); return;
                 case "INDEX": CreateIndex(t, tr); return;
-                case "DATABASE": server.CreateDatabase(t[k + 1].Text); return;
+                case "DATABASE": server.CreateDatabase(t[k + 1].Text, Login); return;
                 case "SYNONYM":
                     {
                         int i = k + 1; string name = ObjectName(t, ref i);
@@ -719,7 +719,9 @@ namespace SqlServerStandIn
                         Exec("CREATE VIEW " + Token.Quote(name) + " AS " + tr.Translate(t, Translator.Find(t, i, t.Count, "AS") + 1, t.Count));
                         return;
                     }
-                default: return; // DATABASE, AUTHORIZATION, ROLE, LOGIN, USER ...: nothing to do
+                case "DATABASE": if (t.Count > 5 && t[3].Is("SET") && t[4].Is("TRUSTWORTHY")) server.DatabaseInfo(t[2].Text, null, t[5].Is("ON") ? "1" : "0"); return;
+                case "AUTHORIZATION": if (t.Count > 7 && t[3].Is("DATABASE")) server.DatabaseInfo(t[5].Text, t[7].Text); return; // ON DATABASE::name TO login
+                default: return; // other DATABASE settings, AUTHORIZATION, ROLE, LOGIN, USER ...: nothing to do
             }
         }
 
@@ -785,7 +787,7 @@ namespace SqlServerStandIn
             if (disk < 0) return;
             string file = SqlType.ToText(Eval(t, disk + 2, disk + 3, tr)).Replace('\\', Path.DirectorySeparatorChar); // Windows paths of the code
             if (t[0].Is("BACKUP")) { Exec("PRAGMA wal_checkpoint(FULL)"); server.CopyDatabase(name, file, true); }
-            else server.CopyDatabase(name, file, false);
+            else { server.CopyDatabase(name, file, false); server.DatabaseInfo(name, Login, "0"); } // owned by who restores it, not trustworthy
         }
 
         // ---------------- database / SQLite plumbing ----------------

@@ -123,7 +123,7 @@ namespace SqlServerStandIn
             requestedPort = port;
             this.dataFolder = Path.GetFullPath(dataFolder);
             Directory.CreateDirectory(this.dataFolder);
-            if (DatabasePath("master") == null) CreateDatabase("master");
+            if (DatabasePath("master") == null) CreateDatabase("master", "sa");
         }
 
         public void Start()
@@ -171,13 +171,29 @@ namespace SqlServerStandIn
         internal List<string> DatabaseNames() =>
             Directory.GetFiles(dataFolder, "*.sqlite").Select(Path.GetFileNameWithoutExtension).OrderBy(n => n == "master" ? "" : n).ToList();
 
-        internal void CreateDatabase(string name)
+        internal void CreateDatabase(string name, string owner)
         {
             lock (dbLock)
             {
                 if (DatabasePath(name) != null) throw new TsqlException(1801, "Database '" + name + "' already exists. Choose a different database name.");
                 if (string.IsNullOrEmpty(name) || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) throw new TsqlException(102, "Incorrect syntax near '" + name + "'.", 15);
                 using (OpenSqlite(Path.Combine(dataFolder, name + ".sqlite"))) { }
+                DatabaseInfo(name, owner, "0");
+            }
+        }
+
+        /// <summary>A database's owner login and TRUSTWORTHY flag ("0"/"1"), kept in the file &lt;name&gt;.sqlite-info beside it
+        /// (sa and 0 when there is none); the values given are stored first.</summary>
+        internal string[] DatabaseInfo(string name, string owner = null, string trustworthy = null)
+        {
+            lock (dbLock)
+            {
+                var path = DatabasePath(name);
+                var info = path != null && File.Exists(path + "-info") ? File.ReadAllLines(path + "-info") : new[] { "sa", "0" };
+                if (owner == null && trustworthy == null) return info;
+                if (path == null) throw new TsqlException(5011, "User does not have permission to alter database '" + name + "', the database does not exist, or the database is not in a state that allows access checks.", 14);
+                File.WriteAllLines(path + "-info", info = new[] { owner ?? info[0], trustworthy ?? info[1] });
+                return info;
             }
         }
 
@@ -187,7 +203,7 @@ namespace SqlServerStandIn
             {
                 var path = DatabasePath(name);
                 if (path == null) return false;
-                foreach (var f in new[] { path, path + "-wal", path + "-shm", path + "-journal" }) if (File.Exists(f)) File.Delete(f);
+                foreach (var f in new[] { path, path + "-wal", path + "-shm", path + "-journal", path + "-info" }) if (File.Exists(f)) File.Delete(f);
                 return true;
             }
         }
@@ -359,7 +375,7 @@ namespace SqlServerStandIn
             Func<int, string> field = at => { int ib = BitConverter.ToUInt16(p, at), cch = BitConverter.ToUInt16(p, at + 2); return cch == 0 ? "" : Encoding.Unicode.GetString(p, ib, cch * 2); };
             string database = field(68);
             if (string.IsNullOrEmpty(database)) database = "master";
-            try { session = new Session(server, database) { Sink = this }; }
+            try { session = new Session(server, database) { Sink = this, Login = field(40) }; }
             catch (TsqlException)
             {
                 w.Message(true, 4060, "Cannot open database \"" + database + "\" requested by the login. The login failed.", 11, 1, "", 1);

@@ -333,7 +333,7 @@ namespace SqlServerStandIn
                 case "db_id": res = args.Count == 0 ? "1" : "(CASE WHEN " + A(0) + " IS NULL THEN NULL ELSE NULL END)"; break;
                 case "db_name": res = "'" + ctx.Database.Replace("'", "''") + "'"; stringy = true; break;
                 case "schema_name": res = "'dbo'"; stringy = true; break;
-                case "suser_sname": case "suser_name": case "user_name": case "system_user": case "current_user": res = "'sa'"; stringy = true; break;
+                case "suser_sname": case "suser_name": case "user_name": case "system_user": case "current_user": res = name == "suser_sname" && args.Count > 0 ? A(0) : "'sa'"; stringy = true; break;
                 case "host_name": res = "'localhost'"; stringy = true; break;
                 case "app_name": res = "''"; stringy = true; break;
                 case "error_message": res = "@__error_message"; Vars.Add(res); stringy = true; break;

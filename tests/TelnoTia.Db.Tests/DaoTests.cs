@@ -295,11 +295,15 @@ INSERT INTO GroupMember VALUES (9001, @A); INSERT INTO GroupAllowedView VALUES (
             var folder = Path.Combine(Path.GetTempPath(), "telnotia-area-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             var source = "A" + Guid.NewGuid().ToString("N");
-            new DbSession(SqlServer.ConnectionString(source)).CreateDatabase(DbSession.DbFeatures.All);
-            var master = new DbSession(SqlServer.ConnectionString("master"));
+            var creator = new SqlConnectionStringBuilder(SqlServer.ConnectionString(source)) { UserID = "creator" };
+            new DbSession(creator.ConnectionString).CreateDatabase(DbSession.DbFeatures.All);
+            creator.InitialCatalog = "master";
+            var master = new DbSession(creator.ConnectionString);
             master.Open();
             try
             {
+                Assert.Equal("0", master.DAO.GetThrustworty(source));
+                Assert.Equal("creator", master.DAO.GetSAState(source));
                 master.DAO.BackupAndDeleteDB(source, folder);
                 Assert.Equal(0, master.ExecuteDataTable("SELECT name FROM sys.databases WHERE name = @Name", new SqlParam("Name", source)).Rows.Count);
                 var backup = Assert.Single(Directory.GetFiles(folder, source + "_*.bak"));
@@ -319,7 +323,7 @@ INSERT INTO GroupMember VALUES (9001, @A); INSERT INTO GroupAllowedView VALUES (
                 Assert.Equal(0, session.ExecuteDataTable("SELECT * FROM synFileStorage").Rows.Count);
                 Assert.True(File.Exists(session.DAO.GetSQLServerPath()));
                 session.Close();
-                Assert.Equal("0", master.DAO.GetThrustworty(area));
+                Assert.Equal("1", master.DAO.GetThrustworty(area));
                 Assert.Equal("sa", master.DAO.GetSAState(area));
                 Assert.Equal("1", master.DAO.GetCLREnabled());
 
