@@ -15,6 +15,7 @@ namespace TelnoTia.Db
         public static string ThreadCultureString(string source)
         {
             if (source == null) return null;
+            if (Translations == null) return source;
             Dictionary<string, string> ltrans;
             Translations.TryGetValue(CurrentLanguage, out ltrans);
 
