@@ -154,12 +154,12 @@ namespace TelnoTia.Db.Web
             {
                 if (column.DataRef == null)
                 {
-                    return this.data.TryGetValue(column.Name, out result);
+                    return this.data == null || this.data.TryGetValue(column.Name, out result);
                 }
                 else
                 {
                     DynamicEntity p = new DynamicEntity(this.Model);
-                    p.Load(this.Session, column.DataRef, this.data[column.Name]);
+                    p.Load(this.Session, column.DataRef, this.data?[column.Name]);
                     result = p;
                     return true;
                 }
@@ -171,12 +171,12 @@ namespace TelnoTia.Db.Web
             {
                 if (column.DataRef == null)
                 {
-                    return this.data.TryGetValue(column.Name, out result);
+                    return this.data == null || this.data.TryGetValue(column.Name, out result);
                 }
                 else
                 {
                     DynamicEntity p = new DynamicEntity(this.Model);
-                    p.Load(this.Session, column.DataRef, this.data[column.Name]);
+                    p.Load(this.Session, column.DataRef, this.data?[column.Name]);
                     result = p;
                     return true;
                 }

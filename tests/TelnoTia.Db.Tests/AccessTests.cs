@@ -164,6 +164,11 @@ namespace TelnoTia.Db.Tests
             Assert.False(access.GetUserAccess(db.Session, anna, 1L)["field" + budget].IsVisible);
             LocalProfile.DeleteLocalProfile(db.Session, project, 1, AccessItemType.Field, budget);
             Assert.True(access.GetUserAccess(db.Session, anna, 1L)["field" + budget].IsVisible);
+
+            var reviewed = new ElementAccess("field") { ReviewCycleId = 3 };
+            reviewed.Reviewers.Add(new ElementAccess.ReviewerInfo { Id = anna.Id, Name = "anna10", Type = "user" });
+            Assert.Equal(new[] { anna.Id }, reviewed.ApplyLocalProfile(LocalProfileValue.Required).Reviewers.Select(r => r.Id));
+            Assert.Empty(reviewed.ApplyLocalProfile(LocalProfileValue.Hide).Reviewers);
             session.Close();
         }
 

@@ -289,6 +289,15 @@ namespace TelnoTia.Db.Tests
             Assert.True(boss.IndexOf("<section>") < boss.IndexOf("<p>mine</p>"));
             Assert.Contains("<p>secret</p>", boss);
             Assert.DoesNotContain("hidden", boss);
+
+            var side = db.Run((s, c) => // a second placeholder before the one the page fills stays
+            {
+                var page = new Model(s).Pages.Find("Reports");
+                page.MasterPage.Elements.First(e => e.Content == "<title>Master</title>").Content += "<taldenia:Content ContentPlaceHolderId='side'>side</taldenia:Content>";
+                return new PageBuilder(page, s, User.Get(s, "jdoe")).Render();
+            }, "ru-RU");
+            Assert.Contains("ContentPlaceHolderId='side'>side</taldenia:Content>", side);
+            Assert.Contains("<main>", side);
         }
     }
 }

@@ -61,6 +61,8 @@ namespace TelnoTia.Db.Web
 			{
 				using (DataTable realDataTable = session.DAO.GetColumnData (inheritanceColumn, id))
 				{
+					if (realDataTable.Rows.Count == 0)
+						return null;
 					Guid realEntityId = DbUtility.DbToGuid(realDataTable.Rows[0][inheritanceColumn.Name]);
 					entity = entity.Model.Entities.Single(i => i.Id == realEntityId);
 				}

@@ -131,7 +131,7 @@ namespace TelnoTia.Db.Web.Access
 
         public ElementAccess ApplyLocalProfile(LocalProfileValue localProfileValue)
         {
-            return new ElementAccess(this.ItemType)
+            var result = new ElementAccess(this.ItemType)
             {
                 IsVisible = this.IsVisible && !(localProfileValue == LocalProfileValue.Hide),
                 IsReadonly = this.IsReadonly && !(localProfileValue == LocalProfileValue.Hide),
@@ -145,6 +145,9 @@ namespace TelnoTia.Db.Web.Access
                 ReviewCycleName = localProfileValue == LocalProfileValue.Hide ? String.Empty : this.ReviewCycleName,
                 ReviewCycleIsGrouping = localProfileValue == LocalProfileValue.Hide ? false : this.ReviewCycleIsGrouping
             };
+            if (localProfileValue != LocalProfileValue.Hide)
+                result.Reviewers.AddRange(this.Reviewers);
+            return result;
         }
    }     
 }

@@ -65,9 +65,9 @@ namespace TelnoTia.Db.Web
                 string mpContent = MasterPageBuilder.Render();
                 string mpPartial = InnerRender();
 
-                string pattern = "<taldenia:Content(.)*ContentPlaceHolderId=[\"']" + page.PlaceholderName + "[\"'](.)*?>(.)*?<\\/taldenia:Content>";
+                string pattern = "<taldenia:Content[^>]*ContentPlaceHolderId=[\"']" + page.PlaceholderName + "[\"'](.)*?>(.)*?<\\/taldenia:Content>";
 
-                result = Regex.Replace(mpContent, pattern, mpPartial, RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                result = Regex.Replace(mpContent, pattern, m => mpPartial, RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 return ReSetTitle(result);
             }
             else
@@ -106,7 +106,7 @@ namespace TelnoTia.Db.Web
         {
             string pattern = "<title>(.)*?<\\/title>";
 
-            return Regex.Replace(text, pattern, "<title>" + MultiLanguageUtils.TryThreadCultureString(page.Title) + "</title>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            return Regex.Replace(text, pattern, m => "<title>" + MultiLanguageUtils.TryThreadCultureString(page.Title) + "</title>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         }
 
         private void RenderElement(PageElement pageElement)

@@ -318,6 +318,7 @@ namespace TelnoTia.Db.Web
                 {
                     DbLog.WriteError(Session, User.Name, "FormBuilder", exc.Message + Environment.NewLine + (exc.InnerException == null ? string.Empty : exc.InnerException.Message + Environment.NewLine + exc.InnerException.StackTrace) + Environment.NewLine + AppDomain.CurrentDomain.BaseDirectory);
                     exc.Data["IsDbSaved"] = true;
+                    throw;
                 }
             }
             WriteEndTag("div");

@@ -73,7 +73,7 @@ namespace TelnoTia.Db.Web
         {
             if (IsCloud)
             {
-                if (areas == null)
+                if (areaByHost == null)
                 {
                     RefreshAreaList();
                 }

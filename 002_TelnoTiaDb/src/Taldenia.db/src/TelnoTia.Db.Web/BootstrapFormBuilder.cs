@@ -542,7 +542,7 @@ namespace TelnoTia.Db.Web
                 WriteInput("text", element.Name, attrs);
                 Bindings.Add(new FieldBinding("time", element, controlGroupName, element.FieldName, null));
             }
-            if (element.DataTypeKind == DataTypeKind.Time || element.DataTypeKind == DataTypeKind.DateTime)
+            else if (element.DataTypeKind == DataTypeKind.DateTime)
             {
                 var attrs = GetInputAttributes(element, new KeyValuePair<string, string>("data-datepicker", "datepicker"));
                 WriteInput("text", element.Name, attrs);
