@@ -73,7 +73,7 @@ namespace TelnoTia.Db.Tests
         {
             var model = new Model(db.Session);
             var project = AddEntity(model, "Project19", "Manager", "Member");
-            var orgUnitEntity = AddEntity(model, "OrgUnit", "Head");
+            var orgUnitEntity = AddEntity(model, "OrgUnit", "Head", "Deputy");
             var manager = project.Roles.Find("Manager", false);
             var member = project.Roles.Find("Member", false);
 
@@ -106,6 +106,18 @@ namespace TelnoTia.Db.Tests
             Assert.Empty(anna.GetActivityRoles(db.Session, project, 2L));
             Assert.Equal(new[] { "anna19" }, User.GetRoleAcivitysUser(db.Session, manager, project, 1L).Select(u => u.Account));
             Assert.Equal(new[] { "boris19", "carl19", "Group19", "Unit19" }, User.GetRoleAcivitysUser(db.Session, member, project, 1L).Select(u => u.Account).OrderBy(a => a));
+            // on 3, the role goes to Unit19c, in which Sub19 is deputy; Sub19's parent Top19 is headed by dora, and Head impersonates hierarchically
+            var dora = AddUser("dora19");
+            var top = AddAccount("OrgUnit", "Top19");
+            var sub = AddAccount("OrgUnit", "Sub19");
+            var unit3 = AddAccount("OrgUnit", "Unit19c");
+            db.Session.ExecuteNonQuery("UPDATE OrgUnit SET ParentId = @P WHERE OrgUnitId = @U", new SqlParam("P", top), new SqlParam("U", sub));
+            db.Session.ExecuteNonQuery("INSERT INTO ImpersonateRole (EntityId, OrgUnitRoleId, IsHierarchical) VALUES (@E, @R, 1)", new SqlParam("E", project.Id), new SqlParam("R", orgUnitEntity.Roles[0].Id));
+            db.Session.DAO.InsertRoleData(orgUnitEntity.Id, unit3, sub, orgUnitEntity.Roles[1].Id);
+            db.Session.DAO.InsertRoleData(orgUnitEntity.Id, top, dora.Id, orgUnitEntity.Roles[0].Id);
+            db.Session.DAO.InsertRoleData(project.Id, 3L, unit3, member.Id);
+            Assert.Equal(new[] { member.Id }, dora.GetActivityRoles(db.Session, project, 3L).Select(r => r.Id));
+            Assert.Equal(new[] { "dora19", "Sub19", "Unit19c" }, User.GetRoleAcivitysUser(db.Session, member, project, 3L).Select(u => u.Account).OrderBy(a => a));
         }
 
         [Fact]

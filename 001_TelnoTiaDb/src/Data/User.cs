@@ -148,7 +148,7 @@ FROM Account a LEFT JOIN [User] u ON a.AccountId = u.UserId
 WHERE a.AccountId in (SELECT ra.AccountId
                       FROM RoleAssignment ra
                       WHERE ra.EntityId = @EntityId AND ra.DataId = @DataId AND ra.RoleId = @RoleId)
-  or a.AccountId in (SELECT fndRa.AccountId
+  or a.AccountId in (SELECT a.AccountId
                       FROM RoleAssignment ra
                         inner join RoleAssignment fndRA on fndRA.DataId = ra.AccountId and fndRA.EntityId = @orgUnitEntityId 
                         left join OrgUnit ou on fndRA.AccountId = ou.OrgUnitId  
