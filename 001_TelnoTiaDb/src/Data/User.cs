@@ -62,13 +62,14 @@ namespace TelnoTia.Db.Data
 				using (var dt = session.ExecuteDataTable(@"SELECT a.AccountId, a.Account, a.Name, a.EMail, a.Enabled, u.IsFunctionalAdministrator, u.IsBoss, u.IsReceiveMail, u.FullName
 					FROM Account a INNER JOIN [User] u ON a.AccountId = u.UserId"))
 				{
-					_allUsers = new List<User>();
+					var allUsers = new List<User>();
 					foreach (System.Data.DataRow r in dt.Rows)
 					{
 						var user = new User();
 						user.LoadFromDataRow(r);
-						_allUsers.Add(user);
+						allUsers.Add(user);
 					}
+					_allUsers = allUsers;
 				}
 			}
 			return _allUsers;
