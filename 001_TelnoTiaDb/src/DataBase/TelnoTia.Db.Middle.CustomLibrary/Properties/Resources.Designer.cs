@@ -13,6 +13,7 @@ namespace TelnoTia.Db.Properties {
         
         private static global::System.Resources.ResourceManager resourceMan;
         
+        [global::System.ThreadStaticAttribute()]
         private static global::System.Globalization.CultureInfo resourceCulture;
         
         [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
