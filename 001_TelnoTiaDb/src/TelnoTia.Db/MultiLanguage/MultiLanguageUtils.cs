@@ -258,7 +258,7 @@ namespace TelnoTia.Db
 
             // system try first header
             if (userLangs != null && userLangs.Length > 0 && !String.IsNullOrEmpty(userLangs[0]))
-                return System.Globalization.CultureInfo.CreateSpecificCulture(userLangs[0]);
+                return System.Globalization.CultureInfo.CreateSpecificCulture(userLangs[0].Split(';')[0]);
 
             HttpCookie lang = context.Request.Cookies["MAPLang"];
 
