@@ -172,7 +172,7 @@ namespace TelnoTia.Db.Processing {
                 if ((Parameter != null) && (Parameter.Entity == null)) {
                     return this.Value;
                 }
-                if ((_valueDisplay == null) && (Session != null) && (ItemId != 0) && (Parameter != null) && (Parameter.Entity != null)) {
+                if ((_valueDisplay == null) && (Session != null) && (Parameter != null) && (Parameter.Entity != null) && (ItemId != 0)) {
                     try {
                         Model.Entity entity = Parameter.Entity;
                         string query = "SELECT " + "[" + entity.EntityDisplayFieldName + "] FROM " + entity.EntityQualifiedTableName + " WHERE [" + entity.EntityIdFieldName + "] = " + ItemId;

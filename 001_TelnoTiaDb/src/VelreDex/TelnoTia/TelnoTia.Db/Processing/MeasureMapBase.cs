@@ -135,7 +135,7 @@ namespace TelnoTia.Db.Processing {
                     case MeasureBindingStyle.Expression: return DbUtility.DbToString(this["Formula"]);
                     case MeasureBindingStyle.Empty: return "-1";
                     case MeasureBindingStyle.Parameter: {
-                        if (String.IsNullOrEmpty(DbUtility.DbToString(this["Formula"]))) {
+                        if (String.IsNullOrEmpty(DbUtility.DbToString(this["Formula"])) && (this.Column != null)) {
                             return "@" + this.Column.Name;
                         } else {
                             return DbUtility.DbToString(this["Formula"]);
