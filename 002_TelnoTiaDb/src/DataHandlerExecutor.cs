@@ -14,7 +14,7 @@ namespace TelnoTia.Db.Web
     public class DataHandlerExecutor
     {
         public static int SourceOffset = 19;
-        private static Dictionary<string, Type> dynamicRunners = new Dictionary<string, Type>();
+        private static System.Collections.Concurrent.ConcurrentDictionary<string, Type> dynamicRunners = new System.Collections.Concurrent.ConcurrentDictionary<string, Type>();
         private static object lockObject = new object();
 
         public static void ExecuteHandlers(DbSession session, Entity entity, IDictionary<string, object> beforeData, IDictionary<string, object> afterData)
@@ -71,6 +71,11 @@ namespace TelnoTia.Db.Web
                                 }
                             }
 
+                            if (!found)
+                            {
+                                continue;
+                            }
+
                             var beforeData = JsonHelper.Deserialize(dr["BeforeState"].DbToString());
                             var afterData = JsonHelper.Deserialize(dr["AfterState"].DbToString());
 
@@ -117,7 +122,7 @@ namespace TelnoTia.Db.Web
                             {
                                 result.Add(key);
                             }
-                            else if(beforeValue.GetType().IsPrimitive || beforeValue is string || beforeValue is Guid || beforeValue is DBNull || beforeValue is DateTime)
+                            else if(beforeValue.GetType().IsPrimitive || beforeValue is string || beforeValue is Guid || beforeValue is DBNull || beforeValue is DateTime || beforeValue is decimal)
                             {
                                 if(!beforeValue.Equals(afterValue))
                                 {
@@ -244,8 +249,8 @@ namespace TelnoTia.Db.Web
                     }
 
                     DbLog.WriteError(session, "system", "DataHandlerExecutor.Execute", err);
-                    return null; //Mark as ToDo
                 }
+                return null; //Mark as ToDo
             }
             sw.Stop();
 

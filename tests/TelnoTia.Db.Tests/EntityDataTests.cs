@@ -243,10 +243,12 @@ DbLog.WriteInformation(context.Session, ""handler"", ""LogTitle"", (string)conte
 
             Func<string, DataTable> calls = title => Rows("SELECT State FROM DataHandlerCall WHERE AfterState LIKE @Id", "%\"" + title + "\"%");
             Assert.Equal(1, calls("Срочное").Rows[0][0]);
+            db.Session.DAO.InsertDataHandlerCall(Guid.NewGuid(), "{}", "{}"); // a call whose handler was deleted is left to do
             DataHandlerExecutor.ExecuteDefferedHandlers(db.ConnectionString);
             Assert.All(calls("Срочное").Select(), r => Assert.Equal(2, r[0]));
             Assert.Equal(1, calls("сбой").Rows[0][0]);
             Assert.NotEmpty(Rows("SELECT * FROM EventLog WHERE Source = 'LogTitle' AND Description = N'Срочное'", null).Rows);
+            Assert.Empty(DataHandlerExecutor.DeltaData(new Dictionary<string, object> { { "Cost", 1.5m } }, new Dictionary<string, object> { { "Cost", 1.5m } }));
         }
 
         [Fact]

@@ -238,6 +238,14 @@ namespace TelnoTia.Db.Tests
             db.Session.ExecuteNonQuery("delete from MailQueue");
             db.Save("Meeting", id, new Dictionary<string, object> { { "Duration", 3L } });
             Assert.Empty(Queue());
+
+            // a caller with no data at hand: the rules still see IsNew, and no subject or place is taken from the data
+            var entity = db.Model.Entities.Find("Meeting");
+            var changes = new EntityHelper.ChangeInfoList();
+            foreach (var field in new[] { "Name", "DateAndTime" })
+                changes.AddField(entity.Columns.First(c => c.Name == field)).NewValue = "new";
+            RuleChecker.ProcessChanges(db.Session, entity, id, changes, new TelsarioUserContext("ann", "ann", db.User("ann"), db.User("ann")), null, false);
+            Assert.Equal(new[] { 1, 1, 1, 2 }, Queue().Select(r => r.Type).OrderBy(t => t));
         }
 
         void Enqueue(string to, string subject, string body, bool aggregate = false, string note = "")
@@ -280,6 +288,8 @@ namespace TelnoTia.Db.Tests
             MailSender.ProcessMail(db.Model, "127.0.0.1", 25, "robot@example.test", "secret");
 
             Assert.All(Queue(), r => Assert.Equal(MailQueueStatus.Sent, r.Status));
+            // the Exchange manager lets its own server's certificate through, not every other one of the process
+            Assert.False(System.Net.ServicePointManager.ServerCertificateValidationCallback(null, null, null, System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors));
             var guid = db.Session.ExecuteScalar("select MeetingGUID from Meeting where MeetingId = @Id", new SqlParam("Id", id)).ToString();
             var mailbox = EWSClient.GetEWSClient(db.Mailbox, "", "", "");
             var appointment = mailbox.FetchAppointment(guid);

@@ -12,12 +12,13 @@ namespace TelnoTia.Db.Web
         public static void ProcessChanges(DbSession session, Meta.Model.Entity entity, object id, EntityHelper.ChangeInfoList changes, ITelsarioUserContext userContext, IDictionary<string, object> data, Boolean isNew)
         {
             List<string> listForwardTo;
-            if (data != null)
+            if (data == null)
             {
-                data["IsNew"] = isNew;
-
-                data["ChangedFields"] = String.Join(",", changes.Select(ch => ch.ElementIdentifier).ToArray() );
+                data = new Dictionary<string, object>();
             }
+            data["IsNew"] = isNew;
+
+            data["ChangedFields"] = String.Join(",", changes.Select(ch => ch.ElementIdentifier).ToArray() );
 
             Meta.Model model = entity.Model;
             Dictionary<Meta.Model.Role, List<User>> dictUsers = new Dictionary<Meta.Model.Role, List<User>>();

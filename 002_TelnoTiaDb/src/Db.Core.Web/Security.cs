@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Diagnostics;
+using System.Linq;
 using System.Web.Security;
 using System.Web;
 using System.Security.Authentication;
@@ -73,8 +74,8 @@ namespace TelnoTia.Db.Web
           }
 
           // Compare the DB stored value to the password  
-          // supplied by the user  
-          return (String.Compare(sDBValue, password, false) == 0);
+          // supplied by the user in a time that does not depend on where they differ
+          return sDBValue.Length == password.Length && sDBValue.Zip(password, (a, b) => a ^ b).Aggregate(0, (x, y) => x | y) == 0;
       }
 
       private static Boolean CheckPasswordHashCompare(String userName, String password)

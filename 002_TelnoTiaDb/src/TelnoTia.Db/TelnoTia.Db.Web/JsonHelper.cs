@@ -59,7 +59,7 @@ namespace TelnoTia.Db.Web
                 {
                     hashtable = Deserialize(jsonText);
                 }
-                catch (Exception ex) {
+                catch (Exception ex) when (context.Request.Form.Count > 0) {
                     jsonText = HttpUtility.UrlDecode(context.Request.Form.ToString());
                     hashtable = Deserialize(jsonText);
                 }

@@ -80,8 +80,8 @@ namespace TelnoTia.Db.Web
             var from = string.IsNullOrEmpty(From) ? ((NetworkCredential)client.Credentials).UserName : From;
 
             LastAttempt = DateTime.Now;
-            var message = new MailMessage(from, To) { IsBodyHtml = true, Subject = Subject, Body = Body, SubjectEncoding = System.Text.Encoding.UTF8, BodyEncoding = System.Text.Encoding.UTF8 };
-            client.Send(message);
+            using (var message = new MailMessage(from, To) { IsBodyHtml = true, Subject = Subject, Body = Body, SubjectEncoding = System.Text.Encoding.UTF8, BodyEncoding = System.Text.Encoding.UTF8 })
+                client.Send(message);
         }
 
         public void ProcessMeeting(TelnoTia.Db.Meta.Model model)

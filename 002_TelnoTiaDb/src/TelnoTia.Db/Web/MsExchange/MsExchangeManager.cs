@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Net.Security;
 using System.Text;
 using Aspose.Email;
 using Aspose.Email.Clients.Exchange.WebService;
@@ -22,8 +23,9 @@ namespace TelnoTia.Db.Web.MsExchange
         {
             Mapping.MsExchangeProfile.Register();
 
-            //настраиваем глобальный колбэк на проверку валидности серт, т.к. наш не валиден
-            ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, errors) => true;
+            //настраиваем глобальный колбэк на проверку валидности серт, т.к. наш не валиден: без проверки пропускаем только сервер Exchange
+            ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, errors) => errors == SslPolicyErrors.None ||
+                sender is HttpWebRequest request && request.RequestUri.Host == new Uri(Settings.Default.MsExchangeServiceURL).Host;
 
             //читаем настройки подключения
             string globalurl= Settings.Default.MsExchangeServiceURL;
