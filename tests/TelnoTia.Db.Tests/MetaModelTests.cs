@@ -53,6 +53,7 @@ namespace TelnoTia.Db.Tests
             order.Save();
             Assert.True(role.Id > 0);
             order.CustomProperties.Add("Color", 5);
+            order.CustomProperties.Add("Note", null);
             order.Save();
             var association = customer.Associations.AddNew();
             association.Name = "Orders";
@@ -111,10 +112,12 @@ namespace TelnoTia.Db.Tests
             Assert.True(handler2.IsEnabled);
             Assert.Equal("return;", handler2.Script);
             Assert.Equal(5, order2.CustomProperties["Color"].Value);
+            Assert.Null(order2.CustomProperties["Note"].Value);
             Assert.Equal(Tier.Server, reloaded.RuleTypes["Checks"].AllowedTiers);
             var rule2 = reloaded.RuleTypes["MailRules"].Rules.Find("BigOrder");
             Assert.Equal("1000", rule2.Expressions.Find("Amount").Value);
             var mail2 = reloaded.MailSettings.Find("OrderMail");
+            mail2.Save(); // its role and rule links are kept though its lists were not read before
             Assert.Same(order2, mail2.Entity);
             Assert.Equal(role.Id, mail2.RolesTo.Single().Id);
             Assert.Same(rule2, mail2.Rules.Single());
@@ -129,9 +132,18 @@ namespace TelnoTia.Db.Tests
             start.Name = "Start";
             start.Elements.AddNew().View = view;
             start.Elements.AddNew().Name = "Footer";
+            start.Elements.Last().PicklistNameField = "Name";
             start.Save();
             view.Delete();
             Assert.Equal(new[] { "Footer" }, db.LoadModel().Pages.Find("Start").Elements.Select(e => e.Name));
+            Assert.Equal("Name", db.LoadModel().Pages.Find("Start").Elements.Single().PicklistNameField);
+
+            // a form without an entity is deleted
+            var blank = model.Forms.AddNew();
+            blank.Name = "Blank";
+            blank.Save();
+            blank.Delete();
+            Assert.Null(db.LoadModel().Forms.Find("Blank"));
 
             order.Delete();
             var after = db.LoadModel();

@@ -53,6 +53,7 @@ namespace TelnoTia.Db.Tests
             Assert.Equal(8, reloaded.DataTypes.Count);
             Assert.Contains(reloaded.DataTypes.Cast<DataType>(), t => t.SqlTypeName == "uniqueidentifier" && t.ClrTypeName == "Guid");
             Assert.Empty(reloaded.Entities);
+            Assert.Empty(reloaded.DataHandlers);
             Assert.Empty(reloaded.Views);
             Assert.Empty(reloaded.Forms);
             Assert.Empty(reloaded.Pages);

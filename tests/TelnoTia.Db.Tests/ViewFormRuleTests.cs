@@ -187,7 +187,11 @@ INSERT INTO Person (PartyId, Status, DeptId, MentorId) VALUES (1, 'A', 2, NULL),
             action.TrueScript = "UPDATE Person SET Status = 'B' WHERE PartyId = @PartyId";
             handler.Bind("change", status);
             handler.Bind("save").Parent = form.Elements.Find("MentorId", true);
+            Assert.Empty(form.Events);
             form.Save();
+            Assert.Same(handler, status.Events.Single().Handler);
+            form.Events.AddNew().Event = "open"; // no handler yet
+            Assert.Equal(2, handler.GetBindings().Count);
 
             var loaded = db.LoadModel().Forms.Find(form.Name);
             Assert.Equal(new[] { "tabs" }, loaded.Elements.Select(e => e.Name));

@@ -81,12 +81,12 @@ namespace TelnoTia.Db.Meta
             {
                 bool changed = false;
 
-                if (Entity.EditForm != null && Entity.EditForm.Id == base.Id)
+                if (Entity != null && Entity.EditForm != null && Entity.EditForm.Id == base.Id)
                 {
                     Entity.EditForm = null;
                     changed = true;
                 }
-                if (Entity.ViewForm != null && Entity.ViewForm.Id == base.Id)
+                if (Entity != null && Entity.ViewForm != null && Entity.ViewForm.Id == base.Id)
                 {
                     Entity.ViewForm = null;
                     changed = true;

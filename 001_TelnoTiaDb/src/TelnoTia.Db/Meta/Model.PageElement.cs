@@ -104,6 +104,8 @@ namespace TelnoTia.Db.Meta {
 				Values.Add("PicklistSource", SqlDbType.Int, false, null);
 				Values.Add("PicklistQuery", SqlDbType.NVarChar, false, null);
 				Values.Add("PicklistViewId", SqlDbType.UniqueIdentifier, false, null);
+				Values.Add("PicklistValueField", SqlDbType.NVarChar, false, null);
+				Values.Add("PicklistNameField", SqlDbType.NVarChar, false, null);
 				Values.Add("IsTypical", SqlDbType.Bit, false, null);
 				Values.Add("TypicalElementId", SqlDbType.UniqueIdentifier, false, null);
 				Values.Add("IsVisible", SqlDbType.Bit, false, null);
@@ -400,7 +402,7 @@ namespace TelnoTia.Db.Meta {
 						return view.Select(session, context);
 					}
 				} else if (PicklistSource == PicklistSource.Query || (int)PicklistSource == 0) {
-					if (!string.IsNullOrEmpty(PicklistQuery) && PicklistViewId != Guid.Empty) {
+					if (!string.IsNullOrEmpty(PicklistQuery) && PicklistView != null) {
 						sql = PicklistQuery;
 						string baseQuery = PicklistView.Query;
 						int F = baseQuery.IndexOf("order by", StringComparison.InvariantCultureIgnoreCase);

@@ -152,6 +152,7 @@ namespace TelnoTia.Db.Meta
                 if (_views != null) _views.Refresh(Session);
                 if (_forms != null) _forms.Refresh(Session);
                 if (_pages != null) _pages.Refresh(Session);
+                if (_typicalPageElements != null) _typicalPageElements.Refresh(Session);
                 if (_mailSettings != null) _mailSettings.Refresh(Session);
                 if (_dataHandlers != null) _dataHandlers.RefreshAll(Session);
                 if (SupportsCalculations)
@@ -651,6 +652,8 @@ namespace TelnoTia.Db.Meta
                 if (_dataHandlers == null)
                 {
                     CheckInitialized();
+                    if (Entities.Count == 0)
+                        return new DataHandlerCollection(null);
                     _dataHandlers = new DataHandlerCollection(Entities[0]);
                     _dataHandlers.RefreshAll(Session);
                 }

@@ -186,17 +186,20 @@ namespace TelnoTia.Db.Meta
 			protected override void OnSaved()
 			{
 				base.OnSaved();
+				List<Rule> rules = Rules;
+				List<Role> rolesFrom = RolesFrom;
+				List<Role> rolesTo = RolesTo;
 				Session.ExecuteNonQuery("delete from MailRuleLink WHERE MailSettingId = @MailSettingId", new SqlParam("MailSettingId", Id));
-				foreach (Rule i in Rules)
+				foreach (Rule i in rules)
 				{
 					Session.ExecuteNonQuery("insert into MailRuleLink (MailSettingId, RuleId) values(@MailSettingId, @RuleId)", new SqlParam("MailSettingId", Id), new SqlParam("RuleId", i.Id));
 				}
 				Session.ExecuteNonQuery("delete from MailSettingsRole WHERE MailSettingId = @MailSettingId", new SqlParam("MailSettingId", Id));
-				foreach (Role roleFrom in RolesFrom)
+				foreach (Role roleFrom in rolesFrom)
 				{
 					Session.ExecuteNonQuery("insert into MailSettingsRole (MailSettingId, RoleId, Direction) values(@MailSettingId, @RoleId, 0)", new SqlParam("MailSettingId", Id), new SqlParam("RoleId", roleFrom.Id));
 				}
-				foreach (Role tro in RolesTo)
+				foreach (Role tro in rolesTo)
 				{
 					Session.ExecuteNonQuery("insert into MailSettingsRole (MailSettingId, RoleId, Direction) values(@MailSettingId, @RoleId, 1)", new SqlParam("MailSettingId", Id), new SqlParam("RoleId", tro.Id));
 				}

@@ -514,6 +514,10 @@ namespace TelnoTia.Db.Meta
 						{
 							_parent.Events.Remove(this);
 						}
+						else
+						{
+							Form.Events.Remove(this);
+						}
 					}
 					_parent = value;
 					if (IsInitialized)
@@ -777,7 +781,7 @@ namespace TelnoTia.Db.Meta
 				List<FormEventBinding> list = new List<FormEventBinding>();
 				foreach (FormEventBinding binding in Form.Events)
 				{
-					if ((Guid)binding["FormHandlerId"] == Id)
+					if (Id.Equals(binding.HandlerId))
 					{
 						list.Add(binding);
 					}
@@ -786,7 +790,7 @@ namespace TelnoTia.Db.Meta
 				{
 					foreach (FormEventBinding binding in element.Events)
 					{
-						if ((Guid)binding["FormHandlerId"] == Id)
+						if (Id.Equals(binding.HandlerId))
 						{
 							list.Add(binding);
 						}

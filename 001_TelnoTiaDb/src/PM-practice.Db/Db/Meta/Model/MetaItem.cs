@@ -225,7 +225,7 @@ namespace TelnoTia.Db.Meta
                             CustomProperty item = new CustomProperty();
                             item.Name = name;
                             item.Type = type;
-                            item.Value = Convert.ChangeType(value, type);
+                            item.Value = type == null ? row[1] : Convert.ChangeType(value, type);
                             Add(item);
                         }
                     }
@@ -268,8 +268,8 @@ namespace TelnoTia.Db.Meta
                         foreach (CustomProperty item in this)
                         {
                             cmd.Parameters["Name"].Value = item.Name;
-                            cmd.Parameters["TypeName"].Value = item.Type.FullName;
-                            cmd.Parameters["Value"].Value = item.Value;
+                            cmd.Parameters["TypeName"].Value = item.Type == null ? (object)DBNull.Value : item.Type.FullName;
+                            cmd.Parameters["Value"].Value = item.Value ?? DBNull.Value;
                             if (session != null && session.Active)
                                 cmd.ExecuteNonQuery();
                             resultScript += Environment.NewLine + DbUtility.ConvertCommandToText(cmd);
