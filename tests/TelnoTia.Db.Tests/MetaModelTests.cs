@@ -120,6 +120,11 @@ namespace TelnoTia.Db.Tests
             Assert.Same(rule2, mail2.Rules.Single());
             Assert.Equal("SELECT * FROM [Order]", reloaded.DataSets["Orders"].Query);
             Assert.Equal("var x = 1;", reloaded.JSLibraries.Find("lib").Script);
+            var other = db.OpenSession();
+            other.BeginTransaction();
+            library.Delete(other);
+            other.Rollback();
+            Assert.NotNull(db.LoadModel().JSLibraries.Find("lib"));
 
             // a view that a page element shows is deleted with that element
             var view = model.Views.AddNew();
@@ -133,7 +138,12 @@ namespace TelnoTia.Db.Tests
             view.Delete();
             Assert.Equal(new[] { "Footer" }, db.LoadModel().Pages.Find("Start").Elements.Select(e => e.Name));
 
-            order.Delete();
+            var unsaved = order.Roles.AddNew();
+            var dropped = order.Roles.AddNew();
+            Assert.NotEqual(unsaved, dropped);
+            dropped.MarkDeleted();
+            Assert.Same(unsaved, order.Roles.Last());
+            order.Delete(); // the unsaved role goes with it
             var after = db.LoadModel();
             Assert.Null(after.Entities.Find("Order"));
             Assert.Equal(0, (int)after.Session.ExecuteScalar("SELECT COUNT(*) FROM MetaField WHERE EntityId = @Id", new SqlParam("Id", order.Id)));
@@ -195,7 +205,7 @@ namespace TelnoTia.Db.Tests
             Assert.True(db.Session.GetColumnsInfo("Employee").Contains("Level"));
             Assert.True(person.GetColumnSyncList().Single(s => s.ColumnName == "Code").AreEquals);
 
-            db.Session.ExecuteNonQuery("CREATE TABLE [Legacy] ([LegacyId] bigint IDENTITY(1,1) NOT NULL PRIMARY KEY, [Title] nvarchar(100) NULL, [PartyId] bigint NULL REFERENCES [Party])");
+            db.Session.ExecuteNonQuery("CREATE TABLE [Legacy] ([LegacyId] bigint IDENTITY(1,1) NOT NULL PRIMARY KEY, [Title] nvarchar(100) NULL, [PartyId] bigint NULL REFERENCES [Party], [Memo] varchar(max) NULL)");
             var legacy = model.Entities.AddNew();
             legacy.Name = legacy.EntityTableName = "Legacy";
             legacy.Reverse(false, false);
@@ -207,6 +217,8 @@ namespace TelnoTia.Db.Tests
             Assert.Equal("Title", legacy2.EntityDisplayFieldName);
             Assert.Same(reloaded.Entities.Find("Party"), legacy2.Columns.Find("PartyId").DataRef);
             Assert.Equal(100, legacy2.Columns.Find("Title").Length);
+            Assert.Equal("varchar(MAX)", legacy2.Columns.Find("Memo").SqlTypeName);
+            Assert.Equal("varchar(MAX)", db.Session.GetColumnsInfo("Legacy")["Memo"].SqlTypeName);
             var person2 = reloaded.Entities.Find("Person");
             Assert.Equal("Employee", person2.EntityTableName);
             Assert.Equal(new[] { "PartyId", "Grade", "Hired", "Level", "Code" }, person2.Columns.Select(c => c.Name));

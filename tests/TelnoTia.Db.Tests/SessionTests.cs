@@ -78,6 +78,14 @@ namespace TelnoTia.Db.Tests
 
             var columns = session.GetColumnsInfo("Item");
             Assert.Equal(8, columns.Count);
+            Assert.Equal("varbinary(MAX)", columns["Data"].SqlTypeName);
+            TelnoTia.Db.Utility.ColumnInfo missing;
+            Assert.False(session.GetColumnsInfo("NoSuchTable").TryGetValue("Name", out missing));
+            Assert.Equal("none", session.ExecuteScalar("SELECT isnull(@p1, 'none')", new Dictionary<string, object>(), true));
+            Assert.Equal(12345678901234567.89m, DbUtility.FromDb(12345678901234567.89m));
+            var text = new SqlCommand("SELECT * FROM [Item] WHERE Name = @Name");
+            text.Parameters.AddWithValue("@Name", "x");
+            Assert.Equal("SELECT * FROM [Item] WHERE Name = 'x'", DbUtility.ConvertCommandToText(text));
 
             session.SetContextInfo("test");
         }

@@ -390,11 +390,11 @@ namespace TelnoTia.Db
 
                 DoReload(session);
 
-                if (Session != null)
+                if (session != null)
                 {
                     foreach (IDbObjectCollection col in OwnedItems)
                     {
-                        col.Refresh(Session);
+                        col.Refresh(session);
                     }
                 }
                 IsChanged = false;
@@ -492,11 +492,14 @@ namespace TelnoTia.Db
 
                 foreach (DbObject subObject in cache)
                 {
-                    subObject.Delete(Session);
+                    if (!subObject.IsNew)
+                    {
+                        subObject.Delete(session);
+                    }
                 }
             }
 
-            DoDelete(Session);
+            DoDelete(session);
             IsDeleted = true;
             if (ParentList != null)
             {

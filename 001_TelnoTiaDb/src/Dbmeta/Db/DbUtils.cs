@@ -144,7 +144,7 @@ namespace TelnoTia.Db
             if (!item.IsNew)
                 _dictionary.Add(item.Id, item);
             else
-                item.Inserted += (sender, e) => _dictionary[item.Id] = item;
+                item.Inserted += (sender, e) => { if (Contains(item)) _dictionary[item.Id] = item; };
             base.InsertItem(index, item);
         }
 

@@ -81,13 +81,18 @@ namespace TelnoTia.Db
             if (obj == null)
                 return false;
 
-            if (obj.GetType() == this.GetType())
+            if (obj.GetType() == this.GetType() && !IsNew && !((DbIdentifiedObject<TKey>) obj).IsNew)
             {
-                if (((DbIdentifiedObject<TKey>) obj).Id.Equals(Id))
+                if (Equals(((DbIdentifiedObject<TKey>) obj).Id, Id))
                     return true;
             }
 
             return base.Equals(obj);
+        }
+
+        public override int GetHashCode()
+        {
+            return Id == null ? 0 : Id.GetHashCode();
         }
 
         public static object ToDb(object value)

@@ -702,7 +702,7 @@ OUTPUT inserted.FileId into @T
 VALUES (@DocumentId, @DataId, @Name, '', @CreateAuthorId, @ActivityPhaseId, 0) 
 select * from @T";
 
-        return DbUtility.DbToInt(session.ExecuteScalar(sql, new SqlParam("DocumentId", documentId), new SqlParam("DataId", dataId), new SqlParam("Name", fileName), new SqlParam("ActivityPhaseId", activityPhaseId), new SqlParam("CreateAuthorId", accountId)));
+        return DbUtility.DbToLong(session.ExecuteScalar(sql, new SqlParam("DocumentId", documentId), new SqlParam("DataId", dataId), new SqlParam("Name", fileName), new SqlParam("ActivityPhaseId", activityPhaseId), new SqlParam("CreateAuthorId", accountId)));
       }
 
       public DataTable GetAnotherFileStorageInfo(Guid guid, object id)

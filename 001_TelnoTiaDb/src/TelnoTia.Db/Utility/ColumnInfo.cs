@@ -121,6 +121,10 @@ namespace TelnoTia.Db.Utility
                         {
                             spec = "(" + Length + ")";
                         }
+                        else
+                        {
+                            spec = "(MAX)";
+                        }
                         break;
                 }
                 return DataTypeName + spec;

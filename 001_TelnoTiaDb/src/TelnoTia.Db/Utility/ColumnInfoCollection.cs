@@ -34,7 +34,8 @@ namespace TelnoTia.Db.Utility
 
         public bool TryGetValue(string fieldName, out ColumnInfo item)
         {
-            return Dictionary.TryGetValue(fieldName, out item);
+            item = null;
+            return Dictionary != null && Dictionary.TryGetValue(fieldName, out item);
         }
     }
 }

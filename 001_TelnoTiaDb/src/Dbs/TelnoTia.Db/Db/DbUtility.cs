@@ -72,7 +72,7 @@ namespace TelnoTia.Db
                         mode = ScanMode.Scan;
                 } else if (mode == ScanMode.Param)
                 {
-                    if (ch >= 97 && ch <= 122 || ch >= 65 && ch <= 90 || ch == '_')
+                    if (ch >= 97 && ch <= 122 || ch >= 65 && ch <= 90 || ch >= 48 && ch <= 57 || ch == '_')
                     {
                         param += ch;
                     } else
@@ -135,7 +135,7 @@ namespace TelnoTia.Db
                                                     Precision = DbToInt(row["PRECISION"]),
                                                     Scale = DbToInt(row["SCALE"]),
                                                 };
-                        if (column.Length == 2147483646 && column.DataType == SqlDbType.NVarChar) // MAX
+                        if (column.Length >= 2147483646 && (column.DataType == SqlDbType.NVarChar || column.DataType == SqlDbType.VarChar || column.DataType == SqlDbType.VarBinary)) // MAX
                         {
                             column.Length = 0;
                             column.Precision = 0;
@@ -312,11 +312,11 @@ namespace TelnoTia.Db
                     }
                 case SqlDbType.Time:
                     {
-                        return typeof(DateTime);
+                        return typeof(TimeSpan);
                     }
                 case SqlDbType.Timestamp:
                     {
-                        return typeof(TimeSpan);
+                        return typeof(byte[]);
                     }
                 case SqlDbType.TinyInt:
                     {
@@ -398,7 +398,7 @@ namespace TelnoTia.Db
             }
             else if (t == typeof(TimeSpan))
             {
-                return SqlDbType.Timestamp;
+                return SqlDbType.Time;
             }
             else if (t == typeof(byte))
             {
@@ -888,7 +888,7 @@ namespace TelnoTia.Db
         /// </summary>
         public static decimal Normalize(this decimal value)
         {
-            return (Decimal)(((double)value));
+            return value / 1.000000000000000000000000000000000m;
         }
         /// <summary>
         /// Проверяет, содержит ли массив данное значение
@@ -1052,7 +1052,7 @@ namespace TelnoTia.Db
             string txt = cmd.CommandText;
             foreach (SqlParameter p in cmd.Parameters)
             {
-                var regexp = new System.Text.RegularExpressions.Regex("(@" + p.ParameterName + ")([^\\w])");
+                var regexp = new System.Text.RegularExpressions.Regex("(@" + p.ParameterName.TrimStart('@') + ")([^\\w]|$)");
 
                 if (p.Value is DBNull)
                 {

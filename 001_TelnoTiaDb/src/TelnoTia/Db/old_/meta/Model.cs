@@ -528,10 +528,14 @@ delete from MetaExpression where FieldId = @FieldId
                         case SqlDbType.VarBinary:
                             if (Length > 0)
                                 szDecl = "(" + Length + ")";
+                            else
+                                szDecl = "(MAX)";
                             break;
                         case SqlDbType.VarChar:
                             if (Length > 0)
                                 szDecl = "(" + Length + ")";
+                            else
+                                szDecl = "(MAX)";
                             break;
                     }
 
