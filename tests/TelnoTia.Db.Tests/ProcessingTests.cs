@@ -254,6 +254,26 @@ namespace TelnoTia.Db.Tests
             db.Session.ExecuteNonQuery("INSERT INTO Other (Name) VALUES (N'Harbour'); UPDATE Project SET Client = @@identity WHERE Name = N'Tunnel'");
             search.Search(new Model(db.Session), db.Session, "harbour");
             Assert.Equal("Harbour", search.Result.Single(r => r.Name == "Tunnel").Matches["Регион клиента"]);
+
+            // Task : Item, whose base adds no column; Item with no searchable column; Memo with no display field
+            var item = AddEntity(model, "Item");
+            item.SearchWeight = 1;
+            item.Save();
+            var task = ModelBuilder.AddDesignerEntity(model, "Task", item);
+            ModelBuilder.AddDisplayColumn(task, "Title", "nvarchar").SearchWeight = 1;
+            task.SearchWeight = 1;
+            task.Save();
+            task.CreateTable();
+            var memo = AddEntity(model, "Memo");
+            memo.EntityDisplayFieldName = "";
+            memo.Columns.Find("Name").SearchWeight = 1;
+            memo.SearchWeight = 1;
+            memo.Save();
+            db.Session.ExecuteNonQuery("INSERT INTO Item (Name) VALUES (N'Ferry base'); INSERT INTO Task (ItemId, Title) VALUES (@@identity, N'Ferry task');" +
+                "INSERT INTO Memo (Name) VALUES (N'Ferry memo')");
+            search.Search(new Model(db.Session), db.Session, "ferry");
+            Assert.Equal(new[] { "Memo||Ferry memo", "Task|Ferry task|Ferry task" },
+                search.Result.Select(r => r.EntityName + "|" + r.Name + "|" + r.Matches.Values.Single()).OrderBy(r => r));
         }
 
         // ---------------- C18 ----------------

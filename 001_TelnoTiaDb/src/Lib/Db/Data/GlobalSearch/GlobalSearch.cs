@@ -169,7 +169,7 @@ namespace TelnoTia.Db.Data
                     }
                 }
 
-                if (!String.IsNullOrEmpty(selectColumns)) selectColumns = ", " + selectColumns;
+                if (!String.IsNullOrEmpty(selectColumns) && !String.IsNullOrEmpty(tableColumns)) selectColumns = ", " + selectColumns;
                 selectColumns = tableColumns + selectColumns;
 
                 prevEntity = baseEntity;
@@ -183,6 +183,11 @@ namespace TelnoTia.Db.Data
             else
             {
                 selectColumns += ", NULL AS SearchDate";
+            }
+
+            if (String.IsNullOrEmpty(selectWhere))
+            {
+                return;
             }
 
             string sql = "SELECT TOP " + EntityMaxCount + " * FROM (";
@@ -200,12 +205,18 @@ namespace TelnoTia.Db.Data
                     entry.EntityId = entity.Id;
                     entry.EntityName = entity.Name;
                     entry.EntityTitle = entity.Title;
-                    entry.Name = DbUtility.ToString(row, displayColumn.Name);
+                    if (displayColumn != null)
+                    {
+                        entry.Name = DbUtility.ToString(row, displayColumn.Name);
+                    }
                     if (codeColumn != null)
                     {
                         entry.Code = DbUtility.ToString(row, codeColumn.Name);
                     }
-                    entry.Id = row[idColumn.Name];
+                    if (idColumn != null)
+                    {
+                        entry.Id = row[idColumn.Name];
+                    }
                     entry.Rank = entity.SearchWeight * 10 + DbUtility.ToInt(row, "SearchRank");
                     string[] names = DbUtility.ToString(row, "SearchNames").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                     foreach (string name in names)
