@@ -111,6 +111,7 @@ INSERT INTO Person (PartyId, Status, DeptId, MentorId) VALUES (1, 'A', 2, NULL),
 
             var mentors = db.Person.Columns.Find("MentorId").GetPicklist(db.Session, db.Person, context);
             Assert.Equal(new[] { "1:Иванов", "2:Петров" }, mentors.Select(t => t.Key + ":" + t.DisplayText));
+            Assert.Equal("Петров", db.Person.GetDisplayValue(db.Session, 2L));
 
             var deptView = db.Dept.CreateAutoView();
             deptView.Save();

@@ -529,7 +529,8 @@ namespace TelnoTia.Db.Meta
 
 			public object GetDisplayValue(DbSession session, object id)
 			{
-				return session.ExecuteScalar(BuildKeyNameQuery(id), new SqlParam("Key", id));
+				using (System.Data.DataTable table = session.ExecuteDataTable(BuildKeyNameQuery(id), new SqlParam("Key", id)))
+					return table.Rows.Count > 0 ? table.Rows[0][1] : null;
 			}
 			#endregion GetDisplayValue
 
