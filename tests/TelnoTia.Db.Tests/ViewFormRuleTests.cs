@@ -112,6 +112,7 @@ INSERT INTO Person (PartyId, Status, DeptId, MentorId) VALUES (1, 'A', 2, NULL),
             var mentors = db.Person.Columns.Find("MentorId").GetPicklist(db.Session, db.Person, context);
             Assert.Equal(new[] { "1:Иванов", "2:Петров" }, mentors.Select(t => t.Key + ":" + t.DisplayText));
             Assert.Equal("Петров", db.Person.GetDisplayValue(db.Session, 2L));
+            Assert.Equal(4, db.Person.Columns.Find("DeptId").GetPicklist(db.Session, new Form(db.Model), new Dictionary<string, object>()).Count);
 
             var deptView = db.Dept.CreateAutoView();
             deptView.Save();
@@ -127,6 +128,7 @@ INSERT INTO Person (PartyId, Status, DeptId, MentorId) VALUES (1, 'A', 2, NULL),
 
             parent.PicklistSource = PicklistSource.None;
             Assert.Null(parent.GetDataSource(db.Session, context));
+            Assert.Empty(parent.GetPicklist(db.Session, db.Dept, context));
         }
 
         [Fact]

@@ -508,7 +508,7 @@ delete from MetaExpression where FieldId = @FieldId
                                 szDecl = "(" + Length + ")";
                             break;
                         case SqlDbType.Decimal:
-                            if (Length > 0)
+                            if (Precision > 0)
                                 szDecl = "(" + Precision + ", " + Scale + ")";
                             break;
                         case SqlDbType.NChar:
@@ -717,6 +717,7 @@ delete from MetaExpression where FieldId = @FieldId
                 {
                     this["DataTypeName"] = "bigint";
                 }
+                _sqlDataType = null;
             }
             #endregion
 
@@ -920,12 +921,14 @@ delete from MetaExpression where FieldId = @FieldId
 
                 using (var ds = GetDataSource(session, context))
                 {
+                    if (ds == null)
+                        return pickListTable;
                     if (string.IsNullOrEmpty(pickListValueField))
                         pickListValueField = ds.Columns[0].ColumnName;
                     if (string.IsNullOrEmpty(pickListNameField))
                         pickListNameField = ds.Columns[1].ColumnName;
 
-                    pickListTable = DbUtility.TryMakeTree(ds, pickListValueField, pickListNameField, type.GetEntity().IsSystem);
+                    pickListTable = DbUtility.TryMakeTree(ds, pickListValueField, pickListNameField, type.GetEntity() != null && type.GetEntity().IsSystem);
                 }
 
                 return pickListTable;
