@@ -210,6 +210,25 @@ namespace TelnoTia.Db.Tests
             var person2 = reloaded.Entities.Find("Person");
             Assert.Equal("Employee", person2.EntityTableName);
             Assert.Equal(new[] { "PartyId", "Grade", "Hired", "Level", "Code" }, person2.Columns.Select(c => c.Name));
+
+            db.Session.ExecuteNonQuery("CREATE TABLE [PartyLink] ([PartyId] bigint NOT NULL, [LinkedId] bigint NOT NULL, PRIMARY KEY ([PartyId], [LinkedId]))");
+            var link = model.Entities.AddNew();
+            link.Name = link.EntityTableName = "PartyLink";
+            link.Reverse(false, false);
+            Assert.Equal("", link.EntityIdFieldName);
+            Assert.DoesNotContain(link.Columns, c => c.Kind == FieldKind.EntityId);
+
+            foreach (var column in party.Columns) // Member : Party, where Party shows no column of its own
+                column.IsVisible = false;
+            var member = model.Entities.AddNew();
+            member.Name = member.EntityTableName = "Member";
+            member.Base = party;
+            member.EntityIdFieldName = "PartyId";
+            Key(AddColumn(member, "PartyId", "bigint"));
+            AddColumn(member, "Nick", "nvarchar");
+            member.CreateTable();
+            db.Session.ExecuteNonQuery("INSERT INTO [Member] (PartyId, Nick) VALUES (1, 'ace')");
+            Assert.Equal("ace", db.Session.ExecuteDataTable(member.BuildDisplayQuery()).Rows[0]["Nick"]);
         }
 
         [Fact]

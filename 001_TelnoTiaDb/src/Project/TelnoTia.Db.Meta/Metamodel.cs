@@ -345,10 +345,10 @@ namespace TelnoTia.Db.Meta
 						}
 						if (col.Kind == FieldKind.EntityId)
 							eiCount++;
-						if (eiCount == 0 && pkCount == 1)
-							lastPk.Kind = FieldKind.EntityId;
 					}
 				}
+				if (eiCount == 0 && pkCount == 1)
+					lastPk.Kind = FieldKind.EntityId;
 				Columns.RefreshDictionaries();
 
 				if (!reverseOnlyColumns)
@@ -375,7 +375,7 @@ namespace TelnoTia.Db.Meta
 					}
 					if (string.IsNullOrEmpty(EntityIdFieldName))
 					{
-						ColumnInfo pkci = columns.SingleOrDefault(i => i.IsPrimaryKey);
+						ColumnInfo pkci = columns.Count(i => i.IsPrimaryKey) == 1 ? columns.Single(i => i.IsPrimaryKey) : null;
 						if (pkci != null)
 							EntityIdFieldName = pkci.Name;
 					}
@@ -746,7 +746,7 @@ namespace TelnoTia.Db.Meta
 							}
 						}
 
-						if (!string.IsNullOrEmpty(incs))
+						if (!string.IsNullOrEmpty(incs) && !string.IsNullOrEmpty(myIncs))
 							incs = ", " + incs;
 						incs = myIncs + incs;
 
