@@ -266,7 +266,7 @@ namespace TelnoTia.Db.Meta
                             currentGroup = column.DisplayGroup;
 
                             panel = parent.Elements.AddNew();
-                            panel.Position = form.Elements.Count;
+                            panel.Position = parent.Elements.Count;
                             panel.Title = MultiLanguageUtils.TryThreadCultureString(currentGroup);
                             panel.Type = FormElementType.Panel;
                             panel.Name = "tab" + tabIndex;
@@ -292,7 +292,7 @@ namespace TelnoTia.Db.Meta
                             panel = parent.Elements.AddNew();
                             panel.Title = MultiLanguageUtils.TryThreadCultureString("Роли");
                             panel.Type = FormElementType.Panel;
-                            panel.Position = form.Elements.Count;
+                            panel.Position = parent.Elements.Count;
                             panel.Name = "tab" + tabIndex;
                         }
 
@@ -718,6 +718,10 @@ namespace TelnoTia.Db.Meta
                         else if (Type == ChangeType.Rename)
                         {
                             session.ExecuteNonQuery("exec sp_rename '" + EscapeSqlLiteral(OldName) + "', '" + EscapeSqlLiteral(NewName) + "', 'object'");
+                        }
+                        else if (Type == ChangeType.Delete)
+                        {
+                            session.ExecuteNonQuery("DROP TABLE " + Entity.EntityQualifiedTableName);
                         }
                     }
                     else

@@ -14,9 +14,23 @@ namespace TelnoTia.Db.Scripting
 		protected override void OnListChanged(ListChangedEventArgs e)
 		{
 			base.OnListChanged(e);
-			if (e.ListChangedType == ListChangedType.ItemAdded){
+			if (e.ListChangedType == ListChangedType.ItemAdded || e.ListChangedType == ListChangedType.ItemChanged){
 				this[e.NewIndex].Parent = Parent;
 			}
+		}
+
+		protected override void RemoveItem(int index)
+		{
+			ConditionNode node = this[index];
+			base.RemoveItem(index);
+			node.Parent = null;
+		}
+
+		protected override void SetItem(int index, ConditionNode item)
+		{
+			ConditionNode node = this[index];
+			base.SetItem(index, item);
+			if (!Contains(node)) node.Parent = null;
 		}
 
 		public ConditionGroup Parent {

@@ -677,7 +677,7 @@ where itemType = N'formElement'
 			{
 				get
 				{
-					if (this.MultiEntityKey == null || this.MultiEntity == null) { throw new ArgumentNullException("MultiEntityKey or MultiEntity"); }
+					if (this.MultiEntityKey == null || this.MultiEntityValue == null || this.MultiEntity == null) { throw new ArgumentNullException("MultiEntityKey or MultiEntityValue or MultiEntity"); }
 					return "INSERT INTO " + this.MultiEntity.EntityQualifiedTableName + " ([" + this.MultiEntityKey.Name + "], [" + this.MultiEntityValue.Name + "]) VALUES (@Id, @Value)";
 				}
 			}
