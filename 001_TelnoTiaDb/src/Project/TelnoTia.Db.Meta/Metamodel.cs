@@ -345,10 +345,10 @@ namespace TelnoTia.Db.Meta
 						}
 						if (col.Kind == FieldKind.EntityId)
 							eiCount++;
-						if (eiCount == 0 && pkCount == 1)
-							lastPk.Kind = FieldKind.EntityId;
 					}
 				}
+				if (eiCount == 0 && pkCount == 1)
+					lastPk.Kind = FieldKind.EntityId;
 				Columns.RefreshDictionaries();
 
 				if (!reverseOnlyColumns)
@@ -375,7 +375,7 @@ namespace TelnoTia.Db.Meta
 					}
 					if (string.IsNullOrEmpty(EntityIdFieldName))
 					{
-						ColumnInfo pkci = columns.SingleOrDefault(i => i.IsPrimaryKey);
+						ColumnInfo pkci = columns.Count(i => i.IsPrimaryKey) == 1 ? columns.Single(i => i.IsPrimaryKey) : null;
 						if (pkci != null)
 							EntityIdFieldName = pkci.Name;
 					}
@@ -529,7 +529,8 @@ namespace TelnoTia.Db.Meta
 
 			public object GetDisplayValue(DbSession session, object id)
 			{
-				return session.ExecuteScalar(BuildKeyNameQuery(id), new SqlParam("Key", id));
+				using (System.Data.DataTable table = session.ExecuteDataTable(BuildKeyNameQuery(id), new SqlParam("Key", id)))
+					return table.Rows.Count > 0 ? table.Rows[0][1] : null;
 			}
 			#endregion GetDisplayValue
 
@@ -745,7 +746,7 @@ namespace TelnoTia.Db.Meta
 							}
 						}
 
-						if (!string.IsNullOrEmpty(incs))
+						if (!string.IsNullOrEmpty(incs) && !string.IsNullOrEmpty(myIncs))
 							incs = ", " + incs;
 						incs = myIncs + incs;
 
