@@ -251,6 +251,7 @@ INSERT INTO Person (PartyId, Status, DeptId, MentorId) VALUES (1, 'A', 2, NULL),
             var group = new ConditionGroup();
             group.Items.Add(new ConditionByItem { PropertyName = "Title", Comparison = Condition.Comparison.IsNotEmpty });
             condition.Root.Items.Add(group);
+            condition.Root.Items.Add(new ConditionByItem { PropertyName = "MentorId.Status", Comparison = Condition.Comparison.IsEmpty });
             rule.ConditionXml = condition.Serialized;
             rule.Save();
 
@@ -262,6 +263,7 @@ INSERT INTO Person (PartyId, Status, DeptId, MentorId) VALUES (1, 'A', 2, NULL),
             Assert.Equal(new object[] { Condition.Comparison.Equal, "A", person.Columns.Find("Status") }, new object[] { status.Comparison, status.Value, status.Item });
             var title = (ConditionByItem)((ConditionGroup)loaded.Root.Items[1]).Items.Single();
             Assert.Same(model.Entities.Find("Party").Columns.Find("Title"), title.Item);
+            Assert.Same(person.Columns.Find("Status"), ((ConditionByItem)loaded.Root.Items[2]).Item); // a path through a reference
         }
     }
 }

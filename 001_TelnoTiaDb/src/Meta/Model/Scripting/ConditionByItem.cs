@@ -34,7 +34,7 @@ namespace TelnoTia.Db.Scripting
 			{
 				if ((_item == null) && (!string.IsNullOrEmpty(PropertyName)))
 				{
-					_item = Condition.Context.GetProperty(PropertyName);
+					_item = TelnoTia.Db.Meta.ITypeHelper.GetProperty(Condition.Context, PropertyName);
 				}
 				return _item;
 			}

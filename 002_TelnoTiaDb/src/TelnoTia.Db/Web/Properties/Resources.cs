@@ -7,6 +7,10 @@ namespace TelnoTia.Db.Web.Properties
     /// </summary>
     internal class Resources
     {
-        internal static CultureInfo Culture { get; set; }
+        [System.ThreadStatic]
+        private static CultureInfo culture;
+
+        /// <summary>Культура текущего потока (запроса)</summary>
+        internal static CultureInfo Culture { get { return culture; } set { culture = value; } }
     }
 }
