@@ -5,9 +5,9 @@ using System.Data;
 namespace TelnoTia.Db
 {
     [AttributeUsage(AttributeTargets.All, Inherited = false, AllowMultiple = true)]
-    internal sealed class DisposableColectionAttribute : Attribute
+    internal sealed class DisposableCollectionAttribute : Attribute
     {
-        public DisposableColectionAttribute()
+        public DisposableCollectionAttribute()
         {
         }
     }

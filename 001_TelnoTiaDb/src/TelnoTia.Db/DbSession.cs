@@ -16,54 +16,54 @@ namespace TelnoTia.Db
   [Serializable]
   public class DbSession
   {
-    [DisposableColectionAttribute]
+    [DisposableCollectionAttribute]
     private Dictionary<Guid, DataTable> _formElementsByForm = new Dictionary<Guid, DataTable>();
 
-    [DisposableColectionAttribute]
+    [DisposableCollectionAttribute]
     private Dictionary<Guid, DataTable> _formElementsByParentForm = new Dictionary<Guid, DataTable>();
 
-    [DisposableColectionAttribute]
+    [DisposableCollectionAttribute]
     private Dictionary<Guid, DataTable> _formElementsByParent = new Dictionary<Guid, DataTable>();
 
     private object formElementsLock = new Object();
 
-    [DisposableColectionAttribute]
+    [DisposableCollectionAttribute]
     private Dictionary<Guid, DataTable> _formElementAttributesByForm = new Dictionary<Guid, DataTable>();
 
-    [DisposableColectionAttribute]
+    [DisposableCollectionAttribute]
     private Dictionary<Guid, DataTable> _formElementAttributesByElement = new Dictionary<Guid, DataTable>();
 
     private object formElementAttributesLock = new Object();
 
-    [DisposableColectionAttribute]
+    [DisposableCollectionAttribute]
     private Dictionary<Guid, DataTable> _formEventBindingsByForm = new Dictionary<Guid, DataTable>();
-    [DisposableColectionAttribute]
+    [DisposableCollectionAttribute]
     private Dictionary<Guid, DataTable> _formEventBindingsByParentForm = new Dictionary<Guid, DataTable>();
 
-    [DisposableColectionAttribute]
+    [DisposableCollectionAttribute]
     private Dictionary<Guid, DataTable> _formEventBindingsByParent = new Dictionary<Guid, DataTable>();
 
     private object formEventBindingsLock = new Object();
 
-    [DisposableColectionAttribute]
+    [DisposableCollectionAttribute]
     private Dictionary<Guid, DataTable> _formHandlersByForm = new Dictionary<Guid, DataTable>();
 
     private object formHandlersLock = new Object();
 
-    [DisposableColectionAttribute]
+    [DisposableCollectionAttribute]
     private Dictionary<Guid, DataTable> _formHandlerActionsByForm = new Dictionary<Guid, DataTable>();
 
-    [DisposableColectionAttribute]
+    [DisposableCollectionAttribute]
     private Dictionary<Guid, DataTable> _formHandlerActionsByHandler = new Dictionary<Guid, DataTable>();
 
     private object formHandlerActionsLock = new Object();
 
-    [DisposableColectionAttribute]
+    [DisposableCollectionAttribute]
     private Dictionary<Guid, DataTable> _picklistByItem = new Dictionary<Guid, DataTable>();
 
     private object picklistsLock = new Object();
 
-    [DisposableColectionAttribute]
+    [DisposableCollectionAttribute]
     private Dictionary<Guid, DataTable> _rolesByEntity = new Dictionary<Guid, DataTable>();
 
     private object rolesLock = new Object();
@@ -1369,7 +1369,7 @@ where cast(getDate() As Date) between s.BeginDate and coalesce(s.EndDate, getdat
 
       foreach (var info in infos)
       {
-        if (info.GetCustomAttributes(typeof(DisposableColectionAttribute), true).Length != 0)
+        if (info.GetCustomAttributes(typeof(DisposableCollectionAttribute), true).Length != 0)
         {
           var value = (Dictionary<Guid, DataTable>)info.GetValue(this);
           if (value != null)
