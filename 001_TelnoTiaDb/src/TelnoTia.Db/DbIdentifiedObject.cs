@@ -158,7 +158,7 @@ namespace TelnoTia.Db
                 }
             }
 
-            IsDefferedSave = NeedDeffered;
+            IsDefferedSave = NeedDeferred;
         }
 
         /// <summary>
@@ -180,7 +180,7 @@ namespace TelnoTia.Db
                 }
             }
 
-            IsDefferedSave = NeedDeffered;
+            IsDefferedSave = NeedDeferred;
         }
 
         /// <summary>
@@ -466,7 +466,7 @@ namespace TelnoTia.Db
             }
         }
 
-        private bool NeedDeffered
+        private bool NeedDeferred
         {
             get
             {

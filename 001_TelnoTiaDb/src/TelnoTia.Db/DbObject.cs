@@ -633,7 +633,7 @@ namespace TelnoTia.Db
 
         #endregion
 
-        #region Deleteing|Deleted
+        #region Deleting|Deleted
 
         public event EventHandler Deleting;
 

@@ -304,10 +304,10 @@ WHERE a.ActivityId in (select N from GetActivityChildren(@DataId, dbo.GetEntityI
       }
 
 
-      public string GetPointTemplateName(long pointTempalteId)
+      public string GetPointTemplateName(long pointTemplateId)
       {
         string sql = "SELECT Name FROM PointTemplate WHERE PointTemplateId = @PointTemplateId";
-        return DbUtility.DbToString(session.ExecuteScalar(sql, new SqlParam("PointTemplateId", pointTempalteId)));
+        return DbUtility.DbToString(session.ExecuteScalar(sql, new SqlParam("PointTemplateId", pointTemplateId)));
       }
 
       public DataTable GetGleaningTreeData()

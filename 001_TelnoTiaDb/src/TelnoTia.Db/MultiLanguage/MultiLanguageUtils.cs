@@ -180,7 +180,7 @@ namespace TelnoTia.Db
             FillModelLanguages(session);
             if (context != null)
             {
-                Thread.CurrentThread.CurrentCulture = DefineLanguageFromContex(context);
+                Thread.CurrentThread.CurrentCulture = DefineLanguageFromContext(context);
 
                 context.Response.Cookies["MAPLang"].Value = Thread.CurrentThread.CurrentCulture.Name;
                 context.Response.Cookies["MAPDefLang"].Value = DefaultLanguage;
@@ -246,7 +246,7 @@ namespace TelnoTia.Db
                 }
         }
 
-        private static System.Globalization.CultureInfo DefineLanguageFromContex(HttpContext context)
+        private static System.Globalization.CultureInfo DefineLanguageFromContext(HttpContext context)
         {
             // try header from user
             string[] userLangs = HttpContext.Current.Request.UserLanguages;
