@@ -49,19 +49,19 @@ namespace TelnoTia.Db
         {
             RaiseListChangedEvents = false;
 
-            var d = new Dictionary<TKey, TItem>();
+            var existingItems = new Dictionary<TKey, TItem>();
             foreach (TItem item in this)
-                d.Add(item.Id, item);
+                existingItems.Add(item.Id, item);
 
             ClearItems();
 
-            int c = dt.Columns.IndexOf(keyName);
+            int keyIndex = dt.Columns.IndexOf(keyName);
 
             foreach (DataRow row in dt.Rows)
             {
-                var id = (TKey) row[c];
+                var id = (TKey) row[keyIndex];
                 TItem item;
-                if (!d.TryGetValue(id, out item))
+                if (!existingItems.TryGetValue(id, out item))
                     item = CreateItem(session, row);
                 else
                 {
@@ -84,11 +84,11 @@ namespace TelnoTia.Db
             foreach (var item in this)
                 item._toDelete = true;
 
-            int c = dt.Columns.IndexOf(keyName);
+            int keyIndex = dt.Columns.IndexOf(keyName);
 
             foreach (DataRow row in dt.Rows)
             {
-                var id = (TKey) row[c];
+                var id = (TKey) row[keyIndex];
                 TItem item;
                 if (!TryGetValue(id, out item))
                 {
