@@ -72,7 +72,7 @@ namespace TelnoTia.Db
                         mode = ScanMode.Scan;
                 } else if (mode == ScanMode.Param)
                 {
-                    if (ch >= 97 && ch <= 122 || ch >= 65 && ch <= 90 || ch >= 48 && ch <= 57 || ch == '_')
+                    if (ch >= 'a' && ch <= 'z' || ch >= 'A' && ch <= 'Z' || ch >= '0' && ch <= '9' || ch == '_')
                     {
                         param += ch;
                     } else
@@ -540,7 +540,7 @@ namespace TelnoTia.Db
         /// </summary>
         public static object IdToDb(long id)
         {
-            return id == 0 ? (object) DBNull.Value : (object) id;
+            return id == 0 ? DBNull.Value : (object) id;
         }
 
         /// <summary>
@@ -1092,25 +1092,25 @@ namespace TelnoTia.Db
 
         public static BindingList<PicklistResultTuple> TryMakeTree(DataTable dt, string keyName, string displayName, bool isSystem)
         {
-            var tl = new BindingList<PicklistResultTuple>();
+            var result = new BindingList<PicklistResultTuple>();
 
             if (string.IsNullOrEmpty(keyName))
                 keyName = dt.Columns[0].ColumnName;
             if (string.IsNullOrEmpty(displayName))
                 displayName = dt.Columns[1].ColumnName;
 
-            var l = new List<object>();
+            var rows = new List<object>();
             foreach (DataRow row in dt.Rows)
-                l.Add(new KeyValuePair<DataRow, int>(row, 0));
+                rows.Add(new KeyValuePair<DataRow, int>(row, 0));
 
             List<object> list;
             if (dt.Columns.Contains("ParentKey"))
             {
                 list = new List<object>();
-                ProcessTree(l, list, null, 0, keyName, "ParentKey");
+                ProcessTree(rows, list, null, 0, keyName, "ParentKey");
             }
             else
-                list = l;
+                list = rows;
 
             foreach(KeyValuePair<DataRow, int> row in list)
             {
@@ -1124,19 +1124,19 @@ namespace TelnoTia.Db
                     for (int i = 0; i < row.Value; i++ )
                         shift += "&nbsp;&nbsp;&#0183;&nbsp;&nbsp; ";
 
-                    tl.Add(new PicklistResultTuple(row.Key, keyName, displayName, shift + displayValue));
+                    result.Add(new PicklistResultTuple(row.Key, keyName, displayName, shift + displayValue));
                 }
                 else
-                    tl.Add(new PicklistResultTuple(row.Key, keyName, displayName));
+                    result.Add(new PicklistResultTuple(row.Key, keyName, displayName));
             }
 
-            return tl;
+            return result;
 
 
         }
         private static int ProcessTree(IList<object> baseArray, IList<object> newArray, int? key, int level, string keyName, string parentKeyName)
         {
-            int i = 0;
+            int movedCount = 0;
             for (int index = 0; index < baseArray.Count; index++)
             {
                 var node = (KeyValuePair<DataRow, int>)baseArray[index];
@@ -1145,13 +1145,13 @@ namespace TelnoTia.Db
                     newArray.Add(new KeyValuePair<DataRow, int>(node.Key, level));
                     baseArray.Remove(node);
                     --index;
-                    ++i;
+                    ++movedCount;
                     var count = ProcessTree(baseArray, newArray, DbToIntNull(node.Key[keyName]), level + 1, keyName, parentKeyName);
-                    i = i + count;
+                    movedCount = movedCount + count;
                     index = count > 0 ? -1 : index;
                 }
             }
-            return i;
+            return movedCount;
         }
 
 
