@@ -1668,8 +1668,8 @@ where cast(getDate() As Date) between s.BeginDate and coalesce(s.EndDate, getdat
       lock (picklistsLock)
       {
         DataTable queryResult = ExecuteDataTable("SELECT * FROM MetaPicklist ORDER BY Position, Name");
-        foreach (KeyValuePair<Guid, DataTable> row in _picklistByItem)
-          row.Value.Dispose();
+        foreach (KeyValuePair<Guid, DataTable> pair in _picklistByItem)
+          pair.Value.Dispose();
         _picklistByItem.Clear();
 
         _picklistByItem[Guid.Empty] = queryResult.Clone();
@@ -1700,8 +1700,8 @@ where cast(getDate() As Date) between s.BeginDate and coalesce(s.EndDate, getdat
       lock (rolesLock)
       {
         DataTable queryResult = ExecuteDataTable("SELECT * FROM [Role] ORDER BY EntityId, Position, Name");
-        foreach (KeyValuePair<Guid, DataTable> row in _rolesByEntity)
-          row.Value.Dispose();
+        foreach (KeyValuePair<Guid, DataTable> pair in _rolesByEntity)
+          pair.Value.Dispose();
         _rolesByEntity.Clear();
 
         _rolesByEntity[Guid.Empty] = queryResult.Clone();
@@ -2071,9 +2071,9 @@ where cast(getDate() As Date) between s.BeginDate and coalesce(s.EndDate, getdat
 
       public virtual void Execute(SqlConnection connection)
       {
-        foreach (string cmd in SQL.Split(new[] { "\nGO\n", "\rGO\r", "\rGO\n", "\nGO\r" }, StringSplitOptions.RemoveEmptyEntries))
-          using (var _cmd = new SqlCommand(cmd, connection))
-            _cmd.ExecuteNonQuery();
+        foreach (string batch in SQL.Split(new[] { "\nGO\n", "\rGO\r", "\rGO\n", "\nGO\r" }, StringSplitOptions.RemoveEmptyEntries))
+          using (var cmd = new SqlCommand(batch, connection))
+            cmd.ExecuteNonQuery();
       }
     }
 
