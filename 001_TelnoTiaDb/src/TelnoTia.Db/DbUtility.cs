@@ -893,9 +893,9 @@ namespace TelnoTia.Db
         /// <summary>
         /// Проверяет, содержит ли массив данное значение
         /// </summary>
-        public static bool Contains(this Array a, object value)
+        public static bool Contains(this Array array, object value)
         {
-            foreach (var item in a)
+            foreach (var item in array)
             {
                 if (item == value) return true;
                 if (item != null && value != null)
