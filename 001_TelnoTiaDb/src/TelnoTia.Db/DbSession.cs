@@ -1374,8 +1374,8 @@ where cast(getDate() As Date) between s.BeginDate and coalesce(s.EndDate, getdat
           var value = (Dictionary<Guid, DataTable>)info.GetValue(this);
           if (value != null)
           {
-            foreach (var selValue in value.Values)
-              selValue.Dispose();
+            foreach (var table in value.Values)
+              table.Dispose();
 
             value.Clear();
           }
