@@ -11,7 +11,7 @@ namespace TelnoTia.Db.Processing
         public AggregateMeasure(Aggregate aggregate, DataRow row): base(aggregate, row) { }
         #endregion
 
-        #region <<< Propeties >>>
+        #region <<< Properties >>>
         [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
         public Aggregate Aggregate { get; private set; }
 

@@ -13,7 +13,7 @@ namespace TelnoTia.Db.Processing
         public AlgorithmParameter(Algorithm algorithm, DataRow row): base(algorithm, null, row) { }
         #endregion
 
-        #region <<< Propeties >>>
+        #region <<< Properties >>>
         [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
         public Algorithm Algorithm { get; private set; }
 
