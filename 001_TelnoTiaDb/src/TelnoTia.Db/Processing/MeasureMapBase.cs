@@ -115,7 +115,7 @@ namespace TelnoTia.Db.Processing {
         [DisplayName("Значение")]
         [Description("фиксированное значение измерения")]
         public long ItemId { 
-            get { return ((object)this["ItemId"]).DbToLong(); }
+            get { return this["ItemId"].DbToLong(); }
             set { 
                 if (this.ItemId != value) {
                     this["ItemId"] = value; 
