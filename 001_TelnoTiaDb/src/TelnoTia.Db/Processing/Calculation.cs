@@ -67,9 +67,9 @@ namespace TelnoTia.Db.Processing {
                         continue;
                     }
                     if (_measures.Contains(column.Id) == false) {
-                        CalculationMeasure aggregateMeasure = new CalculationMeasure(this);
-                        aggregateMeasure.Column = column;
-                        _measures.Add(aggregateMeasure);
+                        CalculationMeasure measure = new CalculationMeasure(this);
+                        measure.Column = column;
+                        _measures.Add(measure);
                     }
                 }
             }

@@ -13,15 +13,15 @@ namespace TelnoTia.Db.Processing {
         /// <summary>
         /// Инициализирует новый экземпляр класса
         /// </summary>
-        /// <param name="aggregate">Формула</param>
-        public CalculationMeasure(Calculation aggregate) : base(aggregate) {}
+        /// <param name="calculation">Формула</param>
+        public CalculationMeasure(Calculation calculation) : base(calculation) {}
 
         /// <summary>
         /// Инициализирует новый экземпляр класса
         /// </summary>
-        /// <param name="aggregate">Формула</param>
+        /// <param name="calculation">Формула</param>
         /// <param name="row">Строка данных</param>
-        public CalculationMeasure(Calculation aggregate, DataRow row) : base(aggregate, row) {}
+        public CalculationMeasure(Calculation calculation, DataRow row) : base(calculation, row) {}
 
         /// <summary>
         /// Возвращает формулу
