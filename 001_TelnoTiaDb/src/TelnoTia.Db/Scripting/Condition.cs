@@ -60,10 +60,10 @@ namespace TelnoTia.Db.Scripting
 			get
 			{
 				var serializer = new XmlSerializer(typeof(ConditionGroup));
-				using (var reader = new StringWriter())
+				using (var writer = new StringWriter())
 				{
-					serializer.Serialize(reader, Root);
-					return reader.ToString();
+					serializer.Serialize(writer, Root);
+					return writer.ToString();
 				}
 			}
 
@@ -76,9 +76,9 @@ namespace TelnoTia.Db.Scripting
 				}
 
 				var serializer = new XmlSerializer(typeof(ConditionGroup));
-				using (var writer = new StringReader(value))
+				using (var reader = new StringReader(value))
 				{
-					Root = (ConditionGroup)serializer.Deserialize(writer);
+					Root = (ConditionGroup)serializer.Deserialize(reader);
 					Root.Condition = this;
 				}
 			}
