@@ -27,8 +27,8 @@ namespace TelnoTia.Db.Data
             {
                 foreach (DataRow row in table.Rows)
                 {
-                    Model.Entity e = model.Entities.Items[DbUtility.ToGuid(row, "EntityId")];
-                    Search(e, session, text);
+                    Model.Entity entity = model.Entities.Items[DbUtility.ToGuid(row, "EntityId")];
+                    Search(entity, session, text);
                 }
             }
             Result.Sort((item1, item2) => { return item2.Rank - item1.Rank; });

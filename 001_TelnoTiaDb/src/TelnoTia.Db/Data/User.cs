@@ -94,7 +94,7 @@ namespace TelnoTia.Db.Data
 
 			if (entity.GetRoles(true).Count == 0) return userRoles;
 
-			string s =
+			string sql =
 @"
 declare @orgUnitEntityId uniqueidentifier = dbo.GetEntityId('OrgUnit');
 SELECT DISTINCT r.RoleId 
@@ -129,7 +129,7 @@ FROM RoleAssignment ra
   inner join Account ac on gm.AccountId = ac.AccountId  
 WHERE ra.EntityId = @EntityId AND 
   ra.DataId = @DataId AND gm.AccountId = @AccountId";
-			using (System.Data.DataTable dt = session.ExecuteDataTable(s, new SqlParam("DataId", dataId), new SqlParam("EntityId", entity.Id), new SqlParam("AccountId", this.Id)))
+			using (System.Data.DataTable dt = session.ExecuteDataTable(sql, new SqlParam("DataId", dataId), new SqlParam("EntityId", entity.Id), new SqlParam("AccountId", this.Id)))
 			{
 				foreach (System.Data.DataRow r in dt.Rows)
 				{
@@ -143,7 +143,7 @@ WHERE ra.EntityId = @EntityId AND
 		public static List<User> GetRoleAcivitysUser(DbSession session, Role role, Entity entity, object dataId)
 		{
 			List<User> users = new List<User>();
-			string s = @"declare @orgUnitEntityId uniqueidentifier = dbo.GetEntityId('OrgUnit');
+			string sql = @"declare @orgUnitEntityId uniqueidentifier = dbo.GetEntityId('OrgUnit');
 SELECT a.AccountId, a.Account, a.Name, a.EMail, a.Enabled, u.IsFunctionalAdministrator, u.IsBoss, u.IsReceiveMail, u.FullName 
 FROM Account a LEFT JOIN [User] u ON a.AccountId = u.UserId 
 WHERE a.AccountId in (SELECT ra.AccountId
@@ -166,7 +166,7 @@ WHERE a.AccountId in (SELECT ra.AccountId
                         inner join GroupMember gm on gm.GroupId = ra.AccountId
                       WHERE ra.EntityId = @EntityId AND ra.DataId = @DataId AND ra.RoleId = @RoleId)  
                       ";
-			using (System.Data.DataTable dt = session.ExecuteDataTable(s, new SqlParam("DataId", dataId), new SqlParam("EntityId", entity.Id), new SqlParam("RoleId", role.Id)))
+			using (System.Data.DataTable dt = session.ExecuteDataTable(sql, new SqlParam("DataId", dataId), new SqlParam("EntityId", entity.Id), new SqlParam("RoleId", role.Id)))
 			{
 				foreach (System.Data.DataRow r in dt.Rows)
 				{
