@@ -27,8 +27,8 @@ namespace TelnoTia.Db.Processing
             {
                 foreach (DataRow row in t.Rows)
                 {
-                    AggregateMeasure rv = new AggregateMeasure(Aggregate, row);
-                    Add(rv);
+                    AggregateMeasure measure = new AggregateMeasure(Aggregate, row);
+                    Add(measure);
                 }
             }
             RaiseListChangedEvents = true;
