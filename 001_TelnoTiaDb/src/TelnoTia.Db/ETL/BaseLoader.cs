@@ -168,9 +168,9 @@ namespace TelnoTia.Db.ETL
         /// Shows configuration windows
         /// </summary>
         /// <param name="sourceFormat">Source format object</param>
-        /// <param name="owner">Configuration wondow owner object</param>
+        /// <param name="owner">Configuration window owner object</param>
         /// <param name="config">Configuration string (may be modified)</param>
-        /// <returns>Indicates whether a configurigation has been accepted</returns>
+        /// <returns>Indicates whether a configuration has been accepted</returns>
         public virtual bool ShowConfigWinUI(SourceFormat sourceFormat, object owner, ref string config)
         {
             return false;
@@ -180,9 +180,9 @@ namespace TelnoTia.Db.ETL
         /// Shows configuration windows
         /// </summary>
         /// <param name="sourceFormat">Source format object</param>
-        /// <param name="owner">Configuration wondow owner object</param>
+        /// <param name="owner">Configuration window owner object</param>
         /// <param name="config">Configuration string (may be modified)</param>
-        /// <returns>Indicates whether a configurigation has been accepted</returns>
+        /// <returns>Indicates whether a configuration has been accepted</returns>
         public virtual bool ShowConfigWebUI(SourceFormat sourceFormat, object owner, ref string config)
         {
             return false;
