@@ -188,7 +188,7 @@ namespace TelnoTia.Db.ETL
 
             this["IsDeleted"] = false;
             this["IsVisible"] = true;
-            this["VersioningRule"] = 0;
+            this["VersioningRule"] = (int)VersioningRule.NoVersions;
         }
 
         [DisplayName("Код")]

@@ -69,7 +69,7 @@ namespace TelnoTia.Db.Processing
 
             this["AlgorithmId"] = Algorithm.Id;
             this["Formula"] = "SUM(NumValue)";
-            this["NullAction"] = 0;
+            this["NullAction"] = (int)AggregateNullAction.Skip;
             this["NullValue"] = "0";
         }
 
