@@ -3,9 +3,9 @@ namespace TelnoTia.Db.Meta
     /// <summary>
     /// Пара "значение - отображаемое имя" для именованных списков (как анонимные { Kind, Name } у колонок)
     /// </summary>
-    public class f<TKind, TName>
+    public class KindName<TKind, TName>
     {
-        public f(TKind kind, TName name)
+        public KindName(TKind kind, TName name)
         {
             Kind = kind;
             Name = name;

@@ -34,12 +34,12 @@ namespace TelnoTia.Db.Meta
 
         public partial class Entity : MetaItem, Model.IType
         {
-			public static readonly object[] KindDisplayList = new f<EntityKind, string>[]
+			public static readonly object[] KindDisplayList = new KindName<EntityKind, string>[]
 			{
-				new f<EntityKind, string>(EntityKind.Measure, "Измерение"),
-				new f<EntityKind, string>(EntityKind.MeasureGroup, "Таблица фактов"),
-				new f<EntityKind, string>(EntityKind.Informational, "Другое"),
-				new f<EntityKind, string>(EntityKind.ManyToMany, "Многие ко многим"),
+				new KindName<EntityKind, string>(EntityKind.Measure, "Измерение"),
+				new KindName<EntityKind, string>(EntityKind.MeasureGroup, "Таблица фактов"),
+				new KindName<EntityKind, string>(EntityKind.Informational, "Другое"),
+				new KindName<EntityKind, string>(EntityKind.ManyToMany, "Многие ко многим"),
 			};
 
             public ColumnInfoCollection ColumnsInfo
