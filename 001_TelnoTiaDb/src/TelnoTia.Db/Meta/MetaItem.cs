@@ -238,7 +238,7 @@ namespace TelnoTia.Db.Meta
             {
                 Save(Owner.Session);
             }
-            private SqlCommand SessinoNullCreateCommand(DbSession session, string commandText)
+            private SqlCommand SessionNullCreateCommand(DbSession session, string commandText)
             {
                 if (session == null)
                     return new SqlCommand(commandText, null, null);
@@ -250,7 +250,7 @@ namespace TelnoTia.Db.Meta
                 var resultScript = String.Empty;
                 if (Owner.IsInitialized && !Owner.IsDeleted)
                 {
-                    using (SqlCommand cmd = SessinoNullCreateCommand(session, @"DELETE FROM MetaCustomProperty WHERE ItemId = @Id "))
+                    using (SqlCommand cmd = SessionNullCreateCommand(session, @"DELETE FROM MetaCustomProperty WHERE ItemId = @Id "))
                     {
                         cmd.Parameters.AddWithValue("Id", Owner.Id);
                         if (session != null && session.Active)
@@ -258,7 +258,7 @@ namespace TelnoTia.Db.Meta
                         resultScript = DbUtility.ConvertCommandToText(cmd);
                     }
 
-                    using (SqlCommand cmd = SessinoNullCreateCommand(session, @"INSERT INTO MetaCustomProperty (ItemId, Name, Value, TypeName) VALUES (@Id, @Name, @Value, @TypeName)"))
+                    using (SqlCommand cmd = SessionNullCreateCommand(session, @"INSERT INTO MetaCustomProperty (ItemId, Name, Value, TypeName) VALUES (@Id, @Name, @Value, @TypeName)"))
                     {
                         cmd.Parameters.AddWithValue("Id", Owner.Id);
                         cmd.Parameters.Add("Name", SqlDbType.NVarChar);
