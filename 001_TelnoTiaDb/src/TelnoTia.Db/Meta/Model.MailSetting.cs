@@ -44,7 +44,7 @@ namespace TelnoTia.Db.Meta
         Values.Add("Body", SqlDbType.NVarChar, false, null);
         Values.Add("Aggregate", SqlDbType.Bit, false, null);
 
-        this["Type"] = 1;
+        this["Type"] = (int)MailType.Email;
       }
 
       protected override string IdFieldName

@@ -48,16 +48,16 @@ namespace TelnoTia.Db.Meta {
 				}
 			}
 
-			public PageElement(Page form)
-				: base(form) {
+			public PageElement(Page page)
+				: base(page) {
 			}
 
 			public PageElement(PageElement parent)
 				: base(parent) {
 			}
 
-			public PageElement(Page form, Guid id)
-				: base(form, null, id) {
+			public PageElement(Page page, Guid id)
+				: base(page, null, id) {
 
 			}
 
@@ -66,8 +66,8 @@ namespace TelnoTia.Db.Meta {
 
 			}
 
-			public PageElement(Page form, DataRow row)
-				: base(form, null, row) {
+			public PageElement(Page page, DataRow row)
+				: base(page, null, row) {
 
 			}
 
@@ -113,13 +113,13 @@ namespace TelnoTia.Db.Meta {
 
 				this["PageId"] = Page;
 				this["ParentId"] = Parent;
-				this["ElementType"] = 0;
-				this["InputType"] = 0;
-				this["ContainerStyle"] = 1;
+				this["ElementType"] = (int)FormElementType.Inline;
+				this["InputType"] = (int)InputType.Auto;
+				this["ContainerStyle"] = (int)ContainerStyle.Tab;
 				this["IsTemplate"] = false;
 				this["IsAccessManaged"] = false;
 				this["IsShowHyperlink"] = false;
-				this["PicklistSource"] = 1;
+				this["PicklistSource"] = (int)PicklistSource.None;
 				this["IsTypical"] = false;
 				this["IsVisible"] = true;
 				this["IsUserWidget"] = false;
@@ -401,13 +401,13 @@ namespace TelnoTia.Db.Meta {
 					if (view != null) {
 						return view.Select(session, context);
 					}
-				} else if (PicklistSource == PicklistSource.Query || (int)PicklistSource == 0) {
+				} else if (PicklistSource == PicklistSource.Query || PicklistSource == PicklistSource.Auto) {
 					if (!string.IsNullOrEmpty(PicklistQuery) && PicklistView != null) {
 						sql = PicklistQuery;
 						string baseQuery = PicklistView.Query;
-						int F = baseQuery.IndexOf("order by", StringComparison.InvariantCultureIgnoreCase);
-						if (F > 0)
-							baseQuery = baseQuery.Substring(0, F);
+						int orderByIndex = baseQuery.IndexOf("order by", StringComparison.InvariantCultureIgnoreCase);
+						if (orderByIndex > 0)
+							baseQuery = baseQuery.Substring(0, orderByIndex);
 						sql = sql.Replace("{view}", "(" + baseQuery + ") t");
 					} else if (!string.IsNullOrEmpty(PicklistQuery)) {
 						sql = PicklistQuery;
@@ -441,11 +441,11 @@ namespace TelnoTia.Db.Meta {
 					e.NewObject = new PageElement((Page)Parent);
 				}
 				if (Count > 0) {
-					int num = 1;
+					int position = 1;
 					foreach (PageElement i in this) {
-						if (i.Position >= num && i.Position < 1000) num = i.Position + 1;
+						if (i.Position >= position && i.Position < 1000) position = i.Position + 1;
 					}
-					((PageElement)e.NewObject).Position = num;
+					((PageElement)e.NewObject).Position = position;
 
 				} else
 					((PageElement)e.NewObject).Position = 1;
