@@ -190,18 +190,18 @@ namespace TelnoTia.Db.Meta
 				List<Role> rolesFrom = RolesFrom;
 				List<Role> rolesTo = RolesTo;
 				Session.ExecuteNonQuery("delete from MailRuleLink WHERE MailSettingId = @MailSettingId", new SqlParam("MailSettingId", Id));
-				foreach (Rule i in rules)
+				foreach (Rule rule in rules)
 				{
-					Session.ExecuteNonQuery("insert into MailRuleLink (MailSettingId, RuleId) values(@MailSettingId, @RuleId)", new SqlParam("MailSettingId", Id), new SqlParam("RuleId", i.Id));
+					Session.ExecuteNonQuery("insert into MailRuleLink (MailSettingId, RuleId) values(@MailSettingId, @RuleId)", new SqlParam("MailSettingId", Id), new SqlParam("RuleId", rule.Id));
 				}
 				Session.ExecuteNonQuery("delete from MailSettingsRole WHERE MailSettingId = @MailSettingId", new SqlParam("MailSettingId", Id));
 				foreach (Role roleFrom in rolesFrom)
 				{
 					Session.ExecuteNonQuery("insert into MailSettingsRole (MailSettingId, RoleId, Direction) values(@MailSettingId, @RoleId, 0)", new SqlParam("MailSettingId", Id), new SqlParam("RoleId", roleFrom.Id));
 				}
-				foreach (Role tro in rolesTo)
+				foreach (Role roleTo in rolesTo)
 				{
-					Session.ExecuteNonQuery("insert into MailSettingsRole (MailSettingId, RoleId, Direction) values(@MailSettingId, @RoleId, 1)", new SqlParam("MailSettingId", Id), new SqlParam("RoleId", tro.Id));
+					Session.ExecuteNonQuery("insert into MailSettingsRole (MailSettingId, RoleId, Direction) values(@MailSettingId, @RoleId, 1)", new SqlParam("MailSettingId", Id), new SqlParam("RoleId", roleTo.Id));
 				}
 			}
 
