@@ -196,8 +196,8 @@ namespace TelnoTia.Db.Meta
 				Values.Add("TrueScript", SqlDbType.NVarChar);
 				Values.Add("FalseScript", SqlDbType.NVarChar);
 				this["FormHandlerId"] = Handler.Id;
-				this["TrueTier"] = 4;
-				this["FalseTier"] = 4;
+				this["TrueTier"] = (int)Tier.Client;
+				this["FalseTier"] = (int)Tier.Client;
 			}
 
 			protected override string IdFieldName
@@ -328,12 +328,12 @@ namespace TelnoTia.Db.Meta
 
 			#region =============================== Logic ==============================
 
-			public void Execute(bool flag, IDictionary<String, Object> context)
+			public void Execute(bool ruleResult, IDictionary<String, Object> context)
 			{
 				FormAction action = FalseAction;
 				Tier tier = FalseTier;
 				string script = CultureFalseScript;
-				if (flag)
+				if (ruleResult)
 				{
 					action = TrueAction;
 					tier = TrueTier;
@@ -741,9 +741,9 @@ namespace TelnoTia.Db.Meta
 
 			protected override void DoDelete(DbSession session)
 			{
-				foreach (FormEventBinding o in GetBindings())
+				foreach (FormEventBinding binding in GetBindings())
 				{
-					o.Delete(session);
+					binding.Delete(session);
 				}
 				base.DoDelete(session);
 			}
