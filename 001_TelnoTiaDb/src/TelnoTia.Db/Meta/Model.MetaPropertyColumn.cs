@@ -257,11 +257,11 @@ delete from MetaExpression where FieldId = @FieldId
 
             public override void Refresh(DbSession session)
             {
-                using( var t = session.ExecuteDataTable(
+                using( var table = session.ExecuteDataTable(
                     "SELECT * FROM MetaField (nolock) WHERE EntityId = @EntityId ORDER BY Position",
                     new SqlParam("EntityId", Entity.Id)))
                 {
-                    DoRefresh(session, t, "FieldId");
+                    DoRefresh(session, table, "FieldId");
                 }
                 RefreshDictionaries();
             }
@@ -351,7 +351,7 @@ delete from MetaExpression where FieldId = @FieldId
 
             public void Assign(MetaProperty source)
             {
-                if (source != default(MetaProperty))
+                if (source != null)
                 {
                     this.PropertyName = source.PropertyName;
                     this.DataTypeName = source.DataTypeName;
@@ -619,28 +619,28 @@ delete from MetaExpression where FieldId = @FieldId
             {
                 get
                 {
-                    Entity e;
-                    var i = base["DataRefEntityId"];
-                    if (i == null || i is DBNull)
+                    Entity entity;
+                    var container = base["DataRefEntityId"];
+                    if (container == null || container is DBNull)
                     {
                         return null;
                     }
-                    if (i is Entity)
+                    if (container is Entity)
                     {
-                        return (Entity)i;
+                        return (Entity)container;
                     }
-                    if (Model.Entities.TryGetValue((Guid)i, out e))
+                    if (Model.Entities.TryGetValue((Guid)container, out entity))
                     {
                         LockUpdate();
                         try
                         {
-                            base["DataRefEntityId"] = e;
+                            base["DataRefEntityId"] = entity;
                         }
                         finally
                         {
                             UnlockUpdate();
                         }
-                        return e;
+                        return entity;
                     }
                     return null;
                 }
@@ -666,16 +666,16 @@ delete from MetaExpression where FieldId = @FieldId
             {
                 get
                 {
-                    var i = base["DataRefEntityId"];
-                    if (i == null || i is DBNull)
+                    var container = base["DataRefEntityId"];
+                    if (container == null || container is DBNull)
                     {
                         return Guid.Empty;
                     }
-                    if (i is MetaObject)
+                    if (container is MetaObject)
                     {
-                        return ((MetaObject)i).Id;
+                        return ((MetaObject)container).Id;
                     }
-                    return (Guid)i;
+                    return (Guid)container;
                 }
                 set
                 {
@@ -840,10 +840,10 @@ delete from MetaExpression where FieldId = @FieldId
             {
                 get
                 {
-                    var v = base["PicklistViewId"];
-                    if (v == null || v is DBNull)
+                    var viewId = base["PicklistViewId"];
+                    if (viewId == null || viewId is DBNull)
                         return Guid.Empty;
-                    return (Guid)v;
+                    return (Guid)viewId;
                 }
                 set
                 {
@@ -879,9 +879,9 @@ delete from MetaExpression where FieldId = @FieldId
                     return DisplayWidth;
                 if (this.DataRef != null && this.DataRef.Columns.Contains(DataRef.EntityDisplayFieldName))
                 {
-                    var f = DataRef.Columns.Find(DataRef.EntityDisplayFieldName);
-                    if (f != null)
-                        return f.GetDisplayWidth();
+                    var displayColumn = DataRef.Columns.Find(DataRef.EntityDisplayFieldName);
+                    if (displayColumn != null)
+                        return displayColumn.GetDisplayWidth();
                     return 100;
                 }
                 else
