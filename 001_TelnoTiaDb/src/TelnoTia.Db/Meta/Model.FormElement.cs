@@ -174,18 +174,18 @@ namespace TelnoTia.Db.Meta
 
 			public void AddCssClass(string className)
 			{
-				var c = Attributes.Attr["class"];
-				if (string.IsNullOrEmpty(c))
+				var classValue = Attributes.Attr["class"];
+				if (string.IsNullOrEmpty(classValue))
 				{
 					Attributes.AddNew(FormElementAttributeType.Property, "class", className);
 				}
 				else
 				{
-					var cssClasses = c.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
+					var cssClasses = classValue.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
 					var cssClassExist = false;
-					foreach (var cc in cssClasses)
+					foreach (var cssClass in cssClasses)
 					{
-						if (string.Equals(className, cc, StringComparison.OrdinalIgnoreCase))
+						if (string.Equals(className, cssClass, StringComparison.OrdinalIgnoreCase))
 						{
 							cssClassExist = true;
 							break;
@@ -193,7 +193,7 @@ namespace TelnoTia.Db.Meta
 					}
 					if (!cssClassExist)
 					{
-						Attributes.Attr["class"] = c + " " + className;
+						Attributes.Attr["class"] = classValue + " " + className;
 					}
 				}
 
@@ -201,19 +201,19 @@ namespace TelnoTia.Db.Meta
 
 			public void RemoveCssClass(string className)
 			{
-				var c = Attributes.Attr["class"];
-				if (!string.IsNullOrEmpty(c))
+				var classValue = Attributes.Attr["class"];
+				if (!string.IsNullOrEmpty(classValue))
 				{
-					var cssClasses = c.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
-					c = "";
-					foreach (var cc in cssClasses)
+					var cssClasses = classValue.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
+					classValue = "";
+					foreach (var cssClass in cssClasses)
 					{
-						if (!string.Equals(className, cc, StringComparison.OrdinalIgnoreCase))
+						if (!string.Equals(className, cssClass, StringComparison.OrdinalIgnoreCase))
 						{
-							c = c + " " + cc;
+							classValue = classValue + " " + cssClass;
 						}
 					}
-					Attributes.Attr["class"] = c.Trim();
+					Attributes.Attr["class"] = classValue.Trim();
 				}
 			}
 
@@ -248,8 +248,7 @@ namespace TelnoTia.Db.Meta
 				{
 					if (string.IsNullOrEmpty(FieldName)) return null;
 					if (Form.Entity == null) return null;
-					var field = Form.Entity.FindField(FieldName, true);
-					return field;
+					return Form.Entity.FindField(FieldName, true);
 				}
 				set
 				{
@@ -598,27 +597,27 @@ namespace TelnoTia.Db.Meta
 				if (Type == FormElementType.Input && InputType == InputType.ComboBox && DependFormElement != null)
 				{
 
-					string queryfilter = string.Empty;
+					string queryFilter = string.Empty;
 
-					var t = Model.Entities.FindTable(DataRefTable);
-					var tt = Model.Entities.FindTable(DependFormElement.DataRefTable);
+					var refEntity = Model.Entities.FindTable(DataRefTable);
+					var dependEntity = Model.Entities.FindTable(DependFormElement.DataRefTable);
 
-					var ff = t.Fields
+					var linkField = refEntity.Fields
 						.Find(i => i.DataRefEntityId == DependFormElement.DataRefEntityId);
-					if (ff == null) { return; }
+					if (linkField == null) { return; }
 
-					queryfilter = ff.Name + " = @" + DependFormElement.FieldName;
+					queryFilter = linkField.Name + " = @" + DependFormElement.FieldName;
 
 					Regex regex = new Regex(@"\s((\[)?dbo(\])?\.)?((\[)?" + this.DataRefTable + @"(\])?)\s+(\(nolock\))?");
 					MatchCollection matches = regex.Matches(query);
 					if (matches.Count == 0) { return; }
 					Match match = matches[0];
 
-					string delta = query.Substring(match.Index + match.Length);
+					string rest = query.Substring(match.Index + match.Length);
 					query = query.Substring(0, match.Index);
 					query = query + " (select * from " + "\r\n" +
-								match.Value + " where " + queryfilter + ") " + match.Groups[4] + " \r\n";
-					query = query + delta;
+								match.Value + " where " + queryFilter + ") " + match.Groups[4] + " \r\n";
+					query = query + rest;
 
 
 				}
@@ -626,7 +625,7 @@ namespace TelnoTia.Db.Meta
 
 			protected override void DoDelete(DbSession session)
 			{
-				string body = @"delete from AccessItemRole
+				string deleteSql = @"delete from AccessItemRole
 where accessItemId in (select AccessItemId from AccessItem
 where itemType = N'formElement'
   and itemId = replace(convert(nvarchar(50), @formElementId),'-','')
@@ -637,15 +636,15 @@ delete from accessItem
 where itemType = N'formElement'
   and itemId = replace(convert(nvarchar(50), @formElementId),'-','')
 ;";
-				session.ExecuteNonQuery(body, new SqlParam("formElementId", Id));
+				session.ExecuteNonQuery(deleteSql, new SqlParam("formElementId", Id));
 
 				// Удаляем ссылки на елейменты на которые ссылаются в обработчиках действий
-				List<DbObject> mus = new List<DbObject>();
-				foreach (Model.FormHandler i in Form.Handlers)
+				List<DbObject> actions = new List<DbObject>();
+				foreach (Model.FormHandler handler in Form.Handlers)
 				{
-					mus.AddRange(i.Actions.Where(j => j.Element != null && j.Element.Id == Id));
+					actions.AddRange(handler.Actions.Where(action => action.Element != null && action.Element.Id == Id));
 				}
-				mus.ForEach(i => { i.Delete(); });
+				actions.ForEach(action => { action.Delete(); });
 
 				base.DoDelete(session);
 			}
@@ -785,10 +784,10 @@ where itemType = N'formElement'
 					}
 					else if (recursive)
 					{
-						FormElement j = i.Elements.FindByField(name, true);
-						if (j != null)
+						FormElement found = i.Elements.FindByField(name, true);
+						if (found != null)
 						{
-							return j;
+							return found;
 						}
 					}
 				}
@@ -805,10 +804,10 @@ where itemType = N'formElement'
 					}
 					else if (recursive)
 					{
-						FormElement j = i.Elements.Find(name, true);
-						if (j != null)
+						FormElement found = i.Elements.Find(name, true);
+						if (found != null)
 						{
-							return j;
+							return found;
 						}
 					}
 				}
@@ -825,10 +824,10 @@ where itemType = N'formElement'
 					}
 					else if (recursive)
 					{
-						FormElement j = i.Elements.Find(id, true);
-						if (j != null)
+						FormElement found = i.Elements.Find(id, true);
+						if (found != null)
 						{
-							return j;
+							return found;
 						}
 					}
 				}
@@ -998,19 +997,19 @@ where itemType = N'formElement'
 
 			public FormElementAttribute AddNew(FormElementAttributeType type, string name, string value)
 			{
-				FormElementAttribute i = base.AddNew();
-				i.Type = type;
-				i.Name = name;
-				i.Value = value;
-				return i;
+				FormElementAttribute attribute = base.AddNew();
+				attribute.Type = type;
+				attribute.Name = name;
+				attribute.Value = value;
+				return attribute;
 			}
 			#endregion
 
 			#region Загрузка/сохранение
 			public override void Refresh(DbSession session)
 			{
-				DataTable t = session.GetFormElementAttributesByParent(Element, false);
-				DoRefresh(session, t, "FormElementAttributeId");
+				DataTable table = session.GetFormElementAttributesByParent(Element, false);
+				DoRefresh(session, table, "FormElementAttributeId");
 			}
 
 			protected override FormElementAttribute CreateItem(DbSession session, DataRow row)
