@@ -38,8 +38,7 @@ namespace TelnoTia.Db.Meta {
 
 			public bool IsEnabled {
 				get {
-					object value = this["IsEnabled"];
-					return DbUtility.DbToBoolean(value);
+					return DbUtility.DbToBoolean(this["IsEnabled"]);
 				}
 				set {
 					this["IsEnabled"] = value;
@@ -48,8 +47,7 @@ namespace TelnoTia.Db.Meta {
 
 			public bool IsImmediate {
 				get {
-					object value = this["IsImmediate"];
-					return DbUtility.DbToBoolean(value);
+					return DbUtility.DbToBoolean(this["IsImmediate"]);
 				}
 				set {
 					this["IsImmediate"] = value;
@@ -84,8 +82,7 @@ namespace TelnoTia.Db.Meta {
 			}
 			public string Script {
 				get {
-					object value = this["Script"];
-					return DbUtility.DbToString(value);
+					return DbUtility.DbToString(this["Script"]);
 				}
 				set {
 					this["Script"] = value;
@@ -93,8 +90,7 @@ namespace TelnoTia.Db.Meta {
 			}
 			public Guid EntityId {
 				get {
-					object value = this["EntityId"];
-					return DbUtility.DbToGuid(value);
+					return DbUtility.DbToGuid(this["EntityId"]);
 				}
 				set {
 					this["EntityId"] = value;

@@ -63,8 +63,7 @@ namespace TelnoTia.Db.Meta {
 
 			public Guid EntityId {
 				get {
-					object value = this["EntityId"];
-					return DbUtility.DbToGuid(value);
+					return DbUtility.DbToGuid(this["EntityId"]);
 				}
 				set {
 					this["EntityId"] = value;
@@ -103,8 +102,7 @@ namespace TelnoTia.Db.Meta {
 
 			public Guid FieldId {
 				get {
-					object value = this["FieldId"];
-					return DbUtility.DbToGuid(value);
+					return DbUtility.DbToGuid(this["FieldId"]);
 				}
 				set {
 					this["FieldId"] = value;
@@ -113,8 +111,7 @@ namespace TelnoTia.Db.Meta {
 			}
 			public long RoleId {
 				get {
-					object value = this["RoleId"];
-					return DbUtility.DbToInt(value);
+					return DbUtility.DbToInt(this["RoleId"]);
 				}
 				set {
 					this["RoleId"] = value;
@@ -123,8 +120,7 @@ namespace TelnoTia.Db.Meta {
 			}
 			public Guid RuleId {
 				get {
-					object value = this["RuleId"];
-					return DbUtility.DbToGuid(value);
+					return DbUtility.DbToGuid(this["RuleId"]);
 				}
 				set {
 					this["RuleId"] = value;
@@ -133,8 +129,7 @@ namespace TelnoTia.Db.Meta {
 			}
 			public Condition.Comparison Expression {
 				get {
-					object value = this["Expression"];
-					return (Condition.Comparison)DbUtility.DbToInt(value);
+					return (Condition.Comparison)DbUtility.DbToInt(this["Expression"]);
 				}
 				set {
 					this["Expression"] = (int)value;
@@ -143,8 +138,7 @@ namespace TelnoTia.Db.Meta {
 			}
 			public string ExpressionText {
 				get {
-					object value = this["ExpressionText"];
-					return DbUtility.DbToString(value);
+					return DbUtility.DbToString(this["ExpressionText"]);
 				}
 				set {
 					this["ExpressionText"] = value;
@@ -153,8 +147,7 @@ namespace TelnoTia.Db.Meta {
 			}
 			public string Value {
 				get {
-					object value = this["Value"];
-					return DbUtility.DbToString(value);
+					return DbUtility.DbToString(this["Value"]);
 				}
 				set {
 					this["Value"] = value;
