@@ -155,12 +155,12 @@ namespace TelnoTia.Db.Web
             else if (element.Type == FormElementType.ServerSide)
                 RenderServerSide(element);
             else if (element.Type == FormElementType.Binding)
-                RenderBidnging(element);
+                RenderBinding(element);
             Events.AddRange(element.Events.Where(e => e.Handler.Enabled));
             WriteLine();
         }
 
-        private void RenderBidnging(FormElement element)
+        private void RenderBinding(FormElement element)
         {
             foreach (var item in element.Elements)
             {
@@ -187,7 +187,7 @@ namespace TelnoTia.Db.Web
                 } 
                 else
                 {
-                 RenderBidnging(item);
+                 RenderBinding(item);
                 }
             }
         }
@@ -425,10 +425,10 @@ namespace TelnoTia.Db.Web
             {
                 if (!element.Attributes.Any(i => i.Name.Equals("disabled")))
                 {
-                    var a = new FormElementAttribute(element);
-                    a.Name = "disabled";
-                    a.Value = "disabled";
-                    element.Attributes.Add(a);
+                    var attribute = new FormElementAttribute(element);
+                    attribute.Name = "disabled";
+                    attribute.Value = "disabled";
+                    element.Attributes.Add(attribute);
                 }
             }
 
