@@ -28,9 +28,9 @@ namespace TelnoTia.Db.Web
 
                 if (dataHandler.IsEnabled && !dataHandler.IsImmediate)
                 {
-                    string data1 = JsonHelper.Serialize(beforeData);
-                    string data2 = JsonHelper.Serialize(afterData);
-                    session.DAO.InsertDataHandlerCall(dataHandler.Id, data1, data2);
+                    string beforeState = JsonHelper.Serialize(beforeData);
+                    string afterState = JsonHelper.Serialize(afterData);
+                    session.DAO.InsertDataHandlerCall(dataHandler.Id, beforeState, afterState);
                 }
             }
         }
@@ -259,42 +259,41 @@ namespace TelnoTia.Db.Web
         
         private static Type BuildHandler(DbSession session, DataHandler dataHandler)
         {
-            Random r = new Random();
+            Random random = new Random();
             string runnerBaseName = "Runner";
-            string runnerName = runnerBaseName + r.Next().ToString();
+            string runnerName = runnerBaseName + random.Next().ToString();
 
             CompilerResults results = GetCompilerResultForDataHandler(session, dataHandler.Script, runnerName);
 
             //compiled with no errors
             if (results.Errors.Count == 0)
             {
-                Type dynamicScriptType = results.CompiledAssembly.GetType(runnerName);
-                return dynamicScriptType;
+                return results.CompiledAssembly.GetType(runnerName);
             }
 
             Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
             
-            StringBuilder m = new StringBuilder();
+            StringBuilder message = new StringBuilder();
             
             //print errors
             foreach (CompilerError item in results.Errors)
             {
-                m.AppendLine(item.ErrorText);
+                message.AppendLine(item.ErrorText);
             }
-            m.AppendLine(assembly.Location);
+            message.AppendLine(assembly.Location);
 
-            DbLog.WriteError(session, "system", "DataHandlerExecutor.Compile", m.ToString());
+            DbLog.WriteError(session, "system", "DataHandlerExecutor.Compile", message.ToString());
             return null; //Mark as ToDo
         }
 
         public static CompilerResults GetCompilerResultForDataHandler(DbSession session, string script, string name)
         {
             List<string> referencedAssemblies = new List<string>() { "System.dll", "Microsoft.CSharp.dll", "System.Data.dll", "System.Core.dll", "System.Xml.dll" };
-            foreach (Assembly ass in AppDomain.CurrentDomain.GetAssemblies())
+            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
-                if (ass.FullName.Contains("TelnoTia"))
+                if (assembly.FullName.Contains("TelnoTia"))
                 {
-                    referencedAssemblies.Add(ass.Location);
+                    referencedAssemblies.Add(assembly.Location);
                 }
             }
 
