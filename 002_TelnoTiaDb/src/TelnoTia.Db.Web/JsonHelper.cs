@@ -32,7 +32,7 @@ namespace TelnoTia.Db.Web
         /// <summary>
         /// Десериализация запроса.
         /// Если данные пришли Form - параметром, значит запрос был GET или POST,
-        /// например <јavascript>$.get(url, {haha: true, now: new Date()}, ) </javascript>.
+        /// например <javascript>$.get(url, {haha: true, now: new Date()}, ) </javascript>.
         /// В противном случае запрос был POST, а данные запросом в Json-формате,
         /// <javascript>$.post(url, JSON.stringify(data), function(){});</javascript>.
         /// </summary>
@@ -41,7 +41,7 @@ namespace TelnoTia.Db.Web
             IDictionary<string, object> hashtable = null;
             if (context.Request.Form.Count > 0 || !string.IsNullOrEmpty(context.Request.Params[null]))
             {
-                var jsonText = null as string;
+                string jsonText = null;
                 if (context.Request.Form.Count == 0)
                 {
                     jsonText = context.Request.Params[null];
@@ -144,9 +144,7 @@ namespace TelnoTia.Db.Web
                         };
                         var deserialized = serializer.Deserialize(tr);
 
-                        var output = DeserializeValue(deserialized);
-
-                        return output;
+                        return DeserializeValue(deserialized);
                     }
                 }
             }
