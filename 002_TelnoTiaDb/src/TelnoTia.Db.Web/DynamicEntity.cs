@@ -158,9 +158,9 @@ namespace TelnoTia.Db.Web
                 }
                 else
                 {
-                    DynamicEntity p = new DynamicEntity(this.Model);
-                    p.Load(this.Session, column.DataRef, this.data?[column.Name]);
-                    result = p;
+                    DynamicEntity reference = new DynamicEntity(this.Model);
+                    reference.Load(this.Session, column.DataRef, this.data?[column.Name]);
+                    result = reference;
                     return true;
                 }
             }
@@ -175,9 +175,9 @@ namespace TelnoTia.Db.Web
                 }
                 else
                 {
-                    DynamicEntity p = new DynamicEntity(this.Model);
-                    p.Load(this.Session, column.DataRef, this.data?[column.Name]);
-                    result = p;
+                    DynamicEntity reference = new DynamicEntity(this.Model);
+                    reference.Load(this.Session, column.DataRef, this.data?[column.Name]);
+                    result = reference;
                     return true;
                 }
             }
@@ -188,21 +188,21 @@ namespace TelnoTia.Db.Web
             {
                 if (!role.IsMultiply)
                 {
-                    Object par = null;
+                    Object accountId = null;
                     if(this.data[role.Identifier + "Id"] is IList && (this.data[role.Identifier + "Id"] as IList).Count > 0)
                     {
-                        par = (this.data[role.Identifier + "Id"] as IList)[0];
+                        accountId = (this.data[role.Identifier + "Id"] as IList)[0];
                     }
                     else if(this.data[role.Identifier + "Id"] != null && this.data[role.Identifier + "Id"] is string)
                     {
-                        par = this.data[role.Identifier + "Id"];
+                        accountId = this.data[role.Identifier + "Id"];
                     }
 
-                    if(par != null)
+                    if(accountId != null)
                     {
-                        DynamicEntity p = new DynamicEntity(this.Model);
-                        p.Load(this.Session, this.Model.Entities.Find("Account"), par);
-                        result = p;
+                        DynamicEntity account = new DynamicEntity(this.Model);
+                        account.Load(this.Session, this.Model.Entities.Find("Account"), accountId);
+                        result = account;
                         return true;
                     }
                     else
@@ -213,14 +213,14 @@ namespace TelnoTia.Db.Web
                 }
                 else
                 {
-                    var par = this.data[role.Identifier + "Id"] as IList;
-                    List<Object> list = new List<Object>(par.Count);
+                    var accountIds = this.data[role.Identifier + "Id"] as IList;
+                    List<Object> list = new List<Object>(accountIds.Count);
 
-                    foreach(var id in par)
+                    foreach(var id in accountIds)
                     {
-                        DynamicEntity p = new DynamicEntity(this.Model);
-                        p.Load(this.Session, this.Model.Entities.Find("Account"), id);
-                        list.Add(p);
+                        DynamicEntity account = new DynamicEntity(this.Model);
+                        account.Load(this.Session, this.Model.Entities.Find("Account"), id);
+                        list.Add(account);
                     }
 
                     result = list;
