@@ -1076,8 +1076,8 @@ namespace TelnoTia.Db.Web
 						if (element.MultiEntityValue.DataRef != null && 
 							!string.IsNullOrEmpty(element.MultiEntityValue.DataRef.EntityDisplayFieldName))
 						{
-							var itemData1 = GetEntityData(session, element.MultiEntityValue.DataRef, item, false);
-							changeInfo.OldDisplayValue += itemData1[element.MultiEntityValue.DataRef.EntityDisplayFieldName];
+							var oldItemData = GetEntityData(session, element.MultiEntityValue.DataRef, item, false);
+							changeInfo.OldDisplayValue += oldItemData[element.MultiEntityValue.DataRef.EntityDisplayFieldName];
 						}
 						else
 							changeInfo.OldDisplayValue += item.ToString();
@@ -1093,8 +1093,8 @@ namespace TelnoTia.Db.Web
 						if (element.MultiEntityValue.DataRef != null &&
 							!string.IsNullOrEmpty(element.MultiEntityValue.DataRef.EntityDisplayFieldName))
 						{
-							var itemData2 = GetEntityData(session, element.MultiEntityValue.DataRef, item, false);
-							changeInfo.NewDisplayValue += itemData2[element.MultiEntityValue.DataRef.EntityDisplayFieldName];
+							var newItemData = GetEntityData(session, element.MultiEntityValue.DataRef, item, false);
+							changeInfo.NewDisplayValue += newItemData[element.MultiEntityValue.DataRef.EntityDisplayFieldName];
 						}
 						else
 							changeInfo.NewDisplayValue += item.ToString();
