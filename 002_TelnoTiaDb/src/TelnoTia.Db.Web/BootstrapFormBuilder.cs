@@ -71,9 +71,9 @@ namespace TelnoTia.Db.Web
                 {
                     if (!firstAction)
                         Write(", ");
-                    string falseElementName = "";
+                    string elementName = "";
                     if (action.Element != null)
-                        falseElementName = action.Element.Name;
+                        elementName = action.Element.Name;
                     string falseScript = "";
                     if (action.FalseTier == Tier.Client)
                     {
@@ -84,7 +84,7 @@ namespace TelnoTia.Db.Web
                     {
                         trueScript = HttpUtility.JavaScriptStringEncode(action.CultureTrueScript);
                     }
-                    Write("new FormAction('" + action.Id + "', '" + falseElementName + "', '" + action.TrueAction.ToString().ToLower() + "', '" + HttpUtility.HtmlAttributeEncode(action.CultureTrueMessage) + "', '" + action.FalseAction.ToString().ToLower() + "', '" + HttpUtility.HtmlAttributeEncode(action.CultureFalseMessage) + "', '" + trueScript + "', '" + falseScript + "')");
+                    Write("new FormAction('" + action.Id + "', '" + elementName + "', '" + action.TrueAction.ToString().ToLower() + "', '" + HttpUtility.HtmlAttributeEncode(action.CultureTrueMessage) + "', '" + action.FalseAction.ToString().ToLower() + "', '" + HttpUtility.HtmlAttributeEncode(action.CultureFalseMessage) + "', '" + trueScript + "', '" + falseScript + "')");
                     firstAction = false;
                 }
                 WriteLine("], " + handler.Position + ");");
