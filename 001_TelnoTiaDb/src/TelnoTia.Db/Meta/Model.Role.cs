@@ -234,11 +234,11 @@ namespace TelnoTia.Db.Meta
 
             public DataTable GetDataSource(DbSession session, IDictionary<String, Object> context)
             {
-                Dictionary<String, Object> sqlContect = new Dictionary<string, object>();
-                sqlContect["AllowUsers"] = AllowUsers;
-                sqlContect["AllowOrgUnit"] = AllowOrgUnit;
-                sqlContect["UserLang"] = MultiLanguageUtils.CurrentLanguage;
-                return session.ExecuteStoredProcDataTable("dbo.GetRoleAccounts", sqlContect);
+                Dictionary<String, Object> sqlContext = new Dictionary<string, object>();
+                sqlContext["AllowUsers"] = AllowUsers;
+                sqlContext["AllowOrgUnit"] = AllowOrgUnit;
+                sqlContext["UserLang"] = MultiLanguageUtils.CurrentLanguage;
+                return session.ExecuteStoredProcDataTable("dbo.GetRoleAccounts", sqlContext);
             }
 
             public String EntityRoleTitle { get { return (this.Entity != null ? this.Entity.Title : String.Empty) + " - " + this.Name; } }
