@@ -216,11 +216,11 @@ namespace TelnoTia.Db.Meta
                     footer.Content = "&nbsp;";
                     footer.Attributes.AddNew(FormElementAttributeType.Property, "class", "row");
 
-                    FormElement footerContatiner = footer.Elements.AddNew();
-                    footerContatiner.Type = FormElementType.Tag;
-                    footerContatiner.Title = "Содержимое подвала";
-                    footerContatiner.Tag = "div";
-                    footerContatiner.Attributes.AddNew(FormElementAttributeType.Property, "class", "span12");
+                    FormElement footerContainer = footer.Elements.AddNew();
+                    footerContainer.Type = FormElementType.Tag;
+                    footerContainer.Title = "Содержимое подвала";
+                    footerContainer.Tag = "div";
+                    footerContainer.Attributes.AddNew(FormElementAttributeType.Property, "class", "span12");
                 }
                 else
                 {
@@ -566,12 +566,12 @@ namespace TelnoTia.Db.Meta
                                     viewc.Position = view.Columns.Count;
                                     viewc.IsVisible = false;
 
-                                    ViewColumn viewc1 = view.Columns.AddNew();
-                                    viewc1.Assign(column);
-                                    viewc1.Name = column.PropertyName + "Name";
-                                    viewc1.Title = MultiLanguageUtils.TryThreadCultureString(column.Title);
-                                    viewc1.Position = view.Columns.Count;
-                                    viewc1.DisplayWidth = column.DisplayWidth;
+                                    ViewColumn viewcName = view.Columns.AddNew();
+                                    viewcName.Assign(column);
+                                    viewcName.Name = column.PropertyName + "Name";
+                                    viewcName.Title = MultiLanguageUtils.TryThreadCultureString(column.Title);
+                                    viewcName.Position = view.Columns.Count;
+                                    viewcName.DisplayWidth = column.DisplayWidth;
                                 }
                                 else
                                 {
