@@ -1112,17 +1112,17 @@ namespace TelnoTia.Db.Meta
                         return null;
                     else
                     {
-                        View form = Model.Views.Items[(Guid)field];
+                        View view = Model.Views.Items[(Guid)field];
                         LockUpdate();
                         try
                         {
-                            this["DefaultViewId"] = form;
+                            this["DefaultViewId"] = view;
                         }
                         finally
                         {
                             UnlockUpdate();
                         }
-                        return form;
+                        return view;
                     }
                 }
                 set { this["DefaultViewId"] = value; }

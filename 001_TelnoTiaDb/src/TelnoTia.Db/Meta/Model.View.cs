@@ -195,17 +195,17 @@ namespace TelnoTia.Db.Meta {
 	                if (value == null || value is DBNull) return null;
 	                if (value is Form) return (Form)value;
 	                if (Guid.Empty == (Guid)value) return null;
-	                var entity = Model.Forms.Items[(Guid)value];
+	                var form = Model.Forms.Items[(Guid)value];
 	                LockUpdate();
 	                try
 	                {
-	                    this["EditFormId"] = entity;
+	                    this["EditFormId"] = form;
 	                }
 	                finally
 	                {
 	                    UnlockUpdate();
 	                }
-	                return entity;
+	                return form;
 	            }
 	            set
 	            {
