@@ -38,23 +38,23 @@ namespace TelnoTia.Db.Meta
 							result.Add(new Change { Type = ChangeType.Rename, Entity = this, OldName = OldTableName, NewName = this.EntityTableName });
 							currentEntityTableName = OldTableName;
 						}
-						ColumnInfoCollection dbc = Session.GetColumnsInfo(currentEntityTableName);
+						ColumnInfoCollection dbColumns = Session.GetColumnsInfo(currentEntityTableName);
 						foreach (Column item in Columns)
 							if (item.IsRenamed)
 							{
-								if (dbc.Contains(item.OldName) && !dbc.Contains(item.Name))
+								if (dbColumns.Contains(item.OldName) && !dbColumns.Contains(item.Name))
 									result.Add(new Change { Type = ChangeType.Rename, Column = item, OldName = item.OldName, NewName = item.Name });
-								else if (!dbc.Contains(item.OldName) && !dbc.Contains(item.Name))
+								else if (!dbColumns.Contains(item.OldName) && !dbColumns.Contains(item.Name))
 									result.Add(new Change { Type = ChangeType.Add, Column = item });
 							}
-							else if (!dbc.Contains(item.Name))
+							else if (!dbColumns.Contains(item.Name))
 								result.Add(new Change { Type = ChangeType.Add, Column = item });
 						foreach (DbObject item in DeletedItems)
 							if (item is Column)
 							{
-								Column dcol = (Column)item;
-								if (dbc.Contains(dcol.Name))
-									result.Add(new Change { Type = ChangeType.Delete, Column = dcol });
+								Column deletedColumn = (Column)item;
+								if (dbColumns.Contains(deletedColumn.Name))
+									result.Add(new Change { Type = ChangeType.Delete, Column = deletedColumn });
 							}
 					}
 					return result;
@@ -322,7 +322,7 @@ namespace TelnoTia.Db.Meta
 				}
 				ColumnInfoCollection columns = model.Session.GetColumnsInfo(EntityOwner, EntityTableName);
 				int pkCount = 0;
-				int eiCount = 0;
+				int entityIdCount = 0;
 				Column lastPk = null;
 				foreach (ColumnInfo ci in columns)
 				{
@@ -344,10 +344,10 @@ namespace TelnoTia.Db.Meta
 							lastPk = col;
 						}
 						if (col.Kind == FieldKind.EntityId)
-							eiCount++;
+							entityIdCount++;
 					}
 				}
-				if (eiCount == 0 && pkCount == 1)
+				if (entityIdCount == 0 && pkCount == 1)
 					lastPk.Kind = FieldKind.EntityId;
 				Columns.RefreshDictionaries();
 
