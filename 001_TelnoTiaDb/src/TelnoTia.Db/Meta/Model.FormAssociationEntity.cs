@@ -331,7 +331,7 @@ namespace TelnoTia.Db.Meta
                 Values.Add("ChildFieldId", SqlDbType.UniqueIdentifier);
                 Values.Add("AssociationType", SqlDbType.Int);
                 this["OwnerEntityId"] = context;
-                this["AssociationType"] = 0;
+                this["AssociationType"] = (int)AssociationType.Undefined;
             }
 
             protected override string IdFieldName
