@@ -1,27 +1,10 @@
 using System;
 using System.Linq;
-using System.Diagnostics;
 using System.Data;
 using System.ComponentModel;
-using System.Data.SqlClient;
-using System.Collections;
 using System.Collections.Generic;
-using System.Xml.Serialization;
-using System.Data.SqlTypes;
-using System.Web.UI;
-using System.Web.UI.WebControls;
 using System.Text.RegularExpressions;
-using System.Web.UI.HtmlControls;
-using System.Web;
-using System.Web.Configuration;
-using System.IO.Compression;
-using System.Reflection;
-using System.Runtime.Remoting.Messaging;
-using System.Runtime.Remoting.Proxies;
-using System.Security.Authentication;
 
-using TelnoTia.Db;
-using TelnoTia.Db.Meta;
 using TelnoTia.Db.Utility;
 
 
