@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using System.Security;
 using TelnoTia.Db.Meta.Synchronization;
 using TelnoTia.Db.Utility;
 

@@ -1,14 +1,8 @@
 using System;
-using System.Reflection;
-using System.Security.Cryptography;
 using System.Data;
-using System.Data.SqlClient;
-using Microsoft.Win32;
-using System.Collections;
 using System.Collections.Generic;
 using TelnoTia.Db.Utility;
 using System.ComponentModel;
-using System.Linq.Expressions;
 
 
 namespace TelnoTia.Db.Meta

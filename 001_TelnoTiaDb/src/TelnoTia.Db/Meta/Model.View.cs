@@ -1,12 +1,8 @@
 using System;
-using System.Collections;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
-using System.Data.SqlClient;
 using System.Linq;
-using System.Reflection;
 
 namespace TelnoTia.Db.Meta {
 	public partial class Model {
