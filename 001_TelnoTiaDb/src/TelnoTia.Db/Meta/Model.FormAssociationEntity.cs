@@ -1,14 +1,8 @@
 using System;
-using System.Reflection;
-using System.Security.Cryptography;
 using System.Data;
-using System.Data.SqlClient;
-using Microsoft.Win32;
-using System.Collections;
 using System.Collections.Generic;
 using TelnoTia.Db.Utility;
 using System.ComponentModel;
-using System.Linq.Expressions;
 
 
 namespace TelnoTia.Db.Meta
@@ -331,7 +325,7 @@ namespace TelnoTia.Db.Meta
                 Values.Add("ChildFieldId", SqlDbType.UniqueIdentifier);
                 Values.Add("AssociationType", SqlDbType.Int);
                 this["OwnerEntityId"] = context;
-                this["AssociationType"] = 0;
+                this["AssociationType"] = (int)AssociationType.Undefined;
             }
 
             protected override string IdFieldName
@@ -1112,17 +1106,17 @@ namespace TelnoTia.Db.Meta
                         return null;
                     else
                     {
-                        View form = Model.Views.Items[(Guid)field];
+                        View view = Model.Views.Items[(Guid)field];
                         LockUpdate();
                         try
                         {
-                            this["DefaultViewId"] = form;
+                            this["DefaultViewId"] = view;
                         }
                         finally
                         {
                             UnlockUpdate();
                         }
-                        return form;
+                        return view;
                     }
                 }
                 set { this["DefaultViewId"] = value; }

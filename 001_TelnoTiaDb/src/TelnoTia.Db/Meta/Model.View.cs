@@ -1,12 +1,8 @@
 using System;
-using System.Collections;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
-using System.Data.SqlClient;
 using System.Linq;
-using System.Reflection;
 
 namespace TelnoTia.Db.Meta {
 	public partial class Model {
@@ -195,17 +191,17 @@ namespace TelnoTia.Db.Meta {
 	                if (value == null || value is DBNull) return null;
 	                if (value is Form) return (Form)value;
 	                if (Guid.Empty == (Guid)value) return null;
-	                var entity = Model.Forms.Items[(Guid)value];
+	                var form = Model.Forms.Items[(Guid)value];
 	                LockUpdate();
 	                try
 	                {
-	                    this["EditFormId"] = entity;
+	                    this["EditFormId"] = form;
 	                }
 	                finally
 	                {
 	                    UnlockUpdate();
 	                }
-	                return entity;
+	                return form;
 	            }
 	            set
 	            {
