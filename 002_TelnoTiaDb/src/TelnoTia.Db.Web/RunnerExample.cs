@@ -1,4 +1,4 @@
-public static class RunnerZZZ
+public static class RunnerExample
 {
     public static void Work(object context)
     {
