@@ -89,7 +89,7 @@ namespace TelnoTia.Db.Web.Access
 
             // primary information
             if (Id == 0)
-                Id = session.DAO.InsertAccessItem((Guid)Owner.Entity.Id, Owner.PhaseId != 0 ? (long?)Owner.PhaseId : null, Owner.RuleId != 0 ? (long?)Owner.RuleId : null, itemType, ItemId, IsRequired, DefaultIsVisible, DefaultIsReadonly, DefaultIsSeparate, DefaultReviewCycleId != 0 ? (long?)DefaultReviewCycleId : null, RoleDefaultIsVisible, RoleDefaultIsReadonly, RoleDefaultIsSeparate, RoleDefaultReviewCycleId != 0 ? (long?)RoleDefaultReviewCycleId : null);
+                Id = session.DAO.InsertAccessItem(Owner.Entity.Id, Owner.PhaseId != 0 ? (long?)Owner.PhaseId : null, Owner.RuleId != 0 ? (long?)Owner.RuleId : null, itemType, ItemId, IsRequired, DefaultIsVisible, DefaultIsReadonly, DefaultIsSeparate, DefaultReviewCycleId != 0 ? (long?)DefaultReviewCycleId : null, RoleDefaultIsVisible, RoleDefaultIsReadonly, RoleDefaultIsSeparate, RoleDefaultReviewCycleId != 0 ? (long?)RoleDefaultReviewCycleId : null);
             else
                 session.DAO.UpdateAccessItem(Id, itemType, ItemId, IsRequired, DefaultIsVisible, DefaultIsReadonly, DefaultIsSeparate, DefaultReviewCycleId != 0 ? (long?)DefaultReviewCycleId : null, RoleDefaultIsVisible, RoleDefaultIsReadonly, RoleDefaultIsSeparate, RoleDefaultReviewCycleId != 0 ? (long?)RoleDefaultReviewCycleId : null);
 

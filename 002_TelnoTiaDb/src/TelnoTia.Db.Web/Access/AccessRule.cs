@@ -187,7 +187,7 @@ namespace TelnoTia.Db.Web.Access
 
         public override void Refresh(DbSession session)
         {
-            using (DataTable table = session.DAO.GetAccessRule((Guid)Entity.Id, PhaseId))
+            using (DataTable table = session.DAO.GetAccessRule(Entity.Id, PhaseId))
             {
                 DoRefresh(session, table, "AccessRuleId");
             }

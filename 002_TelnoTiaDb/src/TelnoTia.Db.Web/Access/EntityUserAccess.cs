@@ -15,7 +15,7 @@ namespace TelnoTia.Db.Web.Access
         public ElementAccess GetFieldAccess(Meta.Model.Column field)
         {
             ElementAccess item;
-            if (TryGetValue("field" + ((Guid)field.Id).ToString("N"), out item))
+            if (TryGetValue("field" + field.Id.ToString("N"), out item))
             {
                 return item;
             }
@@ -25,7 +25,7 @@ namespace TelnoTia.Db.Web.Access
         public ElementAccess GetRoleAccess(Meta.Model.Role role)
         {
             ElementAccess item;
-            if (TryGetValue("role" + ((long)role.Id).ToString(), out item))
+            if (TryGetValue("role" + role.Id.ToString(), out item))
             {
                 return item;
             }
@@ -55,7 +55,7 @@ namespace TelnoTia.Db.Web.Access
         public ElementAccess GetFormElementAccess(Meta.Model.FormElement element)
         {
             ElementAccess item;
-            if (TryGetValue("formelement" + ((Guid)element.Id).ToString("N"), out item))
+            if (TryGetValue("formelement" + element.Id.ToString("N"), out item))
             {
                 return item;
             }
