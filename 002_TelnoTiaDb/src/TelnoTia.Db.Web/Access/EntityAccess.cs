@@ -32,11 +32,11 @@ namespace TelnoTia.Db.Web.Access
 
         public EntityAccess(Entity entity, long phaseId, DbSession session, IDictionary<string, object> data)
         {
-            var addEnt = new AccessRuleCollection(entity, phaseId);
-            addEnt.Refresh(session);
+            var accessRules = new AccessRuleCollection(entity, phaseId);
+            accessRules.Refresh(session);
 
             //По всем дефинициям в порядке добавления проверяем
-            foreach (var def in addEnt.OrderBy(i => i.Position).ThenBy(i => i.Name))
+            foreach (var def in accessRules.OrderBy(i => i.Position).ThenBy(i => i.Name))
             {
                 //Первая подходящая дефиниция задает AccessRule.Id
                 if (def.Rule.Check(session, data))
@@ -165,15 +165,15 @@ namespace TelnoTia.Db.Web.Access
 
                         if (curEntityRoles != null)
                         {
-                            foreach (var usetRole in curEntityRoles)
+                            foreach (var userRole in curEntityRoles)
                             {
-                                if (usetRole != null && role != null)
-                                    if (usetRole.Id == role.RoleId)
+                                if (userRole != null && role != null)
+                                    if (userRole.Id == role.RoleId)
                                     {
-                                        if (usetRole.Entity.Id == Entity.Id || Entity.Bases.Contains(usetRole.Entity))
+                                        if (userRole.Entity.Id == Entity.Id || Entity.Bases.Contains(userRole.Entity))
                                         {
                                             itemAccessByRoles.Merge(role);
-                                            userItemRoles.Remove(usetRole);
+                                            userItemRoles.Remove(userRole);
                                         }
                                         else
                                         {
@@ -276,17 +276,17 @@ namespace TelnoTia.Db.Web.Access
             {
                 foreach (var role in Entity.GetRoles(true))
                 {
-                    IList<User> tmp = User.GetRoleAcivitysUser(session, role, Entity, dataId);
-                    readUsers.AddRange(tmp);
-                    writeUsers.AddRange(tmp);
+                    IList<User> roleUsers = User.GetRoleAcivitysUser(session, role, Entity, dataId);
+                    readUsers.AddRange(roleUsers);
+                    writeUsers.AddRange(roleUsers);
                 }
             }
             else if (item.RoleDefaultIsVisible && item.RoleDefaultIsReadonly)
             {
                 foreach (var role in Entity.GetRoles(true))
                 {
-                    IList<User> tmp = User.GetRoleAcivitysUser(session, role, Entity, dataId);
-                    readUsers.AddRange(tmp);
+                    IList<User> roleUsers = User.GetRoleAcivitysUser(session, role, Entity, dataId);
+                    readUsers.AddRange(roleUsers);
                 }
             }
 
@@ -348,11 +348,11 @@ namespace TelnoTia.Db.Web.Access
                 if (accessItemRole.IsVisible)
                 {
                     var role = curEntity.GetRoles(true).FirstOrDefault(i => i.Id == accessItemRole.RoleId);
-                    IList<User> tmp = User.GetRoleAcivitysUser(session, role, curEntity, curDataId);
-                    readUsers.AddRange(tmp);
+                    IList<User> roleUsers = User.GetRoleAcivitysUser(session, role, curEntity, curDataId);
+                    readUsers.AddRange(roleUsers);
                     if (!accessItemRole.IsReadonly)
                     {
-                        writeUsers.AddRange(tmp);
+                        writeUsers.AddRange(roleUsers);
                     }
                 }
             }
