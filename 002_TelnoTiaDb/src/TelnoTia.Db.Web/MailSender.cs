@@ -29,7 +29,7 @@ namespace TelnoTia.Db.Web
             var mails = new List<MailQueue>();
 
 
-            using (var table = model.Session.DAO.GetUnsendedMailQueue(2))
+            using (var table = model.Session.DAO.GetUnsendedMailQueue((int)MailQueueStatus.Sent))
             {
 
 
@@ -65,13 +65,13 @@ namespace TelnoTia.Db.Web
                         // если пользователь написал, что не хоче получать письма, и письмо не удаление -> он в пропуск
                         if (!users.Any(i => i.EMail.Trim().Equals(mail.To.Trim(), StringComparison.InvariantCultureIgnoreCase) && !i.IsReceiveMail) || mail.Action == MailAction.Delete)
                         {
-                            if (mail.Type == 1)
+                            if (mail.Type == (int)MailType.Email)
                                 mail.ProcessMail(client);
 
-                            if (mail.Type == 2)
+                            if (mail.Type == (int)MailType.Meeting)
                                 mail.ProcessMeeting(model);
 
-                            if (mail.Type == 3)
+                            if (mail.Type == (int)MailType.Task)
                                 mail.ProcessTask(model);
                         }
                         else
@@ -96,7 +96,7 @@ namespace TelnoTia.Db.Web
             var mails = new List<MailQueue>();
 
 
-            using (var table = model.Session.DAO.GetUnsendedDidgest(2))
+            using (var table = model.Session.DAO.GetUnsendedDidgest((int)MailQueueStatus.Sent))
             {
 
                 foreach (DataRow row in table.Rows)
