@@ -17,19 +17,19 @@ namespace TelnoTia.Db.Web.Helpers
             Mapping.MsExchangeProfile.Register();
 
             // 1. Retrieving the USER set
-            var result1 = session.DAO.GetUserById(100060);
+            var userTable = session.DAO.GetUserById(Constants.SystemUserId);
             User userset = null;
-            if (result1.Rows.Count == 1)
+            if (userTable.Rows.Count == 1)
             {
-                userset = AutoMapper.Mapper.Map<System.Data.DataRow, Data.User>(result1.Rows[0]);
+                userset = AutoMapper.Mapper.Map<System.Data.DataRow, Data.User>(userTable.Rows[0]);
             }
 
             // 2. Retrieving the Deputy USER set
-            var result2 = session.DAO.GetUserById(100060);
+            var deputyUserTable = session.DAO.GetUserById(Constants.SystemDeputyUserId);
             User deputyUserset = null;
-            if (result2.Rows.Count == 1)
+            if (deputyUserTable.Rows.Count == 1)
             {
-                deputyUserset = AutoMapper.Mapper.Map<System.Data.DataRow, Data.User>(result2.Rows[0]);
+                deputyUserset = AutoMapper.Mapper.Map<System.Data.DataRow, Data.User>(deputyUserTable.Rows[0]);
             }
 
             return new TelsarioUserContext("System User", "System Deputy User", userset, deputyUserset);
