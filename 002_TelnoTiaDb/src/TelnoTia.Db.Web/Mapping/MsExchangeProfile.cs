@@ -51,18 +51,16 @@ namespace TelnoTia.Db.Web.Mapping
                 .ForMember(a => a.Organizer, opt => opt.ResolveUsing(d => new MailAddress(d.From)))
                 .ForMember(a => a.Attendees, opt => opt.ResolveUsing(d => 
                 {
-                    var split = d.To;
                     var coll  = new MailAddressCollection();
-                    coll.AddRange(split.Split(',').Select(x => new MailAddress(x)));
+                    coll.AddRange(d.To.Split(',').Select(x => new MailAddress(x)));
                     return coll;
                 }));
 
             CreateMap<MailQueue, Aspose.Email.Clients.Exchange.WebService.ExchangeTask>()
                 .ForMember(t => t.Attendees, opt => opt.ResolveUsing(d => 
                     {
-                        var split = d.To;
                         var coll  = new MailAddressCollection();
-                        coll.AddRange(split.Split(',').Select(x => new MailAddress(x)));
+                        coll.AddRange(d.To.Split(',').Select(x => new MailAddress(x)));
                         return coll;
                     }))
                 .ForMember(t => t.Subject, opt => opt.MapFrom(d => d.Subject))

@@ -79,9 +79,7 @@ namespace TelnoTia.Db.Web.MsExchange
         {
             Appointment appointmentSource = Mapper.Map<MailQueue, Appointment>(mailQueue);
 
-            string guid=client.CreateAppointment(appointmentSource);
-
-            return guid;
+            return client.CreateAppointment(appointmentSource);
         }
         public void UpdateAppointment(string guid, MailQueue mailQueue)
         {
