@@ -114,20 +114,20 @@ namespace TelnoTia.Db.Web
                 }
 
 
-                var middleAdr = string.Empty;
+                var digestMiddle = string.Empty;
 
                 var prev = -1;
                 for (int i = 0; i < mails.Count; i++)
                 {
-                    middleAdr += mails[i].Body;
+                    digestMiddle += mails[i].Body;
                     if (i == mails.Count - 1 || mails[i].To.Trim() != mails[i + 1].To.Trim())
                     {
                         var err = String.Empty;
                         try
                         {
-                            mails[i].Body = model.DigestBegin + middleAdr + model.DigestEnd;
+                            mails[i].Body = model.DigestBegin + digestMiddle + model.DigestEnd;
                             mails[i].Subject = model.DigestSubject;
-                            middleAdr = string.Empty;
+                            digestMiddle = string.Empty;
 
                             mails[i].ProcessMail(client);
 

@@ -21,10 +21,10 @@ namespace TelnoTia.Db.Web
 
     public int  GetHashCode(User user)
     {
-      int name_hashcode = user.Id.GetHashCode();
+      int id_hashcode = user.Id.GetHashCode();
       int email_hashcode = user.EMail == null ? 0 : user.EMail.GetHashCode();
 
-      return name_hashcode ^ email_hashcode;
+      return id_hashcode ^ email_hashcode;
     } 
   }
 }
