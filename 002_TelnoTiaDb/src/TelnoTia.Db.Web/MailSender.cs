@@ -29,7 +29,7 @@ namespace TelnoTia.Db.Web
             var mails = new List<MailQueue>();
 
 
-            using (var table = model.Session.DAO.GetUnsendedMailQueue(2))
+            using (var table = model.Session.DAO.GetUnsendedMailQueue((int)MailQueueStatus.Sent))
             {
 
 
@@ -65,13 +65,13 @@ namespace TelnoTia.Db.Web
                         // если пользователь написал, что не хоче получать письма, и письмо не удаление -> он в пропуск
                         if (!users.Any(i => i.EMail.Trim().Equals(mail.To.Trim(), StringComparison.InvariantCultureIgnoreCase) && !i.IsReceiveMail) || mail.Action == MailAction.Delete)
                         {
-                            if (mail.Type == 1)
+                            if (mail.Type == (int)MailType.Email)
                                 mail.ProcessMail(client);
 
-                            if (mail.Type == 2)
+                            if (mail.Type == (int)MailType.Meeting)
                                 mail.ProcessMeeting(model);
 
-                            if (mail.Type == 3)
+                            if (mail.Type == (int)MailType.Task)
                                 mail.ProcessTask(model);
                         }
                         else
@@ -96,7 +96,7 @@ namespace TelnoTia.Db.Web
             var mails = new List<MailQueue>();
 
 
-            using (var table = model.Session.DAO.GetUnsendedDidgest(2))
+            using (var table = model.Session.DAO.GetUnsendedDidgest((int)MailQueueStatus.Sent))
             {
 
                 foreach (DataRow row in table.Rows)
@@ -114,20 +114,20 @@ namespace TelnoTia.Db.Web
                 }
 
 
-                var middleAdr = string.Empty;
+                var digestMiddle = string.Empty;
 
                 var prev = -1;
                 for (int i = 0; i < mails.Count; i++)
                 {
-                    middleAdr += mails[i].Body;
+                    digestMiddle += mails[i].Body;
                     if (i == mails.Count - 1 || mails[i].To.Trim() != mails[i + 1].To.Trim())
                     {
                         var err = String.Empty;
                         try
                         {
-                            mails[i].Body = model.DigestBegin + middleAdr + model.DigestEnd;
+                            mails[i].Body = model.DigestBegin + digestMiddle + model.DigestEnd;
                             mails[i].Subject = model.DigestSubject;
-                            middleAdr = string.Empty;
+                            digestMiddle = string.Empty;
 
                             mails[i].ProcessMail(client);
 
