@@ -620,16 +620,16 @@ delete from MetaExpression where FieldId = @FieldId
                 get
                 {
                     Entity entity;
-                    var container = base["DataRefEntityId"];
-                    if (container == null || container is DBNull)
+                    var dataRefValue = base["DataRefEntityId"];
+                    if (dataRefValue == null || dataRefValue is DBNull)
                     {
                         return null;
                     }
-                    if (container is Entity)
+                    if (dataRefValue is Entity)
                     {
-                        return (Entity)container;
+                        return (Entity)dataRefValue;
                     }
-                    if (Model.Entities.TryGetValue((Guid)container, out entity))
+                    if (Model.Entities.TryGetValue((Guid)dataRefValue, out entity))
                     {
                         LockUpdate();
                         try
@@ -666,16 +666,16 @@ delete from MetaExpression where FieldId = @FieldId
             {
                 get
                 {
-                    var container = base["DataRefEntityId"];
-                    if (container == null || container is DBNull)
+                    var dataRefValue = base["DataRefEntityId"];
+                    if (dataRefValue == null || dataRefValue is DBNull)
                     {
                         return Guid.Empty;
                     }
-                    if (container is MetaObject)
+                    if (dataRefValue is MetaObject)
                     {
-                        return ((MetaObject)container).Id;
+                        return ((MetaObject)dataRefValue).Id;
                     }
-                    return (Guid)container;
+                    return (Guid)dataRefValue;
                 }
                 set
                 {
